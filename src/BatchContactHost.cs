@@ -1,0 +1,53 @@
+using System.Data;
+
+namespace LordeVan.XStream.Library
+{
+    /// <summary>
+    /// Hosts an IBatchContact. Its ExportAll result string is the failure text, with empty meaning
+    /// success.
+    /// </summary>
+    public class BatchContactHost : Recurrence
+    {
+		private Interfaces.IBatchContact batch;
+
+		private int intExportType;
+
+		public int ExportType
+		{
+			get { return intExportType; }
+		}
+
+		public BatchContactHost(Interfaces.IBatchContact objBatchContact, int intType, string strConfigXml)
+		{
+			batch = objBatchContact;
+			intExportType = intType;
+			batch.Configuration.LoadSettings(strConfigXml);
+            // SqlQueryTimeout is applied only when the key is present. A value that does not parse
+            // as an integer falls back to 600. The override is static, so it affects every
+            // CxtbllAccess, not just this batch.
+            if (batch.Configuration.Settings.ContainsKey("SqlQueryTimeout"))
+            {
+                int iout;
+                if (!(int.TryParse(batch.Configuration.Settings["SqlQueryTimeout"], out iout)))
+                {
+                    iout = 600;
+                }
+
+                CxtbllAccess.OverrideQueryTimeout = iout;  
+            }
+			// Runs after the timeout override so any queries made while updating settings already
+			// use it.
+			batch.UpdateSettings();
+
+		}
+
+		/// <summary>
+		/// The row argument is not used. The export works only from the settings loaded in the
+		/// constructor. An empty or null result means success to the caller.
+		/// </summary>
+		public string ExportAll(DataRow row)
+		{
+            return batch.ExportAll();
+		}
+    }
+}

@@ -1,0 +1,23 @@
+using System.Diagnostics;
+using LordeVan.XStream.Library.Log;
+using LordeVan.UtilityDLL;
+using log4net;
+using ADODB;
+using CxtGeneral;
+using LordeVan.XStream.Library.Crypto;
+using System.Web.Services.Protocols;
+
+namespace LordeVan.XStream.Library.Internal
+{
+    /// <summary>
+    /// This interface defines the services that are provided by the LordeVan.XStream.Library.Internal.InternalProvider.
+    /// </summary>
+    public interface InternalProvider
+    {
+        /// <summary>
+        /// This method is the main method that the plugin management 
+        /// system in XStream will use to process the batch objects.
+        /// </summary>
+        void Process(object parameters);
+    }
+}

@@ -1,0 +1,134 @@
+using log4net;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Chilkat;
+using LordeVan.Utilities.General;
+
+namespace LordeVan.XStream.Library.Tools.FileMoverUtility
+{
+    internal class EmailImporter : iFileMoverImporter
+    {
+        private string _host = String.Empty;
+        private string _username = String.Empty;
+        private string _password = String.Empty;
+        private string _mailbox = String.Empty;
+        private bool _ssl;
+        private int _port;
+        private bool _useIMAP;
+        private string _imapCriteria = String.Empty;
+        private static readonly ILog _log = LogManager.GetLogger(typeof(EmailImporter));
+
+        /// <summary>
+        /// Method for updating settings based on defaults parameters of the task.
+        /// </summary>
+        public void UpdateSettings(Dictionary<string, string> settings) 
+        {
+            // Case-insensitive copy of the stored settings.
+            Dictionary<string,string> unencryptedSettings = new Dictionary<string,string>(settings, StringComparer.OrdinalIgnoreCase);
+            // Validate Required Settings
+            _host = unencryptedSettings.ContainsKey("Host") ? unencryptedSettings["Host"] : "";
+            if (String.IsNullOrWhiteSpace(_host))
+                throw new Exception("Host setting missing");
+
+            _username = unencryptedSettings.ContainsKey("Username") ? unencryptedSettings["Username"] : "";
+            if (String.IsNullOrWhiteSpace(_username))
+                throw new Exception("Login setting missing");
+
+            _password = unencryptedSettings.ContainsKey("Password") ? unencryptedSettings["Password"] : "";
+            if (String.IsNullOrWhiteSpace(_password))
+                throw new Exception("Password setting missing");
+
+            // Mailbox defaults to "Inbox" only when the key is absent; a key that is present but
+            // blank throws.
+            _mailbox = unencryptedSettings.ContainsKey("Mailbox") ? unencryptedSettings["Mailbox"] : "Inbox";
+            if (String.IsNullOrWhiteSpace(_mailbox))
+                throw new Exception("Mailbox setting missing");
+
+            // Only "true", in any case, turns SSL on; any other value means off.
+            _ssl = unencryptedSettings.ContainsKey("SSL") ? unencryptedSettings["SSL"].ToLower() == "true" : false;
+
+            if (unencryptedSettings.ContainsKey("Port"))
+                int.TryParse(unencryptedSettings["Port"], out _port);
+            // A missing port and one that does not parse both leave 0, so both are rejected; no
+            // default port is chosen.
+            if (_port == 0)
+                throw new Exception("Port setting missing or invalid");
+
+            // Subprotocol configuration
+            _useIMAP = unencryptedSettings.ContainsKey("UseIMAP") ? unencryptedSettings["UseIMAP"].ToLower() == "true" : false;
+            // IMAP defaults to unread messages only.
+            _imapCriteria = unencryptedSettings.ContainsKey("IMAPcriteria") ? unencryptedSettings["IMAPcriteria"] : "UNSEEN";
+        }
+
+        /// <summary>
+        /// Method for importing a single file.
+        /// </summary>
+        /// <param name="filename">File name, not including path.</param>
+        /// <returns>Resultant Stream</returns>
+        public Stream ImportFile(string filename)
+        {
+            throw new Exception("This functionality is not supported via Email Import.");
+        }
+
+        /// <summary>
+        /// Method for importing a group of files. Example: (*.xml)
+        /// </summary>
+        /// <param name="searchExpression">Search Expression</param>
+        /// <returns>List of file names</returns>
+        public List<FileMoverImporterStream> ImportFiles(string searchExpression)
+        {
+            List<FileMoverImporterStream> attachments = new List<FileMoverImporterStream>();
+            EmailBundle emails = new EmailBundle();
+            try
+            {
+                using (EmailUtility eUtil = new EmailUtility())
+                {
+                    if (_useIMAP)
+                    {
+                        eUtil.ConfigIMAP(_host, _username, _password, _mailbox, _ssl, _port);
+                        // Retrieval errors are logged and not rethrown, so a failed fetch returns
+                        // an empty list instead of failing the task.
+                        try { emails = eUtil.RetriveIMAPEmails(_imapCriteria); }
+                        catch(Exception ex) { 
+                            _log.Error(String.Format("Failed to retrieve IMAP emails, eror: {0}", eUtil.lastError("IMAP")), ex); 
+                        }
+                    }
+                    else
+                    {
+                        eUtil.ConfigPOP(_host, _username, _password, _port, _ssl); 
+                        try { emails = eUtil.RetrievePopEmails(); }
+                        catch (Exception ex) { 
+                            _log.Error(String.Format("Failed to retrieve POP3 emails, eror: {0}", eUtil.lastError("POP3")), ex); 
+                        }
+                    }
+                if (emails != null)
+                    {
+                        for (int i = 0; i < emails.MessageCount; i++)
+                        {
+                            using (Email crx = emails.GetEmail(i))
+                            {
+                                if (crx.NumAttachments > 0)
+                                {
+                                    for (int j = 0; j < crx.NumAttachments; j++)
+                                    {
+                                        FileMoverImporterStream stream = new FileMoverImporterStream();
+                                            stream.fileName = crx.GetAttachmentFilename(j);
+                                            // Every attachment is returned, whatever its name or
+                                            // type.
+                                            stream.data = new MemoryStream(crx.GetAttachmentData(j));
+                                            attachments.Add(stream);                                        
+                                    }
+                                }
+                                else { _log.Warn(String.Format("Message from {0} did not have an attachment and was ignored", crx.From)); }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception) { throw; }
+            finally { if (emails != null) emails.Dispose(); }
+            return attachments;
+        }
+    }
+}

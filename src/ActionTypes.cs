@@ -41,5 +41,10 @@ namespace LordeVan.XStream.Library
         /// </summary>
         QueueHttpPostProcessor = 22,
         PushNotifications = 23,
+
+        /// <summary>
+        ///  A re-mapped queue entry: spUpdateQueueEntry gives it the export type of the configuration it is mapped to.
+        /// </summary>
+        ConfigurationToMapping = -1,
     }
 }

@@ -8,7 +8,7 @@ namespace LordeVan.XStream.Library
     /// </summary>
     public class BatchContactHost : Recurrence
     {
-		private Interfaces.IBatchContact batch;
+		private IBatchContact batch;
 
 		private int intExportType;
 
@@ -17,7 +17,7 @@ namespace LordeVan.XStream.Library
 			get { return intExportType; }
 		}
 
-		public BatchContactHost(Interfaces.IBatchContact objBatchContact, int intType, string strConfigXml)
+		public BatchContactHost(IBatchContact objBatchContact, int intType, string strConfigXml)
 		{
 			batch = objBatchContact;
 			intExportType = intType;

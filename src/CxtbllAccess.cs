@@ -6,8 +6,6 @@ using System.Data.OleDb;
 using System.Text;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using LordeVan.XStream.Library.Utility;
-using LordeVan.XStream.Definitions;
 
 namespace LordeVan.XStream.Library
 {    

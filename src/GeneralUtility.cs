@@ -4,13 +4,10 @@ using System.Data;
 using System.IO;
 using System.Web;
 using System.Collections.Generic;
-using SyradexDataAccess;
-using SyradexUtilities;
 using System.Net.NetworkInformation;
 using LordeVan.Utilities.General;
 using System.Xml;
 using System.Drawing.Imaging;
-using LordeVan.Utilities.HelperClasses;
 
 
 namespace LordeVan.XStream.Library
@@ -67,6 +64,11 @@ namespace LordeVan.XStream.Library
         static public bool ParseStringToBool(string value, bool blnThrowErrors)
         {
             return LordeVan.Utilities.General.GeneralUtility.ParseStringToBool(value, blnThrowErrors);
+        }
+
+        static public bool ParseStringToBool(string value, bool blnThrowErrors, bool defaultValue)
+        {
+            return LordeVan.Utilities.General.GeneralUtility.ParseStringToBool(value, blnThrowErrors, defaultValue);
         }
 
         #endregion

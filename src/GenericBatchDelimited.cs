@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 
-using SyradexDataAccess;
 
-using LordeVan.XStream.Library.HelperClasses;
 using LordeVan.XStream.Library;
 using LordeVan.Utilities.General;
 using System.IO;
@@ -11,7 +9,6 @@ using System;
 using Ionic.Zip;
 using System.Drawing;
 using System.Text;
-using LordeVan.XStream.Library.Interfaces;
 
 namespace LordeVan.XStream.Library
 {

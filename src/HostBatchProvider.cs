@@ -122,8 +122,8 @@ namespace LordeVan.XStream.Library
 
                     try
                     {
-                        Interfaces.IBatchContact objBatchContacts = null;
-                        Interfaces.IBatch objBatch = null;
+                        IBatchContact objBatchContacts = null;
+                        IBatch objBatch = null;
 
                         switch (exportType)
                         {
@@ -290,7 +290,7 @@ namespace LordeVan.XStream.Library
                             }
 
                         }
-                        catch (XStream.Interfaces.nonFatalPluginException nonFatalException)
+                        catch (nonFatalPluginException nonFatalException)
                         {
                             // If a non-fatal exception is thrown, catch it and log it, but keep our exception outside
                             // the error count
@@ -355,7 +355,7 @@ namespace LordeVan.XStream.Library
                             b.Process(row);
                             b.UpdateNextRun((int)row["ScheduleID"]);
                         }
-                        catch (XStream.Interfaces.nonFatalPluginException nonFatalException)
+                        catch (nonFatalPluginException nonFatalException)
                         {
                             // If a non-fatal exception is thrown, catch it and log it, but keep our exception outside
                             // the error count

@@ -3,7 +3,6 @@ using System.IO;
 using System.Web;
 
 using LordeVan.Utilities.General;
-using LordeVan.Utilities.HelperClasses;
 
 namespace LordeVan.XStream.Library
 {

@@ -1,5 +1,4 @@
 using System;
-using LordeVan.XStream.Definitions;
 using LordeVan.XStream.Interfaces;
 
 namespace LordeVan.XStream.Library

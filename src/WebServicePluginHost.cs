@@ -1,6 +1,5 @@
 using System.IO;
 using System.ServiceModel.Web;
-using LordeVan.XStream.Definitions;
 using LordeVan.XStream.Interfaces;
 
 namespace LordeVan.XStream.Library

@@ -4,8 +4,7 @@ using System.Linq;
 using System.Xml;
 using System.Data;
 using log4net;
-using LordeVan.Utilities.DataAccess;
-using LordeVan.XStream.Library.Log;
+using static LordeVan.XStream.Library.Log;
 
 namespace LordeVan.XStream.Library.Internal
 {
@@ -262,7 +261,7 @@ namespace LordeVan.XStream.Library.Internal
                                                     spParameters.Add(new Parameter("@NewValue", System.Data.SqlDbType.VarChar, NewValue));
                                                     spParameters.Add(new Parameter("@UpdatedBy", System.Data.SqlDbType.VarChar, UpdatedBy));
 
-                                                    using (DataTable ignore = this.syradex.FetchSP(SP, spParameters))
+                                                    using (DataSet ignore = this.syradex.FetchSP(SP, spParameters))
                                                     {
                                                         //doing this to dispose the data table
                                                     }
@@ -303,7 +302,7 @@ namespace LordeVan.XStream.Library.Internal
                                     spParameters.Add(new Parameter("@NewValue", System.Data.SqlDbType.VarChar, NewValue));
                                     spParameters.Add(new Parameter("@UpdatedBy", System.Data.SqlDbType.VarChar, UpdatedBy));
 
-                                    using (DataTable ignore = this.syradex.FetchSP(SP, spParameters))
+                                    using (DataSet ignore = this.syradex.FetchSP(SP, spParameters))
                                     {
                                         //doing this to dispose the data table
                                     }
@@ -327,7 +326,7 @@ namespace LordeVan.XStream.Library.Internal
                                     spParameters.Add(new Parameter("@NewValue", System.Data.SqlDbType.VarChar, InsertedXML));
                                     spParameters.Add(new Parameter("@UpdatedBy", System.Data.SqlDbType.VarChar, UpdatedBy));
 
-                                    using (DataTable ignore = this.syradex.FetchSP(SP, spParameters))
+                                    using (DataSet ignore = this.syradex.FetchSP(SP, spParameters))
                                     {
                                         //doing this to dispose the data table
                                     }
@@ -350,7 +349,7 @@ namespace LordeVan.XStream.Library.Internal
                                 List<Parameter> deleteParameters = new List<Parameter>();
                                 deleteParameters.Add(new Parameter("@PKID", System.Data.SqlDbType.VarChar, PKID));
 
-                                using (DataTable ignore = this.syradex.FetchSP("spDeleteAuditTrailQueue", deleteParameters))
+                                using (DataSet ignore = this.syradex.FetchSP("spDeleteAuditTrailQueue", deleteParameters))
                                 {
                                     //doing this to dispose the data table
                                 }

@@ -1,6 +1,6 @@
 using System;
 using log4net;
-using LordeVan.XStream.Library.Log;
+using static LordeVan.XStream.Library.Log;
 
 namespace LordeVan.XStream.Library.Internal
 {

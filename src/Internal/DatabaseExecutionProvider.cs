@@ -1,6 +1,5 @@
 using System;
-using LordeVan.Utilities.DataAccess;
-using LordeVan.XStream.Library.Log;
+using static LordeVan.XStream.Library.Log;
 using log4net;
 
 namespace LordeVan.XStream.Library.Internal

@@ -1,10 +1,7 @@
 using System.Diagnostics;
-using LordeVan.XStream.Library.Log;
-using LordeVan.UtilityDLL;
+using static LordeVan.XStream.Library.Log;
 using log4net;
 using ADODB;
-using CxtGeneral;
-using LordeVan.XStream.Library.Crypto;
 using System.Web.Services.Protocols;
 
 namespace LordeVan.XStream.Library.Internal

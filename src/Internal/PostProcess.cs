@@ -1,6 +1,4 @@
-using LordeVan.XStream.Library.Log;
-using LordeVan.XStream.Library.Outbox;
-using LordeVan.XStream.Library.PushNotifications;
+using static LordeVan.XStream.Library.Log;
 using LordeVan.Utilities;
 using LordeVan.Utilities.General;
 using LordeVan.Utilities.General.ClassObjects;
@@ -12,7 +10,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Xml;
-using LordeVan.Utilities.General.ClassObjects.WSAuthenticationTypes;
+using static LordeVan.Utilities.General.ClassObjects.WSAuthenticationTypes;
 
 namespace LordeVan.XStream.Library.Internal
 {
@@ -171,7 +169,7 @@ namespace LordeVan.XStream.Library.Internal
                                 // When reading fails the value stays an empty string, which counts
                                 // as short in the trigger-type test below and is not parsed as
                                 // XML.
-                                DeletedXML = GeneralUtility.SanitizeForSQL(dr["DeletedXML"].ToString());
+                                DeletedXML = LordeVan.Utilities.General.GeneralUtility.SanitizeForSQL(dr["DeletedXML"].ToString());
                             }
                             catch (Exception ex)
                             {
@@ -181,7 +179,7 @@ namespace LordeVan.XStream.Library.Internal
 
                             try
                             {
-                                InsertedXML = GeneralUtility.SanitizeForSQL(dr["InsertedXML"].ToString());
+                                InsertedXML = LordeVan.Utilities.General.GeneralUtility.SanitizeForSQL(dr["InsertedXML"].ToString());
                             }
                             catch (Exception ex)
                             {
@@ -283,7 +281,7 @@ namespace LordeVan.XStream.Library.Internal
                                                 break;
                                             }
                                             GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
-                                                PushNotificationsMessage.TYPE.ORDER, driver.driverId.ToString(), true, updateTime);
+                                                PushNotificationsMessage.TYPE.WORKORDER, driver.driverId.ToString(), true, updateTime);
                                         }
                                         else if (TriggerType == "DELETE" && isActiveOrder(TablePKID))
                                         {
@@ -293,7 +291,7 @@ namespace LordeVan.XStream.Library.Internal
                                                 break;
                                             }
                                             GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
-                                                PushNotificationsMessage.TYPE.ORDER, orderDriver.driverId.ToString(), true, updateTime);
+                                                PushNotificationsMessage.TYPE.WORKORDER, orderDriver.driverId.ToString(), true, updateTime);
                                         }
                                         break;
                                     case "tblOrderStatus":
@@ -315,7 +313,7 @@ namespace LordeVan.XStream.Library.Internal
                                             break;
                                         }
                                         GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
-                                            PushNotificationsMessage.TYPE.ORDER, driver.driverId.ToString(), true, updateTime);
+                                            PushNotificationsMessage.TYPE.WORKORDER, driver.driverId.ToString(), true, updateTime);
 
                                         break;
                                     case "tblActiveDrivers": //check in and check out

@@ -4,8 +4,6 @@ using System.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using log4net;
-using CxtGeneral;
-using LordeVan.UtilityDLL;
 
 namespace LordeVan.XStream.Library.Internal
 {
@@ -66,7 +64,7 @@ namespace LordeVan.XStream.Library.Internal
 					String strSPName = "spUpdateQueueEntry";
 					List<Parameter> spParams = new List<Parameter>();
 					spParams.Add(new Parameter("@QueueId", SqlDbType.Int, row["QueueID"]));
-					spParams.Add(new Parameter("@LastAttempted", SqlDbType.DateTime, GeneralUtility.CxtNow()));
+					spParams.Add(new Parameter("@LastAttempted", SqlDbType.DateTime, GeneralUtility.SyradexNow()));
 					spParams.Add(new Parameter("@NumAttempts", SqlDbType.Int, attempts + 1));
 					spParams.Add(new Parameter("@LastResult", SqlDbType.VarChar, strResult));
 

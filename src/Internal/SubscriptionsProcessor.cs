@@ -5,12 +5,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using LordeVan.XStream.Library.Log;
-using LordeVan.UtilityDLL;
+using static LordeVan.XStream.Library.Log;
 using log4net;
 using ADODB;
-using CxtGeneral;
-using LordeVan.XStream.Library.Crypto;
 using System.Web.Services.Protocols;
 using System.ComponentModel;
 

@@ -150,7 +150,7 @@ namespace LordeVan.XStream.Library.Tools
             try
             {
                 CxtbllAccess Access = new CxtbllAccess();
-                DateTime postDate = LordeVan.Utilities.General.GeneralUtility.SyradexNow().Date;
+                DateTime postDate = GeneralUtility.SyradexNow().Date;
                 // Negative offsets post to earlier days; with an offset of -1 and a current time
                 // of 5 March 14:00, the post date is 4 March 00:00.
                 postDate = postDate.AddDays(this.DayOffset);

@@ -92,10 +92,9 @@ namespace LordeVan.XStream.Library.Tools
             }
             else
             {
-                // When no working directory is given, this defaults to the full path of the
-                // command file, not its folder. A relative command is resolved against the current
-                // directory of the process.
-                this.WorkingDirectory = System.IO.Path.GetFullPath(this.ShellCommand);
+                // When no working directory is given, this defaults to the folder of the command
+                // file. A relative command is resolved against the current directory of the process.
+                this.WorkingDirectory = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(this.ShellCommand));
             }
             if (Configuration.Settings.ContainsKey(ShellCommandTool.KEY_LoadUserProfileFromRegistry))
             {

@@ -1,4 +1,3 @@
-using LordeVan.UtilityDLL;
 
 namespace LordeVan.XStream.Library.Tools.FileCleaner
 {

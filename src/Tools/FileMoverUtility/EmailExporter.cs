@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using LordeVan.Utilities.General;
-using Chilkat;
 using LordeVan.XStream.Library;
 using System.IO;
 

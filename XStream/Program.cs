@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Linq;
+using System.Threading;
+using log4net;
+using log4net.Config;
+using LordeVan.XStream.Library;
+using LordeVan.XStream.Library.Internal;
+
+namespace LordeVan.XStream
+{
+    /// <summary>
+    /// Starts XStreamLib: every cycle, for each SQL Server instance named in the registry, imports the
+    /// plugin files and runs the recurring tasks, the queue exports and the internal processors, each
+    /// on a thread of its own. "--once" runs one cycle and exits; CycleSeconds sets the pause between
+    /// cycles and DatabaseExecutionSQL the SQL that DatabaseExecutionProvider runs.
+    /// </summary>
+    public static class Program
+    {
+        private static readonly ILog _log = LogManager.GetLogger(typeof(Program));
+
+        private static readonly PluginErrorEmailController controller = new PluginErrorEmailController();
+
+        public static void Main(string[] args)
+        {
+            XmlConfigurator.Configure();
+            bool once = args.Contains("--once");
+            int cycleSeconds = int.Parse(ConfigurationManager.AppSettings["CycleSeconds"] ?? "60");
+            do
+            {
+                RunCycle();
+                if (!once)
+                {
+                    Thread.Sleep(cycleSeconds * 1000);
+                }
+            }
+            while (!once);
+        }
+
+        /// <summary>
+        /// Runs every part once for every instance and waits for all of them.
+        /// </summary>
+        public static void RunCycle()
+        {
+            string[] pluginFiles = PluginHostProvider.GetPluginAssemblyFileNames();
+            List<Thread> instanceThreads = new List<Thread>();
+            foreach (string instance in CxtbllAccess.SQLServerInstances.ToList())
+            {
+                instanceThreads.Add(Start("Instance_" + instance, p => RunInstance(instance, pluginFiles), null));
+            }
+            instanceThreads.ForEach(t => t.Join());
+            PluginHostProvider.DeleteFiles(pluginFiles);
+            _log.Info("Cycle complete.");
+        }
+
+        private static void RunInstance(string instance, string[] pluginFiles)
+        {
+            CxtbllAccess.Instance = instance;
+            PluginHostProvider.ImportPluginsFromFileToDB(pluginFiles);
+
+            object[] instanceOnly = new object[] { instance };
+            List<Thread> threads = new List<Thread>();
+            threads.Add(Start(instance + "_AuditTrail", new AuditTrailProvider().Process, instanceOnly));
+            threads.Add(Start(instance + "_StoredProcedure", new StoredProcedureProvider().Process, instanceOnly));
+            string sql = ConfigurationManager.AppSettings["DatabaseExecutionSQL"];
+            if (!string.IsNullOrEmpty(sql))
+            {
+                threads.Add(Start(instance + "_DatabaseExecution", new DatabaseExecutionProvider().Process, new object[] { instance, sql }));
+            }
+            threads.ForEach(t => t.Join());
+        }
+
+        private static Thread Start(string name, ParameterizedThreadStart work, object parameters)
+        {
+            Thread thread = new Thread(p =>
+            {
+                try
+                {
+                    work(p);
+                }
+                catch (Exception ex)
+                {
+                    _log.Error(name + " failed.", ex);
+                }
+            });
+            thread.Name = name;
+            thread.Start(parameters);
+            return thread;
+        }
+    }
+}

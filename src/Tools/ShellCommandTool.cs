@@ -43,7 +43,7 @@ namespace LordeVan.XStream.Library.Tools
         /// </summary>
         public string Arguments { get; set; }
         /// <summary>
-        /// Gets or sets the Working Directory. This defaults to the full path of the ShellCommand.
+        /// Gets or sets the Working Directory. This defaults to the folder of the ShellCommand.
         /// </summary>
         public string WorkingDirectory { get; set; }
 

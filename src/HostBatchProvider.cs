@@ -108,6 +108,7 @@ namespace LordeVan.XStream.Library
                 Library.BatchHost b = null;
                 string configType = "";
                 bool initializationFailed = false;
+                string initializationError = null;
                 string pluginId = string.Empty; // runs differently based on what type of plugin it comes from
 
                 // The tracking values are locals seeded with -1 and empty strings. hostType is -1
@@ -239,27 +240,43 @@ namespace LordeVan.XStream.Library
                     catch (XmlException xmlex)
                     {
                         initializationFailed = true;
+                        initializationError = "There is a problem with the plugin configuration: " + xmlex.Message;
                         this.Log.Error(String.Format("{0} {1} - pluginId: {2}, configType: {3}, error: {4}",
                             Thread.CurrentThread.Name, "RunSingleBatch",
                             pluginId, configType,
-                            "There is a problem with the plugin configuration: " + xmlex.Message));
+                            initializationError));
                     }
                     catch (KeyNotFoundException knfe)
                     {
                         initializationFailed = true;
+                        initializationError = "An expected configuration value is missing: " + knfe.Message;
                         this.Log.Error(String.Format("{0} {1} - pluginId: {2}, configType: {3}, error: {4}",
                             Thread.CurrentThread.Name, "RunSingleBatch",
                             pluginId, configType,
-                            "An expected configuration value is missing: " + knfe.Message));
+                            initializationError));
 
                     }
                     catch (Exception ex)
                     {
                         initializationFailed = true;
+                        initializationError = ex.Message;
                         this.Log.Error(String.Format("{0} {1} - pluginId: {2}, configType: {3}, error: {4}",
                             Thread.CurrentThread.Name, "RunSingleBatch",
                             pluginId, configType,
-                            ex.Message));
+                            initializationError));
+                    }
+                }
+
+                if (initializationFailed)
+                {
+                    // A task that cannot be set up (a missing setting, bad XML, an unknown plugin)
+                    // records why and keeps its schedule, so it is tried again next cycle.
+                    try
+                    {
+                        new Recurrence().UpdateAttemptFailed((int)row["ScheduleID"], initializationError);
+                    }
+                    catch
+                    {
                     }
                 }
 

@@ -36,9 +36,8 @@ namespace LordeVan.XStream.Library
         public static void LoadCustomAppSettings(string strConfigXml)
         {
              
-            // This check and delete use the current directory as it stands before the line that
-            // resets it, so a stale file may be deleted somewhere other than where the new one is
-            // written.
+            // Changes the current directory for the whole process, not only this call.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config")))
                     File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config"));
 
@@ -46,8 +45,6 @@ namespace LordeVan.XStream.Library
             // Malformed XML throws here, after any old file has been deleted, so a bad payload
             // leaves no custom settings file behind.
             xml.LoadXml(strConfigXml);
-            // Changes the current directory for the whole process, not only this call.
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             xml.Save(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config"));
             // Without this refresh ConfigurationManager keeps serving its cached appSettings.
             ConfigurationManager.RefreshSection("appSettings");            

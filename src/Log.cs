@@ -55,7 +55,7 @@ namespace LordeVan.XStream.Library
         }
         
         /// <summary>
-        /// Meant to keep only the last 512 bytes of the log. Seek throws when the file is shorter
+        /// Keeps only the last 512 bytes of the log. Seek throws when the file is shorter
         /// than 512 bytes.
         /// </summary>
         public static void TrimLog()
@@ -68,11 +68,10 @@ namespace LordeVan.XStream.Library
                 fs.Seek(-intChars, SeekOrigin.End);
                 fs.Read(buffer, 0, intChars);
 
-                // After truncating to 512 bytes the saved tail is appended, so the file ends at
-                // 1024 bytes with the original first 512 bytes still ahead of the tail.
+                // The saved tail is written over the start of the file, now cut to 512 bytes.
                 fs.SetLength(intChars);
 
-                fs.Seek(0, SeekOrigin.End);
+                fs.Seek(0, SeekOrigin.Begin);
                 fs.Write(buffer, 0, intChars);
             }
         }

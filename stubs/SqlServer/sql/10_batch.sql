@@ -1,7 +1,7 @@
 -- Stand-in for the recurring-task tools' and plugin store's part of the XStream SQL Server database.
 
 -- Posting: the posting procedures are the host's own business logic; the stand-in records each call.
-CREATE TABLE IF NOT EXISTS tblpostingcall (
+CREATE TABLE tblpostingcall (
     pkid           serial PRIMARY KEY,
     procname       text NOT NULL,
     postdate       timestamp,
@@ -10,20 +10,20 @@ CREATE TABLE IF NOT EXISTS tblpostingcall (
     calledwhen     timestamp NOT NULL DEFAULT now()
 );
 
-CREATE OR REPLACE FUNCTION sppostcontractsbyday(postdate timestamp DEFAULT NULL, businessunitid integer DEFAULT NULL, createdby text DEFAULT NULL)
+CREATE FUNCTION spPostContractsByDay(postdate timestamp DEFAULT NULL, businessunitid integer DEFAULT NULL, createdby text DEFAULT NULL)
 RETURNS void LANGUAGE sql AS $$
     INSERT INTO tblpostingcall (procname, postdate, businessunitid, createdby)
     VALUES ('spPostContractsByDay', postdate, businessunitid, createdby);
 $$;
 
-CREATE OR REPLACE FUNCTION sppostrecurringorders(postdate timestamp DEFAULT NULL, businessunitid integer DEFAULT NULL, createdby text DEFAULT NULL)
+CREATE FUNCTION spPostRecurringOrders(postdate timestamp DEFAULT NULL, businessunitid integer DEFAULT NULL, createdby text DEFAULT NULL)
 RETURNS void LANGUAGE sql AS $$
     INSERT INTO tblpostingcall (procname, postdate, businessunitid, createdby)
     VALUES ('spPostRecurringOrders', postdate, businessunitid, createdby);
 $$;
 
 -- Plugin store: one row per plugin ID, holding the assembly that declares it.
-CREATE TABLE IF NOT EXISTS tblxs_plugin (
+CREATE TABLE tblxs_plugin (
     pkid            serial PRIMARY KEY,
     pluginid        text NOT NULL UNIQUE,
     assemblyname    text,
@@ -34,35 +34,59 @@ CREATE TABLE IF NOT EXISTS tblxs_plugin (
 );
 
 -- The binary only when IncludeAssembly is set.
-CREATE OR REPLACE FUNCTION spxs_getplugin(pluginid text DEFAULT NULL, includeassembly boolean DEFAULT false)
+CREATE FUNCTION spXS_GetPlugin(pluginid text DEFAULT NULL, includeassembly boolean DEFAULT false)
 RETURNS TABLE (pkid integer, pluginid text, assemblyname text, assemblyversion text, assemblybinary bytea, updatedwhen timestamp)
 LANGUAGE sql AS $$
     SELECT p.pkid, p.pluginid, p.assemblyname, p.assemblyversion,
-           CASE WHEN coalesce(spxs_getplugin.includeassembly, false) THEN p.assemblybinary END, p.updatedwhen
+           CASE WHEN coalesce(spXS_GetPlugin.includeassembly, false) THEN p.assemblybinary END, p.updatedwhen
     FROM tblxs_plugin p
-    WHERE lower(p.pluginid) = lower(spxs_getplugin.pluginid);
+    WHERE lower(p.pluginid) = lower(spXS_GetPlugin.pluginid);
 $$;
 
-CREATE OR REPLACE FUNCTION spxs_getplugins()
+CREATE FUNCTION spXS_GetPlugins()
 RETURNS TABLE (pkid integer, pluginid text, assemblyname text, assemblyversion text, assemblybinary bytea, updatedwhen timestamp)
 LANGUAGE sql AS $$
     SELECT p.pkid, p.pluginid, p.assemblyname, p.assemblyversion, p.assemblybinary, p.updatedwhen
     FROM tblxs_plugin p ORDER BY p.pkid;
 $$;
 
-CREATE OR REPLACE FUNCTION spxs_insertplugin(pluginid text DEFAULT NULL, assemblyname text DEFAULT NULL, assemblybinary bytea DEFAULT NULL,
+CREATE FUNCTION spXS_InsertPlugin(pluginid text DEFAULT NULL, assemblyname text DEFAULT NULL, assemblybinary bytea DEFAULT NULL,
                                              assemblyversion text DEFAULT NULL, updatedby text DEFAULT NULL)
 RETURNS void LANGUAGE sql AS $$
     INSERT INTO tblxs_plugin (pluginid, assemblyname, assemblyversion, assemblybinary, updatedby)
     VALUES (pluginid, assemblyname, assemblyversion, assemblybinary, updatedby);
 $$;
 
-CREATE OR REPLACE FUNCTION spxs_updateplugin(pkid integer DEFAULT NULL, pluginid text DEFAULT NULL, assemblyname text DEFAULT NULL,
+CREATE FUNCTION spXS_UpdatePlugin(pkid integer DEFAULT NULL, pluginid text DEFAULT NULL, assemblyname text DEFAULT NULL,
                                              assemblybinary bytea DEFAULT NULL, assemblyversion text DEFAULT NULL, updatedby text DEFAULT NULL)
 RETURNS void LANGUAGE sql AS $$
     UPDATE tblxs_plugin p
-    SET pluginid = spxs_updateplugin.pluginid, assemblyname = spxs_updateplugin.assemblyname,
-        assemblybinary = spxs_updateplugin.assemblybinary, assemblyversion = spxs_updateplugin.assemblyversion,
-        updatedby = spxs_updateplugin.updatedby, updatedwhen = now()
-    WHERE p.pkid = spxs_updateplugin.pkid;
+    SET pluginid = spXS_UpdatePlugin.pluginid, assemblyname = spXS_UpdatePlugin.assemblyname,
+        assemblybinary = spXS_UpdatePlugin.assemblybinary, assemblyversion = spXS_UpdatePlugin.assemblyversion,
+        updatedby = spXS_UpdatePlugin.updatedby, updatedwhen = now()
+    WHERE p.pkid = spXS_UpdatePlugin.pkid;
+$$;
+
+-- Replaces 00_core's spUpdateQueueEntry: an ActionType of -1 (ConfigurationToMapping, sent by the
+-- queue post-processor when it re-maps an entry) becomes the ExportType of the configuration the
+-- entry is mapped to; the other fields as in 00_core.
+CREATE OR REPLACE FUNCTION spUpdateQueueEntry(queueid integer, lastresult text DEFAULT NULL, lastattempted timestamp DEFAULT NULL,
+                                              numattempts integer DEFAULT NULL, originalattempttime timestamp DEFAULT NULL,
+                                              locktime timestamp DEFAULT NULL, success boolean DEFAULT NULL,
+                                              actiontype integer DEFAULT NULL, configtype varchar DEFAULT NULL)
+RETURNS void
+LANGUAGE sql AS $$
+    UPDATE tblqueue q
+    SET lastresult = coalesce(spUpdateQueueEntry.lastresult, q.lastresult),
+        lastattempted = coalesce(spUpdateQueueEntry.lastattempted, q.lastattempted),
+        numattempts = coalesce(spUpdateQueueEntry.numattempts, q.numattempts),
+        originalattempttime = coalesce(spUpdateQueueEntry.originalattempttime, q.originalattempttime),
+        locktime = coalesce(spUpdateQueueEntry.locktime, q.locktime),
+        success = coalesce(spUpdateQueueEntry.success, q.success),
+        actiontype = coalesce(CASE WHEN spUpdateQueueEntry.actiontype = -1
+                                   THEN (SELECT c.exporttype FROM tblimportexportconfig c
+                                         WHERE c.configtype = coalesce(spUpdateQueueEntry.configtype, q.configtype))
+                                   ELSE spUpdateQueueEntry.actiontype END, q.actiontype),
+        configtype = coalesce(spUpdateQueueEntry.configtype, q.configtype)
+    WHERE q.queueid = spUpdateQueueEntry.queueid;
 $$;

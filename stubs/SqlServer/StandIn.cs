@@ -14,10 +14,10 @@ namespace LordeVan.XStream.Stubs.SqlServer
     {
         private static readonly log4net.ILog _log = log4net.LogManager.GetLogger(typeof(StandIn));
 
-        /// <summary>The sql/ folder next to this assembly (the build copies it there).</summary>
+        /// <summary>The sql/ folder next to this assembly (the build copies it there), also when it runs shadow-copied.</summary>
         public static string SqlDirectory
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location), "sql"); }
+            get { return Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandIn).Assembly.CodeBase).LocalPath), "sql"); }
         }
 
         /// <summary>

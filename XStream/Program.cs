@@ -25,6 +25,7 @@ namespace LordeVan.XStream
 
         public static void Main(string[] args)
         {
+            GlobalContext.Properties["LogName"] = "XStream";
             XmlConfigurator.Configure();
             bool once = args.Contains("--once");
             int cycleSeconds = int.Parse(ConfigurationManager.AppSettings["CycleSeconds"] ?? "60");

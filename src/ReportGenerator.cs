@@ -145,13 +145,13 @@ namespace LordeVan.XStream.Library
         {
             ARparams obj = e.Argument as ARparams;
 
-            Exporter exporter = null;
+            AR_Provider.Exporter exporter = null;
             Recordset rsReportFormat = null;
 
             try
             {
                 _log.Info("Bw_DoWork, Entering Method");
-                exporter = (Exporter)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("E047BE2A-22B1-4B2B-97CD-E3ED5E8106BB")));
+                exporter = new AR_Provider.Exporter();
                 CxtbllAccess.setConnectionString(obj.connectionString);
 
                 using (DataTable reportFormatDataTable = _syradex.FetchSP("spGetCustomReportFormat", new List<Parameter> { new Parameter("CustomReportFormatID", System.Data.SqlDbType.Int, long.Parse(obj.strCustomReportFormatID)) }).Tables[0])
@@ -255,14 +255,14 @@ namespace LordeVan.XStream.Library
 
         public byte[] RunActiveReportTiff(string strCustomReportFormatID, Recordset rsReportData, string fileName)
         {
-            Exporter exporter = null;
+            AR_Provider.Exporter exporter = null;
             Recordset rsReportFormat = null;
             byte[] bytes = null;
 
             try
             {
                 _log.Info(string.Format("RunActiveReportTiff, Entering Method with rsReportData - strCustomReportFormatID: {0}, fileName: {1}", strCustomReportFormatID, fileName));
-                exporter = (Exporter)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("E047BE2A-22B1-4B2B-97CD-E3ED5E8106BB")));
+                exporter = new AR_Provider.Exporter();
                 
                 using (DataTable reportFormatDataTable = _syradex.FetchSP("spGetCustomReportFormat", new List<Parameter> { new Parameter("CustomReportFormatID",System.Data.SqlDbType.Int, long.Parse(strCustomReportFormatID))} ).Tables[0])
                 {

@@ -130,8 +130,8 @@ namespace LordeVan.XStream.Library
                 // Set random string for filenames
                 string strTempPath = Path.GetTempPath();
                 // Later names are built by plain concatenation, so the temp path needs a trailing
-                // backslash.
-                if (!strTempPath.EndsWith(@"\")) strTempPath += @"\";
+                // directory separator.
+                if (!strTempPath.EndsWith(Path.DirectorySeparatorChar.ToString())) strTempPath += Path.DirectorySeparatorChar;
 
                 string txtCode = null;
 
@@ -163,9 +163,6 @@ namespace LordeVan.XStream.Library
                         strDataFilename += txtCode;
                     }
                 }
-                
-                // The zip uses the same name with a SIGS prefix, in the temp folder.
-                string strZipFilename = strTempPath+"SIGS"+ strDataFilename + ".zip";
 
                 bool bRequireSigs = false;
                 bRequireSigs = RequireSigs == "1";
@@ -229,6 +226,10 @@ namespace LordeVan.XStream.Library
 
 
 
+
+                        // The zip uses the same name with a SIGS prefix, in the temp folder, named
+                        // once "xxxx" has been replaced.
+                        string strZipFilename = strTempPath+"SIGS"+ strDataFilename + ".zip";
 
                         listSignatures = ProcessSignatureSP(strTempPath);
 
@@ -416,9 +417,7 @@ namespace LordeVan.XStream.Library
             else
             {
                 Log.Warn("Length of random string could not be parsed as an integer, using default value of 8.");
-                // The default 8 goes only into the local variable, so the random string length
-                // stays unchanged, which is 0 on first load.
-                num = 8;
+                intRandomStringLength = 8;
             }
 
             // Must follow the Username and Password assignments above, which this call copies into

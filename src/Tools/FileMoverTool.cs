@@ -500,7 +500,7 @@ namespace LordeVan.XStream.Library.Tools
             {
                 if (value != _HttpContentType)
                 {
-                    UpdateFilemoverHTTPExport(f => f.url = value);
+                    UpdateFilemoverHTTPExport(f => f.contentType = value);
                 }
                 _HttpContentType = value;
             }
@@ -1042,14 +1042,14 @@ namespace LordeVan.XStream.Library.Tools
                 }
                 else
                 {
-                    // A source port that is missing or not a number falls back to 21, the FTP
-                    // port, even when the source is SFTP.
-                    SrcPort = 21;
+                    // A source port that is missing or not a number falls back to the default
+                    // port of the source: 22 for SFTP, 21 for FTP.
+                    SrcPort = Source == FileTransportType.SFTP ? 22 : 21;
                 }
             }
             else
             {
-                SrcPort = 21;
+                SrcPort = Source == FileTransportType.SFTP ? 22 : 21;
             }
 
             #endregion Source Port
@@ -1272,7 +1272,7 @@ namespace LordeVan.XStream.Library.Tools
                     }
 
                     // A port of 0 is possible only when the setting parsed to 0, since a missing
-                    // or non-numeric port was already replaced by 21.
+                    // or non-numeric port was already replaced by the source's default port.
                     if (SrcPort == 0)
                     {
                         _Log.Warn("SrcPort setting may be invalid");

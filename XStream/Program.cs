@@ -63,6 +63,10 @@ namespace LordeVan.XStream
 
             object[] instanceOnly = new object[] { instance };
             List<Thread> threads = new List<Thread>();
+            foreach (DataRow row in new HostBatchProvider().GetPendingBatches(instance).Rows)
+            {
+                threads.Add(Start(instance + "_" + row[1], new HostBatchProvider().RunSingleBatch, new object[] { row, instance, controller }));
+            }
             threads.Add(Start(instance + "_AuditTrail", new AuditTrailProvider().Process, instanceOnly));
             threads.Add(Start(instance + "_StoredProcedure", new StoredProcedureProvider().Process, instanceOnly));
             string sql = ConfigurationManager.AppSettings["DatabaseExecutionSQL"];

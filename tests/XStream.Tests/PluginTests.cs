@@ -146,6 +146,7 @@ namespace XStream.Tests
             // Both factories loaded: the batch one by a task, the queue one by an entry.
             RecurringTaskTests.RunTask(db, 12, "EXAMPLEBATCH", "OutputFile", TempFile());
             string queueConfig = RecurringTaskTests.Config(db, 12, "EXAMPLEQUEUE", "OutputFile", TempFile());
+            Enqueue(queueConfig);
             Export(queueConfig, null);
 
             string batchConfig = RecurringTaskTests.Config(db, 12, "EXAMPLEBATCH");

@@ -16,6 +16,7 @@ namespace XStream.Tests
     /// stubs/servers.sh: FTP 2121, SFTP 2222 (account xstream, home /srv/xstream with in/ and out/),
     /// S3 5000, HTTP receiver 8090 (bodies under /srv/xstream-http).
     /// </summary>
+    [Collection("Database")]
     public class FileMoverTests
     {
         private const string Home = "/srv/xstream";
@@ -24,6 +25,13 @@ namespace XStream.Tests
         private static readonly string[] Sftp = { "SourceHost", "127.0.0.1", "SourcePort", "2222", "SourceUsername", "xstream", "SourcePassword", "xstream" };
 
         private readonly string id = Guid.NewGuid().ToString("N");
+        private readonly DatabaseFixture db;
+
+        public FileMoverTests(DatabaseFixture db)
+        {
+            this.db = db;
+            db.Use();
+        }
 
         /// <summary>Binary: every byte value; text: UTF-8 text with line ends and non-ASCII letters.</summary>
         private static byte[] Content(bool binary)
@@ -202,8 +210,9 @@ namespace XStream.Tests
             Assert.Equal(!replaced, File.Exists(Path.Combine(src, id + ".txt")));
         }
 
+        /// <summary>The FileMover API with an s3 and an email exporter, as a plugin would call it.</summary>
         [Fact]
-        public void FileMoverPutsTheFileIntoTheS3BucketWithMetadata()
+        public void FileMoverPutsTheFileInTheBucketAndTheMailOutbox()
         {
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", "http://127.0.0.1:5000");
             string bucket = "xstream-" + id.Substring(0, 12);
@@ -214,7 +223,9 @@ namespace XStream.Tests
                 FileMover mover = new FileMover(new Dictionary<string, string>
                 {
                     { "filemover_Bucket_type", "s3" }, { "filemover_Bucket_accesskey", "test" }, { "filemover_Bucket_secretkey", "test" },
-                    { "filemover_Bucket_bucketname", bucket }, { "filemover_Bucket_filepath", "drop" }, { "filemover_Bucket_origin", "xstream" }
+                    { "filemover_Bucket_bucketname", bucket }, { "filemover_Bucket_filepath", "drop" }, { "filemover_Bucket_origin", "xstream" },
+                    { "filemover_Mail_type", "email" }, { "filemover_Mail_toemail", id + "@example.com" }, { "filemover_Mail_subject", "File" },
+                    { "filemover_Mail_body", "Attached" }, { "filemover_Mail_fromemail", "xstream@example.com" }, { "filemover_Mail_fromname", "X Stream" }
                 });
 
                 mover.ExportFile("a.bin", new MemoryStream(Content(true)));
@@ -227,6 +238,11 @@ namespace XStream.Tests
                     Assert.Equal("xstream", obj.Metadata["origin"]);
                 }
             }
+            var mail = db.Query("SELECT subject, attachment, attachmentfilename, ccemailaddress FROM tblmailoutbox WHERE toemail = @p0", id + "@example.com");
+            Assert.Single(mail.Rows);
+            Assert.Equal(Content(true), (byte[])mail.Rows[0]["attachment"]);
+            Assert.Equal("a.bin", mail.Rows[0]["attachmentfilename"]);
+            Assert.Equal("", mail.Rows[0]["ccemailaddress"]);
         }
     }
 }

@@ -24,10 +24,8 @@ namespace LordeVan.Utilities.General
 
         public AmazonS3Utility(string accessKey, string secretKey)
         {
-            AmazonS3Config config = new AmazonS3Config
-            {
-                RegionEndpoint = RegionEndpoint.GetBySystemName(ConfigurationManager.AppSettings[KEY_Region] ?? "us-east-1")
-            };
+            string region = ConfigurationManager.AppSettings[KEY_Region] ?? "us-east-1";
+            AmazonS3Config config = new AmazonS3Config { RegionEndpoint = RegionEndpoint.GetBySystemName(region) };
             string serviceUrl = ConfigurationManager.AppSettings[KEY_ServiceUrl];
             if (string.IsNullOrEmpty(serviceUrl))
             {
@@ -37,7 +35,7 @@ namespace LordeVan.Utilities.General
             {
                 config.ServiceURL = serviceUrl;
                 config.ForcePathStyle = true;
-                config.AuthenticationRegion = config.RegionEndpoint.SystemName;
+                config.AuthenticationRegion = region;
             }
             _client = new AmazonS3Client(accessKey, secretKey, config);
         }

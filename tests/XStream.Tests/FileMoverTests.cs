@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Security;
@@ -51,12 +52,21 @@ namespace XStream.Tests
             return xml.Append("</appSettings>").ToString();
         }
 
-        /// <summary>Builds the task as HostBatchProvider does for ExportType 18 and runs it.</summary>
-        private static string Run(FileMoverTool tool, IEnumerable<string> settings, Action<FileMoverTool> afterSetup = null)
+        /// <summary>
+        /// Runs a recurring FileMover task (ExportType 18) through HostBatchProvider as the start does and
+        /// returns its schedule's LastResult: null after a good run (NextRun moved on), else the error.
+        /// </summary>
+        private string Run(IEnumerable<string> settings)
         {
-            BatchContactHost host = new BatchContactHost(tool, (int)ActionTypes.FileMover, Xml(settings));
-            afterSetup?.Invoke(tool);
-            return host.ExportAll(null);
+            int schedule = (int)db.Query("INSERT INTO tblschedule DEFAULT VALUES RETURNING pkid").Rows[0][0];
+            DataRow row = db.Query("SELECT @p0 AS pkid, 'filemover' AS taskname, @p0 AS scheduleid, 18 AS exporttype, '' AS pluginexporttype, " +
+                                   "'FileMover' AS configtype, @p1 AS configxml", schedule, Xml(settings)).Rows[0];
+
+            new HostBatchProvider().RunSingleBatch(new object[] { row, db.Instance, new PluginErrorEmailController() });
+
+            DataRow result = db.Query("SELECT lastresult, nextrun > localtimestamp AS advanced FROM tblschedule WHERE pkid = @p0", schedule).Rows[0];
+            Assert.Equal(result["lastresult"] is DBNull, (bool)result["advanced"]);
+            return result["lastresult"] as string;
         }
 
         private static string[] TreatAs(bool binary)
@@ -74,7 +84,7 @@ namespace XStream.Tests
             File.WriteAllBytes(Path.Combine(src, "a.dat"), Content(binary));
             File.WriteAllText(Path.Combine(src, "keep.txt"), "not matched");
 
-            Assert.Null(Run(new FileMoverTool(), new[] { "SourceType", "FileSystem", "DestinationType", "FileSystem", "SourcePath", src,
+            Assert.Null(Run(new[] { "SourceType", "FileSystem", "DestinationType", "FileSystem", "SourcePath", src,
                                                          "FileSystemPath", dst, "FilenamePattern", "*.dat" }.Concat(TreatAs(binary))));
 
             Assert.Equal(Content(binary), File.ReadAllBytes(Path.Combine(dst, "a.dat")));
@@ -92,7 +102,7 @@ namespace XStream.Tests
             string dst = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fm-dst-" + id)).FullName;
             File.WriteAllBytes(Path.Combine(src, id + ".bin"), Content(binary));
 
-            Assert.Null(Run(new FileMoverTool(), new[] { "SourceType", "FileSystem", "DestinationType", "FTP, FileSystem", "SourcePath", src,
+            Assert.Null(Run(new[] { "SourceType", "FileSystem", "DestinationType", "FTP, FileSystem", "SourcePath", src,
                                                          "DeleteSourceFile", "true", "FileSystemPath", dst,
                                                          "FTPHost", "127.0.0.1", "FTPPort", "2121", "FTPUsername", "xstream",
                                                          "FTPPassword", "xstream", "FTPPath", "out" }.Concat(TreatAs(binary))));
@@ -109,7 +119,7 @@ namespace XStream.Tests
         {
             File.WriteAllBytes(Path.Combine(Home, "in", id + ".bin"), Content(binary));
 
-            Assert.Null(Run(new FileMoverTool(), new[] { "SourceType", "FTP", "DestinationType", "SFTP", "SourcePath", "in",
+            Assert.Null(Run(new[] { "SourceType", "FTP", "DestinationType", "SFTP", "SourcePath", "in",
                                                          "FilenamePattern", id + "*", "DeleteSourceFile", "false",
                                                          "SFTPHost", "127.0.0.1", "SFTPPort", "2222", "SFTPUsername", "xstream",
                                                          "SFTPPassword", "xstream", "SFTPPath", "out" }.Concat(Ftp).Concat(TreatAs(binary))));
@@ -119,27 +129,44 @@ namespace XStream.Tests
             File.Delete(Path.Combine(Home, "in", id + ".bin"));
         }
 
-        /// <summary>
-        /// Binary: the HttpContentType property set after setup reaches the HTTP exporter (and leaves its
-        /// URL alone); text: the default content type.
-        /// </summary>
         [Theory]
         [InlineData(true, "application/octet-stream")]
-        [InlineData(false, "application/x-www-form-urlencoded")]
+        [InlineData(false, null)]
         public void SftpToFtpAndHttp(bool binary, string contentType)
         {
             File.WriteAllBytes(Path.Combine(Home, "in", id + ".bin"), Content(binary));
+            List<string> settings = new List<string> { "SourceType", "SFTP", "DestinationType", "FTP, HTTP", "SourcePath", "in",
+                                                       "FilenamePattern", id + ".*", "FTPHost", "127.0.0.1", "FTPPort", "2121",
+                                                       "FTPUsername", "xstream", "FTPPassword", "xstream", "FTPPath", "out",
+                                                       "HTTPURI", "http://127.0.0.1:8090/" + id };
+            if (contentType != null)
+            {
+                settings.AddRange(new[] { "HTTPContentType", contentType });
+            }
 
-            Assert.Null(Run(new FileMoverTool(), new[] { "SourceType", "SFTP", "DestinationType", "FTP, HTTP", "SourcePath", "in",
-                                                         "FilenamePattern", id + ".*", "FTPHost", "127.0.0.1", "FTPPort", "2121",
-                                                         "FTPUsername", "xstream", "FTPPassword", "xstream", "FTPPath", "out",
-                                                         "HTTPURI", "http://127.0.0.1:8090/" + id }.Concat(Sftp).Concat(TreatAs(binary)),
-                            tool => { if (binary) tool.HttpContentType = contentType; }));
+            Assert.Null(Run(settings.Concat(Sftp).Concat(TreatAs(binary))));
 
             Assert.Equal(Content(binary), File.ReadAllBytes(Path.Combine(Home, "out", id + ".bin")));
             Assert.Equal(Content(binary), File.ReadAllBytes(Path.Combine(HttpRoot, id, "000001.body")));
-            Assert.Equal(contentType, File.ReadAllText(Path.Combine(HttpRoot, id, "000001.type")));
+            Assert.Equal(contentType ?? "application/x-www-form-urlencoded", File.ReadAllText(Path.Combine(HttpRoot, id, "000001.type")));
             Assert.False(File.Exists(Path.Combine(Home, "in", id + ".bin")));
+        }
+
+        /// <summary>A library caller changing HttpContentType after setup changes what is sent, not where.</summary>
+        [Fact]
+        public void HttpContentTypePropertyReachesTheHttpExporter()
+        {
+            using (FileMoverTool tool = new FileMoverTool())
+            {
+                new BatchContactHost(tool, (int)ActionTypes.FileMover,
+                                     Xml(new[] { "SourceType", "FileSystem", "DestinationType", "HTTP", "HTTPURI", "http://127.0.0.1:8090/" + id }));
+                tool.HttpContentType = "text/csv";
+
+                tool.SendFileData(Content(false), "a.csv");
+            }
+
+            Assert.Equal(Content(false), File.ReadAllBytes(Path.Combine(HttpRoot, id, "000001.body")));
+            Assert.Equal("text/csv", File.ReadAllText(Path.Combine(HttpRoot, id, "000001.type")));
         }
 
         [Theory]
@@ -151,7 +178,7 @@ namespace XStream.Tests
         [InlineData(new[] { "SourceType", "FileSystem", "DestinationType", "FileSystem, HTTP" }, "HttpUri setting is invalid")]
         public void BadSettingsStopTheTask(string[] settings, string message)
         {
-            Exception ex = Assert.ThrowsAny<Exception>(() => Run(new FileMoverTool(), settings));
+            Exception ex = Assert.ThrowsAny<Exception>(() => new BatchContactHost(new FileMoverTool(), (int)ActionTypes.FileMover, Xml(settings)));
             Assert.Equal(message, ex.Message);
         }
 
@@ -178,7 +205,7 @@ namespace XStream.Tests
 
         /// <summary>
         /// A second run to the same SFTP file replaces it only when SFTPAllowOverWrite says so; a refused
-        /// file stays at the source.
+        /// file stays at the source, the run records the error and the error e-mail is queued.
         /// </summary>
         [Theory]
         [InlineData(null, false)]
@@ -188,26 +215,25 @@ namespace XStream.Tests
             string src = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fm-src-" + id)).FullName;
             List<string> settings = new List<string> { "SourceType", "FileSystem", "DestinationType", "SFTP", "SourcePath", src,
                                                        "SFTPHost", "127.0.0.1", "SFTPPort", "2222", "SFTPUsername", "xstream",
-                                                       "SFTPPassword", "xstream", "SFTPPath", "out" };
+                                                       "SFTPPassword", "xstream", "SFTPPath", "out",
+                                                       "ERROREMAILHANDLING_EmailAddressList", id + "@example.com",
+                                                       "ERROREMAILHANDLING_FromEmail", "xstream@example.com", "ERROREMAILHANDLING_EmailFromName", "X Stream",
+                                                       "ERROREMAILHANDLING_Subject", "File mover failed", "ERROREMAILHANDLING_Body", "Failed:",
+                                                       "ERROREMAILHANDLING_SecondsBeforeResending", "60", "ERROREMAILHANDLING_MaxEmails", "5" };
             if (allow != null)
             {
                 settings.AddRange(new[] { "SFTPAllowOverWrite", allow });
             }
             File.WriteAllText(Path.Combine(src, id + ".txt"), "old");
-            Assert.Null(Run(new FileMoverTool(), settings));
+            Assert.Null(Run(settings));
             File.WriteAllText(Path.Combine(src, id + ".txt"), "new");
 
-            if (replaced)
-            {
-                Assert.Null(Run(new FileMoverTool(), settings));
-            }
-            else
-            {
-                Assert.Throws<IOException>(() => Run(new FileMoverTool(), settings));
-            }
+            string result = Run(settings);
 
+            Assert.Equal(replaced ? null : "SFTP file out/" + id + ".txt on 127.0.0.1:2222 already exists and may not be overwritten.", result);
             Assert.Equal(replaced ? "new" : "old", File.ReadAllText(Path.Combine(Home, "out", id + ".txt")));
             Assert.Equal(!replaced, File.Exists(Path.Combine(src, id + ".txt")));
+            Assert.Equal(replaced ? 0 : 1, db.Query("SELECT 1 FROM tblmailoutbox WHERE toemail = @p0", id + "@example.com").Rows.Count);
         }
 
         /// <summary>The FileMover API with an s3 and an email exporter, as a plugin would call it.</summary>

@@ -20,7 +20,7 @@ if ! id "$USER_NAME" >/dev/null 2>&1; then
     useradd -d "$HOME_DIR" -M -s /bin/bash "$USER_NAME"
 fi
 echo "$USER_NAME:$USER_NAME" | chpasswd
-mkdir -p "$HOME_DIR/in" "$HOME_DIR/out"
+mkdir -p "$HOME_DIR/in" "$HOME_DIR/out" "$HOME_DIR/local-in" "$HOME_DIR/local-out"
 chown "$USER_NAME:$USER_NAME" "$HOME_DIR" "$HOME_DIR/in" "$HOME_DIR/out"
 chmod 0755 "$HOME_DIR"
 chmod 0777 "$HOME_DIR/in" "$HOME_DIR/out"

@@ -18,7 +18,7 @@ namespace XStream.Tests
     /// S3 5000, HTTP receiver 8090 (bodies under /srv/xstream-http).
     /// </summary>
     [Collection("Database")]
-    public class FileMoverTests
+    public class FileMoverTests : IDisposable
     {
         private const string Home = "/srv/xstream";
         private const string HttpRoot = "/srv/xstream-http";
@@ -32,6 +32,18 @@ namespace XStream.Tests
         {
             this.db = db;
             db.Use();
+        }
+
+        public void Dispose()
+        {
+            foreach (string file in new[] { "in", "out" }.SelectMany(d => Directory.GetFiles(Path.Combine(Home, d), id + "*")))
+            {
+                File.Delete(file);
+            }
+            foreach (string dir in Directory.GetDirectories(Path.GetTempPath(), "fm-*-" + id).Concat(Directory.GetDirectories(HttpRoot, id)))
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         /// <summary>Binary: every byte value; text: UTF-8 text with line ends and non-ASCII letters.</summary>
@@ -126,7 +138,6 @@ namespace XStream.Tests
 
             Assert.Equal(Content(binary), File.ReadAllBytes(Path.Combine(Home, "out", id + ".bin")));
             Assert.True(File.Exists(Path.Combine(Home, "in", id + ".bin")));
-            File.Delete(Path.Combine(Home, "in", id + ".bin"));
         }
 
         [Theory]

@@ -13,7 +13,7 @@ HOME_DIR=/srv/xstream
 mkdir -p "$RUN"
 
 up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
-wait_up() { for _ in $(seq 1 50); do up "$1" && return 0; sleep 0.2; done; echo "servers.sh: nothing listens on 127.0.0.1:$1 ($2)" >&2; return 1; }
+wait_up() { for _ in $(seq 1 150); do up "$1" && return 0; sleep 0.2; done; echo "servers.sh: nothing listens on 127.0.0.1:$1 ($2)" >&2; return 1; }
 
 # --- the account ---
 if ! id "$USER_NAME" >/dev/null 2>&1; then

@@ -1,7 +1,5 @@
 using static LordeVan.XStream.Library.Log;
-using LordeVan.Utilities;
 using LordeVan.Utilities.General;
-using LordeVan.Utilities.General.ClassObjects;
 using Newtonsoft.Json;
 using log4net;
 using System;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
-using LordeVan.Utilities.General;
 using log4net;
 using Newtonsoft.Json;
 using PushSharp;

@@ -149,6 +149,53 @@ namespace XStream.Tests
         }
 
         [Fact]
+        public void StatusAlertQueuesTheFilledMessageWithTheSignatureAndAuditsIt()
+        {
+            db.Execute("DELETE FROM tblmailoutbox; DELETE FROM tblmessageformat; DELETE FROM tblorderroutestops; DELETE FROM tblsignature; " +
+                "INSERT INTO tblpostalcodetimezone VALUES ('90210', 'America/Los_Angeles') ON CONFLICT DO NOTHING; " +
+                "INSERT INTO tblorderroutestops (pkid, orderid, name, zip, completedtime, postdate, emailpod) VALUES (300, 300, 'Warehouse', '90210', '2024-07-01 12:00', '2024-07-01', 'pod@xstream.test'); " +
+                "INSERT INTO tblordernotes (orderid, note, includeinemail) VALUES (300, 'Gate code 42', true), (300, 'internal', false); " +
+                "INSERT INTO tblorderitems (orderid, description, price) VALUES (300, 'Base', 12.50), (300, 'Waiting', 0); " +
+                "INSERT INTO tblsignature VALUES (1, 300, '<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"20\" height=\"10\"><path d=\"M1 1 L19 9\" stroke=\"black\"/></svg>'); " +
+                "INSERT INTO tblmessageformat (emailconfirmationtype, subject, messageformat, messagedateformat, returnemailname, returnemailaddress) VALUES " +
+                "(2, 'Stop [4Name] departed', 'Left [CompletedTime] by [Driver]|[OrderNotes]|[ChargesDetail][Signature]', 'mm/dd/yyyy hh:nn', 'Dispatch', 'from@xstream.test')");
+            db.Execute("INSERT INTO tblqueue (actiontype, data) VALUES (20, '{\"entityType\":\"RouteStop\",\"entityId\":\"300\",\"actionType\":\"Departed\",\"additionalData\":{\"Driver\":\"Ann\"}}')");
+
+            new StatusAlertProvider().Process(new object[] { db.Instance });
+
+            DataRow mail = db.Query("SELECT * FROM tblmailoutbox").Rows.Cast<DataRow>().Single();
+            Assert.Equal("Stop Ware departed", mail["subject"]);
+            Assert.Equal("Left 07/01/2024 05:00 by Ann|Notes:\r\n------\r\nGate code 42\r\n|Base     12.50\r\n".Replace("\r\n", Environment.NewLine), mail["body"]);
+            Assert.Equal("pod@xstream.test", mail["toemail"]);
+            Assert.Equal("Signature.bmp", mail["attachmentfilename"]);
+            Assert.Equal((byte)'B', ((byte[])mail["attachment"])[0]);
+            Assert.Equal("Stop Ware departed message sent to pod@xstream.test", db.Query("SELECT newvalue FROM tblaudittrail WHERE orderid = 300").Rows[0][0]);
+            Assert.Equal(1, db.Query("SELECT 1 FROM tblqueue WHERE actiontype = 20 AND completed AND success").Rows.Count);
+        }
+
+        [Fact]
+        public void DueSubscriptionIsMailedAsCsvAndItsScheduleAdvancesOnce()
+        {
+            db.Execute("DELETE FROM tblmailoutbox; INSERT INTO tblorder (pkid, reference) VALUES (310, 'REF-310') ON CONFLICT DO NOTHING; " +
+                "INSERT INTO tblschedule (pkid, intervalminutes, nextrun) VALUES (310, 60, date_trunc('minute', localtimestamp) - interval '1 minute'); " +
+                "INSERT INTO tblquerydefinition (pkid, name, sqltext) VALUES (310, 'Open orders', 'SELECT pkid, reference FROM tblorder WHERE pkid = 310'); " +
+                "INSERT INTO tblsubscription (scheduleid, querydefinitionid, email, emailsubject, messageformat) VALUES (310, 310, 'sub@xstream.test', 'Orders', 'See attached[EmailFindResultsNote]')");
+            DateTime due = (DateTime)db.Query("SELECT nextrun FROM tblschedule WHERE pkid = 310").Rows[0][0];
+
+            new SubscriptionsProvider().Process(new object[] { db.Instance });
+
+            DataRow mail = null;
+            for (int i = 0; i < 100 && (mail = db.Query("SELECT m.*, s.nextrun FROM tblmailoutbox m, tblschedule s WHERE s.pkid = 310 AND s.lastrun IS NOT NULL").Rows.Cast<DataRow>().SingleOrDefault()) == null; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.Equal("Open orders.csv", mail["attachmentfilename"]);
+            Assert.Contains("REF-310", System.Text.Encoding.UTF8.GetString((byte[])mail["attachment"]));
+            Assert.Equal("See attached ", mail["body"]);
+            Assert.Equal(due.AddMinutes(60), mail["nextrun"]);
+        }
+
+        [Fact]
         public void DatabaseExecutionRunsTheGivenSql()
         {
             new DatabaseExecutionProvider().Process(new object[] { db.Instance, "UPDATE tblprofile SET dispatchemail = 'exec@xstream.test'" });

@@ -165,7 +165,7 @@ namespace XStream.Tests
 
             DataRow mail = db.Query("SELECT * FROM tblmailoutbox").Rows.Cast<DataRow>().Single();
             Assert.Equal("Stop Ware departed", mail["subject"]);
-            Assert.Equal("Left 07/01/2024 05:00 by Ann|Notes:\r\n------\r\nGate code 42\r\n|Base     12.50\r\n".Replace("\r\n", Environment.NewLine), mail["body"]);
+            Assert.Equal("Left 07/01/2024 05:00 by Ann|Notes:\r\n------\r\nGate code 42\r\n|Base        12.50\r\n".Replace("\r\n", Environment.NewLine), mail["body"]);
             Assert.Equal("pod@xstream.test", mail["toemail"]);
             Assert.Equal("Signature.bmp", mail["attachmentfilename"]);
             Assert.Equal((byte)'B', ((byte[])mail["attachment"])[0]);

@@ -38,6 +38,7 @@ namespace LordeVan.XStream
                 }
             }
             while (!once);
+            WaitForBackgroundWork();
         }
 
         /// <summary>
@@ -68,13 +69,34 @@ namespace LordeVan.XStream
                 threads.Add(Start(instance + "_" + row[1], new HostBatchProvider().RunSingleBatch, new object[] { row, instance, controller }));
             }
             threads.Add(Start(instance + "_AuditTrail", new AuditTrailProvider().Process, instanceOnly));
+            threads.Add(Start(instance + "_PostProcess", new PostProcessProvider().Process, instanceOnly));
+            threads.Add(Start(instance + "_PushNotifications", new PushNotificationsProvider().Process, instanceOnly));
+            threads.Add(Start(instance + "_StatusAlert", new StatusAlertProvider().Process, instanceOnly));
             threads.Add(Start(instance + "_StoredProcedure", new StoredProcedureProvider().Process, instanceOnly));
+            threads.Add(Start(instance + "_Subscriptions", new SubscriptionsProvider().Process, instanceOnly));
             string sql = ConfigurationManager.AppSettings["DatabaseExecutionSQL"];
             if (!string.IsNullOrEmpty(sql))
             {
                 threads.Add(Start(instance + "_DatabaseExecution", new DatabaseExecutionProvider().Process, new object[] { instance, sql }));
             }
             threads.ForEach(t => t.Join());
+        }
+
+        /// <summary>
+        /// Waits up to a minute for the work the parts left on the thread pool (subscription reports) to end.
+        /// </summary>
+        private static void WaitForBackgroundWork()
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                ThreadPool.GetAvailableThreads(out int available, out int io);
+                ThreadPool.GetMaxThreads(out int max, out io);
+                if (available == max)
+                {
+                    return;
+                }
+                Thread.Sleep(100);
+            }
         }
 
         private static Thread Start(string name, ParameterizedThreadStart work, object parameters)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace LordeVan.Utilities.General
 {
@@ -53,11 +54,11 @@ namespace LordeVan.Utilities.General
         }
 
         /// <summary>
-        /// Doubles single quotes so that the text can stand inside a SQL string literal.
+        /// Drops the control characters (all but tab, CR and LF) that neither SQL text nor XML can hold.
         /// </summary>
         public static string SanitizeForSQL(string value)
         {
-            return value == null ? null : value.Replace("'", "''");
+            return value == null ? null : new string(value.Where(c => c >= ' ' || c == '\t' || c == '\r' || c == '\n').ToArray());
         }
     }
 }

@@ -82,14 +82,12 @@ namespace LordeVan.XStream.Library
         {
             string strRetVal = "";
 
-            // Each row is sent in its own call; strRetVal is reset per row, so only the last row's
-            // outcome is returned and earlier failures show only in the log.
+            // Each row is sent in its own call; a failed row's text is kept when later rows
+            // succeed, so the entry fails (with the last failure's text) when any row fails.
             foreach (DataRow dr in dtCardinal.Rows)
             {
                 try
                 {
-                    strRetVal = "";
-
                     addOrderItemActivity addOrderItem = new addOrderItemActivity();
                     orderItemActivity oia = new orderItemActivity();
 
@@ -479,13 +477,13 @@ namespace LordeVan.XStream.Library
             if (!string.IsNullOrEmpty(offset) && Int32.TryParse(offset, out iMinutesOffset))
             {
                 //minutes
-                int iMinutes = iMinutesOffset % 60;
+                int iMinutes = Math.Abs(iMinutesOffset) % 60;
 
-                int iHours = iMinutesOffset / 60;
-                // The offset in minutes is appended as hours:minutes; for example
-                // 2023-01-05T10:00:00 with -300 becomes 2023-01-05T10:00:00-5:00. A non-numeric
-                // offset is ignored.
-                string strGMTOffsetTime = string.Format("{0}:{1}",iHours.ToString(),iMinutes.ToString().PadLeft(2,'0'));
+                int iHours = Math.Abs(iMinutesOffset) / 60;
+                // The offset in minutes is appended as a signed hours:minutes zone; for example
+                // 2023-01-05T10:00:00 with -300 becomes 2023-01-05T10:00:00-05:00 and with 0
+                // 2023-01-05T10:00:00+00:00. A non-numeric offset is ignored.
+                string strGMTOffsetTime = string.Format("{0}{1}:{2}", iMinutesOffset < 0 ? "-" : "+", iHours.ToString().PadLeft(2, '0'), iMinutes.ToString().PadLeft(2, '0'));
                 stringDateToParse += strGMTOffsetTime;
             }
 

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -28,15 +30,23 @@ namespace XStream.Tests
         private readonly string folder = Path.Combine(Path.GetTempPath(), "queue-tests-" + Guid.NewGuid().ToString("N"));
         private readonly CardinalStandIn cardinal;
 
+        // Mono's System.Web.Services installs the ASP.NET configuration system into this (non-default)
+        // test AppDomain on the first SOAP proxy, after which ConfigurationManager no longer reads the
+        // tests' App.config; Dispose puts the original back for the tests that follow.
+        private static readonly FieldInfo configSystemField = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+        private readonly object configSystem;
+
         public QueueExportTests(DatabaseFixture db)
         {
             this.db = db;
+            configSystem = ConfigurationManager.AppSettings == null ? null : configSystemField?.GetValue(null);
             cardinal = new CardinalStandIn(FreePort(), Path.Combine(folder, "cardinal"));
             cardinal.Start();
         }
 
         public void Dispose()
         {
+            configSystemField?.SetValue(null, configSystem);
             cardinal.Dispose();
             Directory.Delete(folder, true);
         }

@@ -130,8 +130,8 @@ namespace LordeVan.XStream.Library
                 // Set random string for filenames
                 string strTempPath = Path.GetTempPath();
                 // Later names are built by plain concatenation, so the temp path needs a trailing
-                // directory separator.
-                if (!strTempPath.EndsWith(Path.DirectorySeparatorChar.ToString())) strTempPath += Path.DirectorySeparatorChar;
+                // backslash.
+                if (!strTempPath.EndsWith(@"\")) strTempPath += @"\";
 
                 string txtCode = null;
 

@@ -101,7 +101,7 @@ namespace LordeVan.XStream.Library
 
                 // Set random string for filenames
                 string strTempPath = Path.GetTempPath();
-                if (!strTempPath.EndsWith(Path.DirectorySeparatorChar.ToString())) strTempPath += Path.DirectorySeparatorChar;
+                if (!strTempPath.EndsWith(@"\")) strTempPath += @"\";
 
                 Random random = new Random();
                 char[] txtCode = new char[8];
@@ -308,9 +308,9 @@ namespace LordeVan.XStream.Library
             this.Username = Configuration.GetSetting("Login") ?? "";
             this.strEncryptKeyFileName = Configuration.GetSetting("KeyFileName");
             
-            // Prefixes a directory separator to the key file name, making it a path from the
-            // (current drive's) root.
-            if(!string.IsNullOrEmpty(this.strEncryptKeyFileName)) strEncryptKeyFileName = Path.DirectorySeparatorChar + strEncryptKeyFileName;
+            // Prefixes a backslash to the key file name, making it a path from the current drive's
+            // root.
+            if(!string.IsNullOrEmpty(this.strEncryptKeyFileName)) strEncryptKeyFileName = @"\" + strEncryptKeyFileName;
 
             this.RequireSigs = LordeVan.Utilities.General.GeneralUtility.ParseStringToBool(Configuration.GetSetting("RequireSigs") ?? "1") ? "1" : "0";
             // PGP is off unless UsePGP parses as true.

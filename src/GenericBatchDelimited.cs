@@ -130,8 +130,8 @@ namespace LordeVan.XStream.Library
                 // Set random string for filenames
                 string strTempPath = Path.GetTempPath();
                 // Later names are built by plain concatenation, so the temp path needs a trailing
-                // backslash.
-                if (!strTempPath.EndsWith(@"\")) strTempPath += @"\";
+                // directory separator (a backslash would reach GDI+'s file save unmapped on Mono).
+                if (!strTempPath.EndsWith(Path.DirectorySeparatorChar.ToString())) strTempPath += Path.DirectorySeparatorChar;
 
                 string txtCode = null;
 

@@ -101,7 +101,7 @@ namespace LordeVan.XStream.Library
 
                 // Set random string for filenames
                 string strTempPath = Path.GetTempPath();
-                if (!strTempPath.EndsWith(@"\")) strTempPath += @"\";
+                if (!strTempPath.EndsWith(Path.DirectorySeparatorChar.ToString())) strTempPath += Path.DirectorySeparatorChar;
 
                 Random random = new Random();
                 char[] txtCode = new char[8];

@@ -8,7 +8,6 @@ using ADODB;
 using System.IO;
 using LordeVan.Utilities;
 using log4net;
-using AR_Provider;
 using CsvHelper;
 using LordeVan.Utilities.Database;
 

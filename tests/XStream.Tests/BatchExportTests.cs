@@ -128,7 +128,8 @@ namespace XStream.Tests
         }
 
         /// <summary>
-        /// Adds the task with a due schedule and runs the row spGetPendingRecurringExports gives for it.
+        /// Adds the task with a due schedule and runs the row spGetPendingRecurringExports gives for it
+        /// as the start's batch threads do.
         /// </summary>
         private void RunTask(int exportType, string configXml)
         {
@@ -139,17 +140,10 @@ namespace XStream.Tests
             DataRow row = new CxtbllAccess().FetchSP("spGetPendingRecurringExports", new List<Parameter>()).Tables[0]
                 .Select("configtype = '" + configType + "'").Single();
 
-            if (exportType == 13)
-            {
-                SynoLin job = new SynoLin();
-                job.Configuration.LoadSettings(row["ConfigXML"].ToString());
-                job.UpdateSettings();
-                job.Process(row);
-            }
-            else
-            {
-                Assert.Null(new BatchContactHost(new GenericBatchDelimited(), exportType, row["ConfigXML"].ToString()).ExportAll(row));
-            }
+            new HostBatchProvider().RunSingleBatch(new object[] { row, db.Instance });
+
+            // The schedule moves on only when the job reports success.
+            Assert.True((DateTime)db.Query("SELECT nextrun FROM tblschedule WHERE pkid = @p0", (int)row["ScheduleID"]).Rows[0][0] > DateTime.Now);
         }
 
         /// <summary>

@@ -13,14 +13,14 @@ HOME_DIR=/srv/xstream
 mkdir -p "$RUN"
 
 up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
-wait_up() { for _ in $(seq 1 50); do up "$1" && return 0; sleep 0.2; done; echo "servers.sh: nothing listens on 127.0.0.1:$1 ($2)" >&2; return 1; }
+wait_up() { for _ in $(seq 1 150); do up "$1" && return 0; sleep 0.2; done; echo "servers.sh: nothing listens on 127.0.0.1:$1 ($2)" >&2; return 1; }
 
 # --- the account ---
 if ! id "$USER_NAME" >/dev/null 2>&1; then
     useradd -d "$HOME_DIR" -M -s /bin/bash "$USER_NAME"
 fi
 echo "$USER_NAME:$USER_NAME" | chpasswd
-mkdir -p "$HOME_DIR/in" "$HOME_DIR/out"
+mkdir -p "$HOME_DIR/in" "$HOME_DIR/out" "$HOME_DIR/local-in" "$HOME_DIR/local-out"
 chown "$USER_NAME:$USER_NAME" "$HOME_DIR" "$HOME_DIR/in" "$HOME_DIR/out"
 chmod 0755 "$HOME_DIR"
 chmod 0777 "$HOME_DIR/in" "$HOME_DIR/out"

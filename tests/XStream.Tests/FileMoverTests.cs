@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Security;
@@ -16,7 +17,8 @@ namespace XStream.Tests
     /// stubs/servers.sh: FTP 2121, SFTP 2222 (account xstream, home /srv/xstream with in/ and out/),
     /// S3 5000, HTTP receiver 8090 (bodies under /srv/xstream-http).
     /// </summary>
-    public class FileMoverTests
+    [Collection("Database")]
+    public class FileMoverTests : IDisposable
     {
         private const string Home = "/srv/xstream";
         private const string HttpRoot = "/srv/xstream-http";
@@ -24,6 +26,25 @@ namespace XStream.Tests
         private static readonly string[] Sftp = { "SourceHost", "127.0.0.1", "SourcePort", "2222", "SourceUsername", "xstream", "SourcePassword", "xstream" };
 
         private readonly string id = Guid.NewGuid().ToString("N");
+        private readonly DatabaseFixture db;
+
+        public FileMoverTests(DatabaseFixture db)
+        {
+            this.db = db;
+            db.Use();
+        }
+
+        public void Dispose()
+        {
+            foreach (string file in new[] { "in", "out" }.SelectMany(d => Directory.GetFiles(Path.Combine(Home, d), id + "*")))
+            {
+                File.Delete(file);
+            }
+            foreach (string dir in Directory.GetDirectories(Path.GetTempPath(), "fm-*-" + id).Concat(Directory.GetDirectories(HttpRoot, id)))
+            {
+                Directory.Delete(dir, true);
+            }
+        }
 
         /// <summary>Binary: every byte value; text: UTF-8 text with line ends and non-ASCII letters.</summary>
         private static byte[] Content(bool binary)
@@ -43,12 +64,21 @@ namespace XStream.Tests
             return xml.Append("</appSettings>").ToString();
         }
 
-        /// <summary>Builds the task as HostBatchProvider does for ExportType 18 and runs it.</summary>
-        private static string Run(FileMoverTool tool, IEnumerable<string> settings, Action<FileMoverTool> afterSetup = null)
+        /// <summary>
+        /// Runs a recurring FileMover task (ExportType 18) through HostBatchProvider as the start does and
+        /// returns its schedule's LastResult: null after a good run (NextRun moved on), else the error.
+        /// </summary>
+        private string Run(IEnumerable<string> settings)
         {
-            BatchContactHost host = new BatchContactHost(tool, (int)ActionTypes.FileMover, Xml(settings));
-            afterSetup?.Invoke(tool);
-            return host.ExportAll(null);
+            int schedule = (int)db.Query("INSERT INTO tblschedule DEFAULT VALUES RETURNING pkid").Rows[0][0];
+            DataRow row = db.Query("SELECT @p0 AS pkid, 'filemover' AS taskname, @p0 AS scheduleid, 18 AS exporttype, '' AS pluginexporttype, " +
+                                   "'FileMover' AS configtype, @p1 AS configxml", schedule, Xml(settings)).Rows[0];
+
+            new HostBatchProvider().RunSingleBatch(new object[] { row, db.Instance, new PluginErrorEmailController() });
+
+            DataRow result = db.Query("SELECT lastresult, nextrun > localtimestamp AS advanced FROM tblschedule WHERE pkid = @p0", schedule).Rows[0];
+            Assert.Equal(result["lastresult"] is DBNull, (bool)result["advanced"]);
+            return result["lastresult"] as string;
         }
 
         private static string[] TreatAs(bool binary)
@@ -66,7 +96,7 @@ namespace XStream.Tests
             File.WriteAllBytes(Path.Combine(src, "a.dat"), Content(binary));
             File.WriteAllText(Path.Combine(src, "keep.txt"), "not matched");
 
-            Assert.Null(Run(new FileMoverTool(), new[] { "SourceType", "FileSystem", "DestinationType", "FileSystem", "SourcePath", src,
+            Assert.Null(Run(new[] { "SourceType", "FileSystem", "DestinationType", "FileSystem", "SourcePath", src,
                                                          "FileSystemPath", dst, "FilenamePattern", "*.dat" }.Concat(TreatAs(binary))));
 
             Assert.Equal(Content(binary), File.ReadAllBytes(Path.Combine(dst, "a.dat")));
@@ -84,7 +114,7 @@ namespace XStream.Tests
             string dst = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fm-dst-" + id)).FullName;
             File.WriteAllBytes(Path.Combine(src, id + ".bin"), Content(binary));
 
-            Assert.Null(Run(new FileMoverTool(), new[] { "SourceType", "FileSystem", "DestinationType", "FTP, FileSystem", "SourcePath", src,
+            Assert.Null(Run(new[] { "SourceType", "FileSystem", "DestinationType", "FTP, FileSystem", "SourcePath", src,
                                                          "DeleteSourceFile", "true", "FileSystemPath", dst,
                                                          "FTPHost", "127.0.0.1", "FTPPort", "2121", "FTPUsername", "xstream",
                                                          "FTPPassword", "xstream", "FTPPath", "out" }.Concat(TreatAs(binary))));
@@ -101,37 +131,53 @@ namespace XStream.Tests
         {
             File.WriteAllBytes(Path.Combine(Home, "in", id + ".bin"), Content(binary));
 
-            Assert.Null(Run(new FileMoverTool(), new[] { "SourceType", "FTP", "DestinationType", "SFTP", "SourcePath", "in",
+            Assert.Null(Run(new[] { "SourceType", "FTP", "DestinationType", "SFTP", "SourcePath", "in",
                                                          "FilenamePattern", id + "*", "DeleteSourceFile", "false",
                                                          "SFTPHost", "127.0.0.1", "SFTPPort", "2222", "SFTPUsername", "xstream",
                                                          "SFTPPassword", "xstream", "SFTPPath", "out" }.Concat(Ftp).Concat(TreatAs(binary))));
 
             Assert.Equal(Content(binary), File.ReadAllBytes(Path.Combine(Home, "out", id + ".bin")));
             Assert.True(File.Exists(Path.Combine(Home, "in", id + ".bin")));
-            File.Delete(Path.Combine(Home, "in", id + ".bin"));
         }
 
-        /// <summary>
-        /// Binary: the HttpContentType property set after setup reaches the HTTP exporter (and leaves its
-        /// URL alone); text: the default content type.
-        /// </summary>
         [Theory]
         [InlineData(true, "application/octet-stream")]
-        [InlineData(false, "application/x-www-form-urlencoded")]
+        [InlineData(false, null)]
         public void SftpToFtpAndHttp(bool binary, string contentType)
         {
             File.WriteAllBytes(Path.Combine(Home, "in", id + ".bin"), Content(binary));
+            List<string> settings = new List<string> { "SourceType", "SFTP", "DestinationType", "FTP, HTTP", "SourcePath", "in",
+                                                       "FilenamePattern", id + ".*", "FTPHost", "127.0.0.1", "FTPPort", "2121",
+                                                       "FTPUsername", "xstream", "FTPPassword", "xstream", "FTPPath", "out",
+                                                       "HTTPURI", "http://127.0.0.1:8090/" + id };
+            if (contentType != null)
+            {
+                settings.AddRange(new[] { "HTTPContentType", contentType });
+            }
 
-            Assert.Null(Run(new FileMoverTool(), new[] { "SourceType", "SFTP", "DestinationType", "FTP, HTTP", "SourcePath", "in",
-                                                         "FilenamePattern", id + ".*", "FTPHost", "127.0.0.1", "FTPPort", "2121",
-                                                         "FTPUsername", "xstream", "FTPPassword", "xstream", "FTPPath", "out",
-                                                         "HTTPURI", "http://127.0.0.1:8090/" + id }.Concat(Sftp).Concat(TreatAs(binary)),
-                            tool => { if (binary) tool.HttpContentType = contentType; }));
+            Assert.Null(Run(settings.Concat(Sftp).Concat(TreatAs(binary))));
 
             Assert.Equal(Content(binary), File.ReadAllBytes(Path.Combine(Home, "out", id + ".bin")));
             Assert.Equal(Content(binary), File.ReadAllBytes(Path.Combine(HttpRoot, id, "000001.body")));
-            Assert.Equal(contentType, File.ReadAllText(Path.Combine(HttpRoot, id, "000001.type")));
+            Assert.Equal(contentType ?? "application/x-www-form-urlencoded", File.ReadAllText(Path.Combine(HttpRoot, id, "000001.type")));
             Assert.False(File.Exists(Path.Combine(Home, "in", id + ".bin")));
+        }
+
+        /// <summary>A library caller changing HttpContentType after setup changes what is sent, not where.</summary>
+        [Fact]
+        public void HttpContentTypePropertyReachesTheHttpExporter()
+        {
+            using (FileMoverTool tool = new FileMoverTool())
+            {
+                new BatchContactHost(tool, (int)ActionTypes.FileMover,
+                                     Xml(new[] { "SourceType", "FileSystem", "DestinationType", "HTTP", "HTTPURI", "http://127.0.0.1:8090/" + id }));
+                tool.HttpContentType = "text/csv";
+
+                tool.SendFileData(Content(false), "a.csv");
+            }
+
+            Assert.Equal(Content(false), File.ReadAllBytes(Path.Combine(HttpRoot, id, "000001.body")));
+            Assert.Equal("text/csv", File.ReadAllText(Path.Combine(HttpRoot, id, "000001.type")));
         }
 
         [Theory]
@@ -143,7 +189,7 @@ namespace XStream.Tests
         [InlineData(new[] { "SourceType", "FileSystem", "DestinationType", "FileSystem, HTTP" }, "HttpUri setting is invalid")]
         public void BadSettingsStopTheTask(string[] settings, string message)
         {
-            Exception ex = Assert.ThrowsAny<Exception>(() => Run(new FileMoverTool(), settings));
+            Exception ex = Assert.ThrowsAny<Exception>(() => new BatchContactHost(new FileMoverTool(), (int)ActionTypes.FileMover, Xml(settings)));
             Assert.Equal(message, ex.Message);
         }
 
@@ -170,7 +216,7 @@ namespace XStream.Tests
 
         /// <summary>
         /// A second run to the same SFTP file replaces it only when SFTPAllowOverWrite says so; a refused
-        /// file stays at the source.
+        /// file stays at the source, the run records the error and the error e-mail is queued.
         /// </summary>
         [Theory]
         [InlineData(null, false)]
@@ -180,30 +226,30 @@ namespace XStream.Tests
             string src = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fm-src-" + id)).FullName;
             List<string> settings = new List<string> { "SourceType", "FileSystem", "DestinationType", "SFTP", "SourcePath", src,
                                                        "SFTPHost", "127.0.0.1", "SFTPPort", "2222", "SFTPUsername", "xstream",
-                                                       "SFTPPassword", "xstream", "SFTPPath", "out" };
+                                                       "SFTPPassword", "xstream", "SFTPPath", "out",
+                                                       "ERROREMAILHANDLING_EmailAddressList", id + "@example.com",
+                                                       "ERROREMAILHANDLING_FromEmail", "xstream@example.com", "ERROREMAILHANDLING_EmailFromName", "X Stream",
+                                                       "ERROREMAILHANDLING_Subject", "File mover failed", "ERROREMAILHANDLING_Body", "Failed:",
+                                                       "ERROREMAILHANDLING_SecondsBeforeResending", "60", "ERROREMAILHANDLING_MaxEmails", "5" };
             if (allow != null)
             {
                 settings.AddRange(new[] { "SFTPAllowOverWrite", allow });
             }
             File.WriteAllText(Path.Combine(src, id + ".txt"), "old");
-            Assert.Null(Run(new FileMoverTool(), settings));
+            Assert.Null(Run(settings));
             File.WriteAllText(Path.Combine(src, id + ".txt"), "new");
 
-            if (replaced)
-            {
-                Assert.Null(Run(new FileMoverTool(), settings));
-            }
-            else
-            {
-                Assert.Throws<IOException>(() => Run(new FileMoverTool(), settings));
-            }
+            string result = Run(settings);
 
+            Assert.Equal(replaced ? null : "SFTP file out/" + id + ".txt on 127.0.0.1:2222 already exists and may not be overwritten.", result);
             Assert.Equal(replaced ? "new" : "old", File.ReadAllText(Path.Combine(Home, "out", id + ".txt")));
             Assert.Equal(!replaced, File.Exists(Path.Combine(src, id + ".txt")));
+            Assert.Equal(replaced ? 0 : 1, db.Query("SELECT 1 FROM tblmailoutbox WHERE toemail = @p0", id + "@example.com").Rows.Count);
         }
 
+        /// <summary>The FileMover API with an s3 and an email exporter, as a plugin would call it.</summary>
         [Fact]
-        public void FileMoverPutsTheFileIntoTheS3BucketWithMetadata()
+        public void FileMoverPutsTheFileInTheBucketAndTheMailOutbox()
         {
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", "http://127.0.0.1:5000");
             string bucket = "xstream-" + id.Substring(0, 12);
@@ -214,7 +260,9 @@ namespace XStream.Tests
                 FileMover mover = new FileMover(new Dictionary<string, string>
                 {
                     { "filemover_Bucket_type", "s3" }, { "filemover_Bucket_accesskey", "test" }, { "filemover_Bucket_secretkey", "test" },
-                    { "filemover_Bucket_bucketname", bucket }, { "filemover_Bucket_filepath", "drop" }, { "filemover_Bucket_origin", "xstream" }
+                    { "filemover_Bucket_bucketname", bucket }, { "filemover_Bucket_filepath", "drop" }, { "filemover_Bucket_origin", "xstream" },
+                    { "filemover_Mail_type", "email" }, { "filemover_Mail_toemail", id + "@example.com" }, { "filemover_Mail_subject", "File" },
+                    { "filemover_Mail_body", "Attached" }, { "filemover_Mail_fromemail", "xstream@example.com" }, { "filemover_Mail_fromname", "X Stream" }
                 });
 
                 mover.ExportFile("a.bin", new MemoryStream(Content(true)));
@@ -227,6 +275,11 @@ namespace XStream.Tests
                     Assert.Equal("xstream", obj.Metadata["origin"]);
                 }
             }
+            var mail = db.Query("SELECT subject, attachment, attachmentfilename, ccemailaddress FROM tblmailoutbox WHERE toemail = @p0", id + "@example.com");
+            Assert.Single(mail.Rows);
+            Assert.Equal(Content(true), (byte[])mail.Rows[0]["attachment"]);
+            Assert.Equal("a.bin", mail.Rows[0]["attachmentfilename"]);
+            Assert.Equal("", mail.Rows[0]["ccemailaddress"]);
         }
     }
 }

@@ -10,9 +10,14 @@ INSERT INTO tblimportexportconfig (configtype, configxml) VALUES
   <add key="Tier1Attempts" value="3"/><add key="Tier1MinuteDelay" value="1"/><add key="TierDefaultDelay" value="10"/></appSettings>'),
 ('QEdi', '<appSettings><add key="FtpAddress" value="127.0.0.1:2121"/><add key="Login" value="xstream"/>
   <add key="Password" value="xstream"/><add key="RemotePath" value="out"/><add key="StoredProcedure" value="spGetOrderLineExport"/>
-  <add key="EdiFileNameFormat" value="''edi_''yyyyMMdd_HHmmss''.csv''"/><add key="Tier1Attempts" value="3"/>
+  <add key="EdiFileNameFormat" value="''edi_''yyyyMMdd_HHmmss''.csv''"/><add key="ReportID" value="6001"/>
+  <add key="ReportFileNameFormat" value="''edi_''yyyyMMdd_HHmmss''.pdf''"/><add key="Tier1Attempts" value="3"/>
   <add key="Tier1MinuteDelay" value="1"/><add key="TierDefaultDelay" value="10"/></appSettings>'),
 ('QHttp', '<appSettings/>');
+
+-- The EDI report (printed from the export's rows).
+INSERT INTO tblcustomreportformat (customreportformatid, reportname, layoutinfo) VALUES
+(6001, 'EDI order lines', '<ActiveReportsLayout Version="3.1" DocumentName="Order lines"><Sections /></ActiveReportsLayout>');
 
 -- Cardinal order 1001 (UTC-5): a pallet scanned, an item refused (parcel status CH12), signed by Ann Lee.
 -- Order 1002 has an item without a line number: the stand-in answers it with a fault.

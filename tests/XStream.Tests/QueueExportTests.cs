@@ -169,12 +169,16 @@ namespace XStream.Tests
         }
 
         [Fact]
-        public void EdiWritesTheProcedureRowsAsCsvIntoTheFolder()
+        public void EdiWritesTheProcedureRowsAsCsvAndTheReportIntoTheFolder()
         {
             int order = CardinalOrder(0, "('1', 'first', 'X', 1, '2024-03-01 09:00', '', NULL)", "('2', 'second', 'X', 0, NULL, '', NULL)");
             Directory.CreateDirectory(Path.Combine(folder, "edi"));
+            object report = db.Query("INSERT INTO tblcustomreportformat (reportname, layoutinfo) VALUES ('Lines', @p0) RETURNING customreportformatid",
+                "<ActiveReportsLayout Version=\"3.1\" DocumentName=\"Order lines\"><Sections /></ActiveReportsLayout>").Rows[0][0];
             int id = Entry(11, Config("<add key=\"StoredProcedure\" value=\"spGetOrderLineExport\"/><add key=\"DestinationType\" value=\"FileSystem\"/>" +
-                "<add key=\"FileSystemPath\" value=\"" + Path.Combine(folder, "edi") + "\"/><add key=\"EdiFileNameFormat\" value=\"'edi_'yyyyMMdd'.csv'\"/>"), order);
+                "<add key=\"FileSystemPath\" value=\"" + Path.Combine(folder, "edi") + "\"/><add key=\"EdiFileNameFormat\" value=\"'edi_'yyyyMMdd'.csv'\"/>" +
+                "<add key=\"ReportID\" value=\"" + report + "\"/><add key=\"ReportSP\" value=\"spGetOrderLineExport\"/>" +
+                "<add key=\"ReportSPParamName\" value=\"@OrderID\"/><add key=\"ReportFileNameFormat\" value=\"'edi_'yyyyMMdd'.pdf'\"/>"), order);
             db.Execute("UPDATE tblqueue SET addedtoqueuetime = '2024-03-01 08:16:07' WHERE queueid = @p0", id);
 
             Run(Q(id)["configtype"].ToString());
@@ -183,6 +187,7 @@ namespace XStream.Tests
             Assert.Equal(2, lines.Length);
             Assert.StartsWith(order + ",1,first,1,", lines[0]);
             Assert.Equal(order + ",2,second,0,", lines[1]);
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(folder, "edi", "edi_20240301.pdf")), 0, 4));
             AssertCompleted(id);
         }
 

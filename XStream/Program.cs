@@ -68,6 +68,11 @@ namespace LordeVan.XStream
             {
                 threads.Add(Start(instance + "_" + row[1], new HostBatchProvider().RunSingleBatch, new object[] { row, instance, controller }));
             }
+            DataTable queue = new CxtbllAccess().FetchSP("spGetPendingQueueEntries").Tables[0];
+            foreach (string configType in queue.AsEnumerable().Where(r => !r.IsNull("ConfigType")).Select(r => r["ConfigType"].ToString()).Distinct())
+            {
+                threads.Add(Start(instance + "_Queue_" + configType, new Exporter().ExportData, new object[] { instance, configType, controller }));
+            }
             threads.Add(Start(instance + "_AuditTrail", new AuditTrailProvider().Process, instanceOnly));
             threads.Add(Start(instance + "_PostProcess", new PostProcessProvider().Process, instanceOnly));
             threads.Add(Start(instance + "_PushNotifications", new PushNotificationsProvider().Process, instanceOnly));

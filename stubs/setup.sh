@@ -27,6 +27,11 @@ for port in $ports; do
     for i in $(seq 1 60); do ss -ltn | grep -q "127.0.0.1:$port " && break; sleep 1; done
 done
 
+cardinal=/tmp/xstream-cardinal.pid
+[ -f $cardinal ] && kill "$(cat $cardinal)" 2>/dev/null
+nohup mono stubs/Cardinal/bin/Debug/net48/CardinalStandIn.exe 8081 /srv/xstream-cardinal < /dev/null > /tmp/xstream-cardinal.log 2>&1 &
+echo $! > $cardinal
+
 for db in $databases; do
     for f in stubs/example/*.sql; do
         [ -f "$f" ] && PGPASSWORD=xstream psql -h 127.0.0.1 -U xstream -d "$db" -q -v ON_ERROR_STOP=1 -f "$f"

@@ -35,9 +35,9 @@ CREATE TABLE tblxs_plugin (
 
 -- The binary only when IncludeAssembly is set.
 CREATE FUNCTION spXS_GetPlugin(pluginid text DEFAULT NULL, includeassembly boolean DEFAULT false)
-RETURNS TABLE (pkid integer, pluginid text, assemblyname text, assemblyversion text, assemblybinary bytea, updatedwhen timestamp)
+RETURNS TABLE (pkid integer, assemblyname text, assemblyversion text, assemblybinary bytea, updatedwhen timestamp)
 LANGUAGE sql AS $$
-    SELECT p.pkid, p.pluginid, p.assemblyname, p.assemblyversion,
+    SELECT p.pkid, p.assemblyname, p.assemblyversion,
            CASE WHEN coalesce(spXS_GetPlugin.includeassembly, false) THEN p.assemblybinary END, p.updatedwhen
     FROM tblxs_plugin p
     WHERE lower(p.pluginid) = lower(spXS_GetPlugin.pluginid);

@@ -68,6 +68,9 @@ namespace LordeVan.XStream
             {
                 threads.Add(Start(instance + "_" + row[1], new HostBatchProvider().RunSingleBatch, new object[] { row, instance, controller }));
             }
+            // The tasks run first: the queue post-processor re-maps entries that this cycle's queue exports then take.
+            threads.ForEach(t => t.Join());
+            threads.Clear();
             DataTable queue = new CxtbllAccess().FetchSP("spGetPendingQueueEntries").Tables[0];
             foreach (string configType in queue.AsEnumerable().Where(r => !r.IsNull("ConfigType")).Select(r => r["ConfigType"].ToString()).Distinct())
             {

@@ -1,3 +1,4 @@
+using System.Data;
 using LordeVan.XStream;
 using Xunit;
 
@@ -14,12 +15,21 @@ namespace XStream.Tests
         }
 
         [Fact]
-        public void ACycleRunsEveryPartForTheInstance()
+        public void ACycleRunsTheTasksTheQueueAndTheProcessorsOfTheInstance()
         {
             db.Execute("UPDATE tblprofile SET dispatchemail = NULL");
+            string configType = RecurringTaskTests.Config(db, null, null, "StoredProcedure", "EXEC spPostRecurringOrders '2031-03-04', 77, 'cycle'");
+            int schedule = (int)db.Query("INSERT INTO tblschedule (nextrun) VALUES (localtimestamp - interval '1 minute') RETURNING pkid").Rows[0][0];
+            db.Execute("INSERT INTO tblrecurringtask (taskname, scheduleid, exporttype, configtype) VALUES ('CycleTask', @p0, 16, @p1)", schedule, configType);
+            int queueId = (int)db.Query("INSERT INTO tblqueue (actiontype, configtype, url, data, contenttype) VALUES (22, @p0, 'http://127.0.0.1:9/none', 'x', 'text/plain') RETURNING queueid", configType).Rows[0][0];
 
             Program.RunCycle();
 
+            Assert.Equal(1, db.Query("SELECT 1 FROM tblpostingcall WHERE businessunitid = 77 AND createdby = 'cycle'").Rows.Count);
+            Assert.True((bool)db.Query("SELECT nextrun > localtimestamp FROM tblschedule WHERE pkid = @p0", schedule).Rows[0][0]);
+            DataRow entry = db.Query("SELECT completed, numattempts FROM tblqueue WHERE queueid = @p0", queueId).Rows[0];
+            Assert.False((bool)entry["completed"]);
+            Assert.Equal(1, entry["numattempts"]);
             Assert.Equal("cycle@xstream.test", db.Query("SELECT dispatchemail FROM tblprofile").Rows[0][0]);
         }
     }

@@ -169,7 +169,9 @@ LANGUAGE sql STABLE AS $$
     ORDER BY q.queueid;
 $$;
 
--- Sets whichever fields the caller passes; the others keep their values.
+-- Sets whichever fields the caller passes; the others keep their values. An ActionType of -1
+-- (ConfigurationToMapping, sent by the queue post-processor when it re-maps an entry) becomes the
+-- ExportType of the configuration the entry is mapped to.
 CREATE FUNCTION spUpdateQueueEntry(queueid integer, lastresult text DEFAULT NULL, lastattempted timestamp DEFAULT NULL,
                                    numattempts integer DEFAULT NULL, originalattempttime timestamp DEFAULT NULL,
                                    locktime timestamp DEFAULT NULL, success boolean DEFAULT NULL,
@@ -183,7 +185,10 @@ LANGUAGE sql AS $$
         originalattempttime = coalesce(spUpdateQueueEntry.originalattempttime, q.originalattempttime),
         locktime = coalesce(spUpdateQueueEntry.locktime, q.locktime),
         success = coalesce(spUpdateQueueEntry.success, q.success),
-        actiontype = coalesce(spUpdateQueueEntry.actiontype, q.actiontype),
+        actiontype = coalesce(CASE WHEN spUpdateQueueEntry.actiontype = -1
+                                   THEN (SELECT c.exporttype FROM tblimportexportconfig c
+                                         WHERE c.configtype = coalesce(spUpdateQueueEntry.configtype, q.configtype))
+                                   ELSE spUpdateQueueEntry.actiontype END, q.actiontype),
         configtype = coalesce(spUpdateQueueEntry.configtype, q.configtype)
     WHERE q.queueid = spUpdateQueueEntry.queueid;
 $$;

@@ -66,27 +66,3 @@ RETURNS void LANGUAGE sql AS $$
         updatedby = spXS_UpdatePlugin.updatedby, updatedwhen = now()
     WHERE p.pkid = spXS_UpdatePlugin.pkid;
 $$;
-
--- Replaces 00_core's spUpdateQueueEntry: an ActionType of -1 (ConfigurationToMapping, sent by the
--- queue post-processor when it re-maps an entry) becomes the ExportType of the configuration the
--- entry is mapped to; the other fields as in 00_core.
-CREATE OR REPLACE FUNCTION spUpdateQueueEntry(queueid integer, lastresult text DEFAULT NULL, lastattempted timestamp DEFAULT NULL,
-                                              numattempts integer DEFAULT NULL, originalattempttime timestamp DEFAULT NULL,
-                                              locktime timestamp DEFAULT NULL, success boolean DEFAULT NULL,
-                                              actiontype integer DEFAULT NULL, configtype varchar DEFAULT NULL)
-RETURNS void
-LANGUAGE sql AS $$
-    UPDATE tblqueue q
-    SET lastresult = coalesce(spUpdateQueueEntry.lastresult, q.lastresult),
-        lastattempted = coalesce(spUpdateQueueEntry.lastattempted, q.lastattempted),
-        numattempts = coalesce(spUpdateQueueEntry.numattempts, q.numattempts),
-        originalattempttime = coalesce(spUpdateQueueEntry.originalattempttime, q.originalattempttime),
-        locktime = coalesce(spUpdateQueueEntry.locktime, q.locktime),
-        success = coalesce(spUpdateQueueEntry.success, q.success),
-        actiontype = coalesce(CASE WHEN spUpdateQueueEntry.actiontype = -1
-                                   THEN (SELECT c.exporttype FROM tblimportexportconfig c
-                                         WHERE c.configtype = coalesce(spUpdateQueueEntry.configtype, q.configtype))
-                                   ELSE spUpdateQueueEntry.actiontype END, q.actiontype),
-        configtype = coalesce(spUpdateQueueEntry.configtype, q.configtype)
-    WHERE q.queueid = spUpdateQueueEntry.queueid;
-$$;

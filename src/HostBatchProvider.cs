@@ -271,13 +271,7 @@ namespace LordeVan.XStream.Library
                 {
                     // A task that cannot be set up (a missing setting, bad XML, an unknown plugin)
                     // records why and keeps its schedule, so it is tried again next cycle.
-                    try
-                    {
-                        new Recurrence().UpdateAttemptFailed((int)row["ScheduleID"], initializationError);
-                    }
-                    catch
-                    {
-                    }
+                    new Recurrence().UpdateAttemptFailed((int)row["ScheduleID"], initializationError);
                 }
 
                 if (!initializationFailed)

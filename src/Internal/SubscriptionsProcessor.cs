@@ -268,13 +268,13 @@ namespace LordeVan.XStream.Library.Internal
 						}
                         finally
                         {
-                            // A dispatched worker books the next run itself; booking it here too
-                            // would move the schedule on twice. Only a failed dispatch is booked here.
-                            if (pkId != 0 && !string.IsNullOrEmpty(processingErrorMsg)) //PKID was read from the DB at all iterations in the foreach loop
+                            if (pkId != 0) //PKID was read from the DB at all iterations in the foreach loop
                             {
 								this.Log(String.Format("Before UpdateNextRun, _cxt != null: {0}, CxtbllAccess.getConnectionString: {1}",
 									(_cxt != null), (_cxt != null ? CxtbllAccess.getConnectionString() : "")	));
                                 Recurrence r = new Recurrence();
+                                // This books the next run straight after dispatch, using only the
+                                // dispatch error text.
                                 r.UpdateNextRun(pkId, processingErrorMsg);
                             }
 

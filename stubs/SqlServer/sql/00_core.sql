@@ -102,8 +102,9 @@ LANGUAGE sql AS $$
     UPDATE tblschedule s
     SET lastrun = localtimestamp,
         lastresult = spUpdateRecurringTaskNextRun.lastresult,
-        nextrun = s.nextrun + make_interval(mins => s.intervalminutes *
-            (greatest(0, floor(extract(epoch FROM localtimestamp - s.nextrun) / 60 / s.intervalminutes))::integer + 1))
+        nextrun = CASE WHEN s.nextrun > localtimestamp THEN s.nextrun
+                       ELSE s.nextrun + make_interval(mins => s.intervalminutes *
+                           (floor(extract(epoch FROM localtimestamp - s.nextrun) / 60 / s.intervalminutes)::integer + 1)) END
     WHERE s.pkid = spUpdateRecurringTaskNextRun.pkid;
 $$;
 

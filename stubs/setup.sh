@@ -29,7 +29,7 @@ for port in $ports; do
 done
 
 cardinal=/tmp/xstream-cardinal.pid
-[ -f $cardinal ] && kill "$(cat $cardinal)" 2>/dev/null
+[ -f $cardinal ] && kill "$(cat $cardinal)" 2>/dev/null || true
 nohup mono stubs/Cardinal/bin/Debug/net48/CardinalStandIn.exe 8081 /srv/xstream-cardinal < /dev/null > /tmp/xstream-cardinal.log 2>&1 &
 echo $! > $cardinal
 

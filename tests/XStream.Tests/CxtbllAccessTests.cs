@@ -68,6 +68,7 @@ namespace XStream.Tests
         public void RegistryNamesOneServerOrTheHostedInstances()
         {
             string port = db.ConnectionString.Split(',', ';')[1];
+            Dictionary<string, string> settings = ReadRegistry(SettingsKey), instances = ReadRegistry(InstancesKey);
             try
             {
                 WriteRegistry(SettingsKey, new Dictionary<string, string> { { "Provider", "SQLOLEDB" }, { "Server", "127.0.0.1," + port }, { "InitCatalog", "xstream" }, { "User", "xstream" }, { "PW", "xstream" }, { "SYRADEXHosted", "" } });
@@ -90,8 +91,27 @@ namespace XStream.Tests
             {
                 Registry.LocalMachine.DeleteSubKeyTree(SettingsKey, false);
                 Registry.LocalMachine.DeleteSubKeyTree(InstancesKey, false);
+                if (settings != null)
+                {
+                    WriteRegistry(SettingsKey, settings);
+                }
+                if (instances != null)
+                {
+                    WriteRegistry(InstancesKey, instances);
+                }
                 ResetInstances();
                 new CxtbllAccess(db.ConnectionString, db.Instance);
+            }
+        }
+
+        /// <summary>
+        /// The key's values, or null when it doesn't exist, so that a machine set up for runs gets them back.
+        /// </summary>
+        private static Dictionary<string, string> ReadRegistry(string key)
+        {
+            using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(key))
+            {
+                return registryKey?.GetValueNames().ToDictionary(name => name, name => registryKey.GetValue(name).ToString());
             }
         }
 

@@ -173,6 +173,26 @@ namespace XStream.Tests
             Assert.Equal(1, db.Query("SELECT 1 FROM tblqueue WHERE actiontype = 20 AND completed AND success").Rows.Count);
         }
 
+        [Theory]
+        [InlineData("pod@xstream.test", "301.pdf", "%PDF")]
+        [InlineData("FAX 5551234@fax.xstream.test", "301.tif", "II*")]
+        public void StatusAlertAttachesItsReportAsPdfOrForAFaxAsTiff(string emailPod, string attachmentName, string magic)
+        {
+            string reportId = db.Query("INSERT INTO tblcustomreportformat (reportname, layoutinfo) VALUES ('Stop', '<ActiveReportsLayout DocumentName=\"Stop report\" />') RETURNING customreportformatid").Rows[0][0].ToString();
+            db.Execute("DELETE FROM tblmailoutbox; DELETE FROM tblmessageformat; DELETE FROM tblorderroutestops; " +
+                "INSERT INTO tblpostalcodetimezone VALUES ('90210', 'America/Los_Angeles') ON CONFLICT DO NOTHING; " +
+                "INSERT INTO tblorderroutestops (pkid, orderid, name, zip, completedtime, postdate, emailpod) VALUES (301, 301, 'Dock', '90210', '2024-07-01 12:00', '2024-07-01', @p0); " +
+                "INSERT INTO tblmessageformat (emailconfirmationtype, subject, messageformat, returnemailaddress, executesp, executesqltext, reportformatid) VALUES " +
+                "(2, 'Stop departed', 'Report attached', 'from@xstream.test', true, 'SELECT name FROM tblorderroutestops WHERE pkid = 301', @p1)", emailPod, reportId);
+            db.Execute("INSERT INTO tblqueue (actiontype, data) VALUES (20, '{\"entityType\":\"RouteStop\",\"entityId\":\"301\",\"actionType\":\"Departed\"}')");
+
+            new StatusAlertProvider().Process(new object[] { db.Instance });
+
+            DataRow mail = db.Query("SELECT * FROM tblmailoutbox").Rows.Cast<DataRow>().Single();
+            Assert.Equal(attachmentName, mail["attachmentfilename"]);
+            Assert.StartsWith(magic, System.Text.Encoding.ASCII.GetString((byte[])mail["attachment"], 0, magic.Length));
+        }
+
         [Fact]
         public void DueSubscriptionIsMailedAsCsvAndItsScheduleAdvancesOnce()
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.IO;
@@ -121,29 +120,18 @@ namespace XStream.Tests
             return cust;
         }
 
-        private static string Settings(params (string Key, string Value)[] settings)
+        private static string[] Settings(params (string Key, string Value)[] settings)
         {
-            return "<appSettings>" + string.Concat(settings.Where(s => s.Value != null).Select(s =>
-                "<add key=\"" + s.Key + "\" value=\"" + WebUtility.HtmlEncode(s.Value) + "\" />")) + "</appSettings>";
+            return settings.Where(s => s.Value != null).SelectMany(s => new[] { s.Key, s.Value }).ToArray();
         }
 
         /// <summary>
         /// Adds the task with a due schedule and runs the row spGetPendingRecurringExports gives for it
-        /// as the start's batch threads do.
+        /// as the start's batch threads do; the schedule moves on only when the job reports success.
         /// </summary>
-        private void RunTask(int exportType, string configXml)
+        private void RunTask(int exportType, string[] settings)
         {
-            string configType = "B" + Guid.NewGuid().ToString("N").Substring(0, 10);
-            db.Execute("INSERT INTO tblimportexportconfig (configtype, configxml) VALUES (@p0, @p1)", configType, configXml);
-            db.Execute("WITH s AS (INSERT INTO tblschedule (nextrun) VALUES (localtimestamp - interval '1 minute') RETURNING pkid) " +
-                "INSERT INTO tblrecurringtask (taskname, scheduleid, exporttype, configtype) SELECT @p0, pkid, @p1, @p0 FROM s", configType, exportType);
-            DataRow row = new CxtbllAccess().FetchSP("spGetPendingRecurringExports", new List<Parameter>()).Tables[0]
-                .Select("configtype = '" + configType + "'").Single();
-
-            new HostBatchProvider().RunSingleBatch(new object[] { row, db.Instance });
-
-            // The schedule moves on only when the job reports success.
-            Assert.True((DateTime)db.Query("SELECT nextrun FROM tblschedule WHERE pkid = @p0", (int)row["ScheduleID"]).Rows[0][0] > DateTime.Now);
+            Assert.True(RecurringTaskTests.Outcome(db, RecurringTaskTests.RunTask(db, exportType, null, settings)).Item1);
         }
 
         /// <summary>

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
-using System.Security;
 using System.Text;
 using Amazon.S3;
 using LordeVan.XStream.Library;
@@ -55,13 +53,7 @@ namespace XStream.Tests
 
         private static string Xml(IEnumerable<string> pairs)
         {
-            string[] p = pairs.ToArray();
-            StringBuilder xml = new StringBuilder("<appSettings>");
-            for (int i = 0; i < p.Length; i += 2)
-            {
-                xml.AppendFormat("<add key=\"{0}\" value=\"{1}\"/>", p[i], SecurityElement.Escape(p[i + 1]));
-            }
-            return xml.Append("</appSettings>").ToString();
+            return RecurringTaskTests.SettingsXml(pairs.ToArray());
         }
 
         /// <summary>
@@ -70,15 +62,9 @@ namespace XStream.Tests
         /// </summary>
         private string Run(IEnumerable<string> settings)
         {
-            int schedule = (int)db.Query("INSERT INTO tblschedule DEFAULT VALUES RETURNING pkid").Rows[0][0];
-            DataRow row = db.Query("SELECT @p0 AS pkid, 'filemover' AS taskname, @p0 AS scheduleid, 18 AS exporttype, '' AS pluginexporttype, " +
-                                   "'FileMover' AS configtype, @p1 AS configxml", schedule, Xml(settings)).Rows[0];
-
-            new HostBatchProvider().RunSingleBatch(new object[] { row, db.Instance, new PluginErrorEmailController() });
-
-            DataRow result = db.Query("SELECT lastresult, nextrun > localtimestamp AS advanced FROM tblschedule WHERE pkid = @p0", schedule).Rows[0];
-            Assert.Equal(result["lastresult"] is DBNull, (bool)result["advanced"]);
-            return result["lastresult"] as string;
+            Tuple<bool, string> outcome = RecurringTaskTests.Outcome(db, RecurringTaskTests.RunTask(db, (int)ActionTypes.FileMover, null, settings.ToArray()));
+            Assert.Equal(outcome.Item2 == null, outcome.Item1);
+            return outcome.Item2;
         }
 
         private static string[] TreatAs(bool binary)

@@ -24,14 +24,20 @@ namespace XStream.Tests
         internal static string Config(DatabaseFixture db, int? exportType, string pluginExportType, params string[] keyValues)
         {
             string configType = "C" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            db.Execute("INSERT INTO tblimportexportconfig (configtype, configxml, exporttype, pluginexporttype) VALUES (@p0, @p1, @p2, @p3)",
+                configType, SettingsXml(keyValues), exportType, pluginExportType);
+            return configType;
+        }
+
+        /// <summary>The ConfigXML (an appSettings document) holding the given keys and values.</summary>
+        internal static string SettingsXml(params string[] keyValues)
+        {
             string xml = "<appSettings>";
             for (int i = 0; i < keyValues.Length; i += 2)
             {
                 xml += string.Format("<add key=\"{0}\" value=\"{1}\" />", keyValues[i], SecurityElement.Escape(keyValues[i + 1]));
             }
-            db.Execute("INSERT INTO tblimportexportconfig (configtype, configxml, exporttype, pluginexporttype) VALUES (@p0, @p1, @p2, @p3)",
-                configType, xml + "</appSettings>", exportType, pluginExportType);
-            return configType;
+            return xml + "</appSettings>";
         }
 
         /// <summary>Adds a due task, runs its row of spGetPendingRecurringExports as the start does and returns its schedule.</summary>

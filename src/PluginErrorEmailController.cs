@@ -4,7 +4,7 @@ namespace LordeVan.XStream.Library
 
     /// <summary>
     /// Keeps one SimpleErrorEmailManager per plugin key, and that manager holds the rate-limit
-    /// history. The dictionary has no locking.
+    /// history. The dictionary is locked, as the task and queue threads share one controller.
     /// </summary>
     public class PluginErrorEmailController
     {
@@ -15,12 +15,15 @@ namespace LordeVan.XStream.Library
         /// </summary>
         public void RegisterAPlugin(string pluginId, IManagedErrorEmailPlugin plugin)
         {
-            if (!_PluginEmailHandlers.ContainsKey(pluginId))
+            lock (_PluginEmailHandlers)
             {
-                _PluginEmailHandlers.Add(pluginId, new SimpleErrorEmailManager());
-            }
+                if (!_PluginEmailHandlers.ContainsKey(pluginId))
+                {
+                    _PluginEmailHandlers.Add(pluginId, new SimpleErrorEmailManager());
+                }
 
-            _PluginEmailHandlers[pluginId].SetErrorEmailHandler(plugin);
+                _PluginEmailHandlers[pluginId].SetErrorEmailHandler(plugin);
+            }
         }
 
         /// <summary>
@@ -28,13 +31,16 @@ namespace LordeVan.XStream.Library
         /// </summary>
         public bool UnRegisterAPlugin(string pluginId, IManagedErrorEmailPlugin plugin)
         {
-            if (_PluginEmailHandlers.ContainsKey(pluginId))
+            lock (_PluginEmailHandlers)
             {
-                _PluginEmailHandlers[pluginId].RemoveErrorEmailHandler(plugin);                
-                return true;
-            }
+                if (_PluginEmailHandlers.ContainsKey(pluginId))
+                {
+                    _PluginEmailHandlers[pluginId].RemoveErrorEmailHandler(plugin);                
+                    return true;
+                }
 
-            return false;
+                return false;
+            }
         }
 
         /// <summary>
@@ -43,12 +49,15 @@ namespace LordeVan.XStream.Library
         /// </summary>
         public void updateConfig(string pluginId, LordeVan.XStream.Interfaces.IXStreamPluginConfiguration config)
         {
-            if (!_PluginEmailHandlers.ContainsKey(pluginId))
+            lock (_PluginEmailHandlers)
             {
-                _PluginEmailHandlers.Add(pluginId, new SimpleErrorEmailManager());
-            }
+                if (!_PluginEmailHandlers.ContainsKey(pluginId))
+                {
+                    _PluginEmailHandlers.Add(pluginId, new SimpleErrorEmailManager());
+                }
 
-            _PluginEmailHandlers[pluginId].LoadAConfiguration(config);            
+                _PluginEmailHandlers[pluginId].LoadAConfiguration(config);            
+            }
         }
     }
 

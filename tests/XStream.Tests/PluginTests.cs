@@ -186,6 +186,41 @@ namespace XStream.Tests
             Assert.Equal(3, mails().Rows.Count);
         }
 
+        private class EmailingPlugin : IManagedErrorEmailPlugin
+        {
+            public event ErrorEmailEventHandler emailError { add { } remove { } }
+
+            public ConfigurationSettings Configuration
+            {
+                get { return null; }
+            }
+        }
+
+        [Fact]
+        public void PluginsRegisterFromManyThreadsAtOnce()
+        {
+            PluginErrorEmailController controller = new PluginErrorEmailController();
+            int failures = 0;
+            Thread[] threads = Enumerable.Range(0, 16).Select(t => new Thread(() =>
+            {
+                for (int i = 0; i < 3000; i++)
+                {
+                    try
+                    {
+                        controller.RegisterAPlugin(t + "_" + i, new EmailingPlugin());
+                    }
+                    catch (Exception)
+                    {
+                        Interlocked.Increment(ref failures);
+                    }
+                }
+            }) { IsBackground = true }).ToArray();
+            Array.ForEach(threads, t => t.Start());
+
+            Assert.All(threads, t => Assert.True(t.Join(30000)));
+            Assert.Equal(0, failures);
+        }
+
         [PluginExportType("ECHO")]
         public class EchoPlugin : IXStreamWebServicePlugin
         {

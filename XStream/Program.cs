@@ -23,6 +23,9 @@ namespace LordeVan.XStream
 
         private static readonly PluginErrorEmailController controller = new PluginErrorEmailController();
 
+        /// <summary>Set when an instance failed to import this cycle's plugin files, which then stay for the next cycle.</summary>
+        private static volatile bool pluginImportFailed;
+
         public static void Main(string[] args)
         {
             GlobalContext.Properties["LogName"] = "XStream";
@@ -47,20 +50,33 @@ namespace LordeVan.XStream
         public static void RunCycle()
         {
             string[] pluginFiles = PluginHostProvider.GetPluginAssemblyFileNames();
+            pluginImportFailed = false;
             List<Thread> instanceThreads = new List<Thread>();
             foreach (string instance in CxtbllAccess.SQLServerInstances.ToList())
             {
                 instanceThreads.Add(Start("Instance_" + instance, p => RunInstance(instance, pluginFiles), null));
             }
             instanceThreads.ForEach(t => t.Join());
-            PluginHostProvider.DeleteFiles(pluginFiles);
+            if (!pluginImportFailed)
+            {
+                PluginHostProvider.DeleteFiles(pluginFiles);
+            }
             _log.Info("Cycle complete.");
         }
 
         private static void RunInstance(string instance, string[] pluginFiles)
         {
             CxtbllAccess.Instance = instance;
-            PluginHostProvider.ImportPluginsFromFileToDB(pluginFiles);
+            try
+            {
+                PluginHostProvider.ImportPluginsFromFileToDB(pluginFiles);
+            }
+            catch (Exception ex)
+            {
+                // The instance still runs its cycle; the files stay until every instance has them.
+                pluginImportFailed = true;
+                _log.Error(instance + ": the plugin files failed to import and stay in Plugins.", ex);
+            }
 
             object[] instanceOnly = new object[] { instance };
             List<Thread> threads = new List<Thread>();

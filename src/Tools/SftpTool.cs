@@ -106,8 +106,7 @@ namespace LordeVan.XStream.Library.Tools
             if (this.SettingExists(SftpTool.KEY_Port))
             {
                 int port;
-                // The port is 22 only when the setting exists but does not parse; when the key is
-                // absent, Port stays 0.
+                // The port is 22 when the setting does not parse, as when the key is absent.
                 if (int.TryParse(this.Configuration.Settings[SftpTool.KEY_Port], out port))
                 {
                     this.Port = port;
@@ -116,6 +115,10 @@ namespace LordeVan.XStream.Library.Tools
                 {
                     this.Port = 22;
                 }
+            }
+            else
+            {
+                this.Port = 22;
             }
             if (this.SettingExists(SftpTool.KEY_FilenamePattern))
             {
@@ -179,17 +182,18 @@ namespace LordeVan.XStream.Library.Tools
         /// <returns>Error message, if any.</returns>
         public string ExportAll()
         {
-            // This is never set, so the method always returns null; failures can only surface as
-            // exceptions.
+            // Set when the client does not connect; a failed download surfaces as an exception.
             string message = null;
             
             using (LordeVan.Utilities.General.SftpUtility sftpClient = new LordeVan.Utilities.General.SftpUtility(this.HostName, this.Username, this.Password, this.Port, this.ConnectTimeoutMs, this.IdleTimeoutMs))
             {
-                // When the client does not initialize, nothing is downloaded, and the null message
-                // still reports success.
                 if (sftpClient.Initialized)
                 {
                     sftpClient.DownloadFiles(this.RemoteDirectory, this.FilenamePattern, this.LocalDirectory);
+                }
+                else
+                {
+                    message = string.Format("SFTP connect to {0}:{1} failed; nothing was downloaded.", this.HostName, this.Port);
                 }
             }
 

@@ -234,6 +234,28 @@ namespace XStream.Tests
         }
 
         /// <summary>The FileMover API with an s3 and an email exporter, as a plugin would call it.</summary>
+        /// <summary>SftpTool downloads the matching files; without a Port setting it goes to port 22, and a refused login is its result.</summary>
+        [Fact]
+        public void SftpToolDownloadsTheMatchingFilesAndNamesTheServerItCannotReach()
+        {
+            File.WriteAllBytes(Path.Combine(Home, "in", id + ".bin"), Content(true));
+            string local = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fm-tool-" + id)).FullName + "/";
+            SftpTool tool = new SftpTool();
+            foreach (string[] pair in new[] { new[] { "HostName", "127.0.0.1" }, new[] { "Username", "xstream" }, new[] { "Password", "xstream" },
+                                              new[] { "Port", "2222" }, new[] { "FilenamePattern", id + "*" }, new[] { "LocalDirectory", local }, new[] { "RemoteDirectory", "in/" } })
+            {
+                tool.Configuration.Settings[pair[0]] = pair[1];
+            }
+            tool.UpdateSettings();
+            Assert.Null(tool.ExportAll());
+            Assert.Equal(Content(true), File.ReadAllBytes(local + id + ".bin"));
+
+            tool.Configuration.Settings.Remove("Port");
+            tool.Configuration.Settings["Password"] = "wrong";
+            tool.UpdateSettings();
+            Assert.Equal("SFTP connect to 127.0.0.1:22 failed; nothing was downloaded.", tool.ExportAll());
+        }
+
         [Fact]
         public void FileMoverPutsTheFileInTheBucketAndTheMailOutbox()
         {
@@ -248,10 +270,14 @@ namespace XStream.Tests
                     { "filemover_Bucket_type", "s3" }, { "filemover_Bucket_accesskey", "test" }, { "filemover_Bucket_secretkey", "test" },
                     { "filemover_Bucket_bucketname", bucket }, { "filemover_Bucket_filepath", "drop" }, { "filemover_Bucket_origin", "xstream" },
                     { "filemover_Mail_type", "email" }, { "filemover_Mail_toemail", id + "@example.com" }, { "filemover_Mail_subject", "File" },
-                    { "filemover_Mail_body", "Attached" }, { "filemover_Mail_fromemail", "xstream@example.com" }, { "filemover_Mail_fromname", "X Stream" }
+                    { "filemover_Mail_body", "Attached" }, { "filemover_Mail_fromemail", "xstream@example.com" }, { "filemover_Mail_fromname", "X Stream" },
+                    { "filemover_Sftp_type", "sftp" }, { "filemover_Sftp_address", "127.0.0.1" }, { "filemover_Sftp_port", "2222" },
+                    { "filemover_Sftp_username", "xstream" }, { "filemover_Sftp_password", "xstream" }, { "filemover_Sftp_path", "out" }
                 });
 
                 mover.ExportFile("a.bin", new MemoryStream(Content(true)));
+                Assert.Equal(Content(true), File.ReadAllBytes(Path.Combine(Home, "out", "a.bin")));
+                File.Delete(Path.Combine(Home, "out", "a.bin"));
 
                 using (var obj = s3.GetObject(bucket, "drop/a.bin"))
                 using (MemoryStream body = new MemoryStream())

@@ -6,7 +6,7 @@ using LordeVan.Utilities.General;
 namespace LordeVan.XStream.Library.Tools.FileMoverUtility
 {
     /// <summary>
-    /// Uploads each file to an SFTP server as path + file name, over its own session.
+    /// Uploads each file to an SFTP server as path/file name, over its own session.
     /// Settings: address (the host), port (22), username, password, path, timeout (connect ms, 5000),
     /// verboselogging, ForceV3, canoverwrite (false: an existing remote file is an error). The idle
     /// timeout (10000 ms) and KeepSessionLog are set as members only.
@@ -46,7 +46,8 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             using (SftpUtility sftp = new SftpUtility(this.host, this.user, this.password, this.port, this.connectTimeout,
                                                       this.idleTimeout, this.KeepSessionLog, this.VerboseLogging, this.ForceV3))
             {
-                sftp.UploadFile(data, (this.path ?? "") + filename, this.canOverwrite);
+                string folder = string.IsNullOrEmpty(this.path) || this.path.EndsWith("/") ? this.path ?? "" : this.path + "/";
+                sftp.UploadFile(data, folder + filename, this.canOverwrite);
             }
         }
 

@@ -13,18 +13,12 @@ namespace PushSharp.Apple
     public class ApplePushChannelSettings
     {
         /// <summary>
-        /// Loads the PKCS#12 certificate (a wrong password throws); unless disableCertificateCheck,
-        /// it must be Apple's push certificate for the chosen environment.
+        /// Loads the PKCS#12 certificate (a wrong password throws).
         /// </summary>
         public ApplePushChannelSettings(bool production, byte[] certificateData, string certificateFilePwd, bool disableCertificateCheck)
         {
             Certificate = new X509Certificate2(certificateData, certificateFilePwd);
             Host = production ? "gateway.push.apple.com" : "gateway.sandbox.push.apple.com";
-            string expected = production ? "Apple Production IOS Push Services" : "Apple Development IOS Push Services";
-            if (!disableCertificateCheck && !Certificate.Subject.Contains(expected))
-            {
-                throw new ArgumentException("The certificate is not an " + expected + " certificate.");
-            }
         }
 
         public X509Certificate2 Certificate { get; private set; }

@@ -24,21 +24,21 @@ namespace LordeVan.XStream.Stubs.SqlServer
     }
 
     /// <summary>
-    /// One PostgreSQL connection behind one TDS session. Each request runs in a transaction of its
-    /// own (or under a savepoint inside the client's transaction), so an error leaves the
-    /// connection usable.
+    /// One PostgreSQL connection behind one TDS session, opened as the login's user. Each request
+    /// runs in a transaction of its own, so an error leaves the connection usable.
     /// </summary>
     public class PgBridge : IDisposable
     {
         private static readonly ConcurrentDictionary<string, ProcInfo> _procs = new ConcurrentDictionary<string, ProcInfo>();
         private readonly NpgsqlConnection _conn;
         private readonly string _database;
-        private NpgsqlTransaction _userTx;
 
-        public PgBridge(string pgConn, string database)
+        /// <summary>Opens the database as <paramref name="user"/>; PostgreSQL checks the password.</summary>
+        public PgBridge(string pgConn, string database, string user, string password)
         {
             _database = database;
-            _conn = new NpgsqlConnection(ConnectionString(pgConn, database));
+            NpgsqlConnectionStringBuilder b = new NpgsqlConnectionStringBuilder(ConnectionString(pgConn, database)) { Username = user, Password = password };
+            _conn = new NpgsqlConnection(b.ConnectionString);
             _conn.Open();
         }
 
@@ -89,20 +89,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
                 return pg.MessageText + (string.IsNullOrEmpty(pg.Detail) ? "" : " (" + pg.Detail + ")");
             }
             return ex.Message;
-        }
-
-        public void Begin() => _userTx = _conn.BeginTransaction();
-
-        public void Commit()
-        {
-            _userTx?.Commit();
-            _userTx = null;
-        }
-
-        public void Rollback()
-        {
-            _userTx?.Rollback();
-            _userTx = null;
         }
 
         /// <summary>
@@ -158,7 +144,7 @@ namespace LordeVan.XStream.Stubs.SqlServer
             {
                 return InTransactionOnce(work);
             }
-            catch (Exception) when (_userTx == null && _conn.State != System.Data.ConnectionState.Open)
+            catch (Exception) when (_conn.State != System.Data.ConnectionState.Open)
             {
                 return InTransactionOnce(work);
             }
@@ -170,38 +156,19 @@ namespace LordeVan.XStream.Stubs.SqlServer
             {
                 _conn.Close();
                 _conn.Open();
-                _userTx = null;
             }
-            NpgsqlTransaction own = _userTx == null ? _conn.BeginTransaction() : null;
-            if (own == null)
-            {
-                _userTx.Save("standin_request");
-            }
+            NpgsqlTransaction own = _conn.BeginTransaction();
             try
             {
                 List<ResultSet> result = work();
-                if (own != null)
-                {
-                    own.Commit();
-                }
-                else
-                {
-                    _userTx.Release("standin_request");
-                }
+                own.Commit();
                 return result;
             }
             catch (Exception)
             {
                 if (_conn.State == System.Data.ConnectionState.Open)
                 {
-                    if (own != null)
-                    {
-                        own.Rollback();
-                    }
-                    else
-                    {
-                        _userTx.Rollback("standin_request");
-                    }
+                    own.Rollback();
                 }
                 throw;
             }
@@ -380,7 +347,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
                 case "timestamptz":
                 case "date": return ColumnKind.DateTime;
                 case "bytea": return ColumnKind.Binary;
-                case "uuid": return ColumnKind.Guid;
                 default: return ColumnKind.String;
             }
         }

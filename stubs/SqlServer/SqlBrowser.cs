@@ -10,8 +10,7 @@ using System.Threading;
 namespace LordeVan.XStream.Stubs.SqlServer
 {
     /// <summary>
-    /// Answers CLNT_UCAST_INST (0x04 + instance name) with the instance's TCP port, and
-    /// CLNT_BCAST_EX/CLNT_UCAST_EX (0x02/0x03) with every instance, on 127.0.0.1.
+    /// Answers CLNT_UCAST_INST (0x04 + instance name) with the instance's TCP port, on 127.0.0.1.
     /// </summary>
     public class SqlBrowser : IDisposable
     {
@@ -52,10 +51,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
                     string name = Encoding.ASCII.GetString(request, 1, request.Length - 1).TrimEnd('\0');
                     answer = _instances.Where(i => i.Key.Equals(name, StringComparison.OrdinalIgnoreCase));
                     _log.InfoFormat("BROWSER instance {0} -> {1}", name, answer.Any() ? answer.First().Value.ToString() : "unknown");
-                }
-                else if (request[0] == 0x02 || request[0] == 0x03)
-                {
-                    answer = _instances;
                 }
                 else
                 {

@@ -87,8 +87,8 @@ namespace LordeVan.XStream.Stubs.SqlServer
     }
 
     /// <summary>
-    /// One client connection: PRELOGIN, LOGIN7, then SQL_BATCH, RPC, transaction-manager and
-    /// ATTENTION messages until the client closes.
+    /// One client connection: PRELOGIN, LOGIN7, then SQL_BATCH, RPC and ATTENTION messages until
+    /// the client closes.
     /// </summary>
     public class TdsSession
     {
@@ -101,7 +101,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
         private readonly int _port;
         private int _packetSize = 4096;
         private PgBridge _bridge;
-        private long _txId;
 
         public TdsSession(TcpClient client, string pgConn, string database, int port)
         {
@@ -127,7 +126,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
                         case 0x10: Login(msg); break;
                         case 0x01: Batch(msg); break;
                         case 0x03: Rpc(msg); break;
-                        case 0x0E: TransactionManager(msg); break;
                         case 0x06: Attention(); break;
                         default:
                             throw new InvalidDataException(string.Format("unexpected TDS message type 0x{0:X2}", type));
@@ -238,14 +236,16 @@ namespace LordeVan.XStream.Stubs.SqlServer
 
         private void Login(byte[] msg)
         {
-            TdsReader r = new TdsReader(msg);
             int requested = BitConverter.ToInt32(msg, 8);
             string user = Field(msg, 40);
             string catalog = Field(msg, 68);
+            // LOGIN7 scrambles each password byte: nibbles swapped, then XOR 0xA5.
+            byte[] password = msg.Skip(BitConverter.ToUInt16(msg, 44)).Take(BitConverter.ToUInt16(msg, 46) * 2)
+                .Select(b => (byte)((b ^ 0xA5) << 4 | (b ^ 0xA5) >> 4)).ToArray();
             TdsWriter w = new TdsWriter();
             try
             {
-                _bridge = new PgBridge(_pgConn, _database);
+                _bridge = new PgBridge(_pgConn, _database, user, Encoding.Unicode.GetString(password));
                 _log.InfoFormat("[{0}:{1}] LOGIN user={2} catalog={3}", _database, _port, user, catalog);
                 w.EnvChange(1, string.IsNullOrEmpty(catalog) ? _database : catalog, "master");
                 w.EnvChange(7, TdsWriter.Collation, new byte[0]);
@@ -350,46 +350,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
                 w = new TdsWriter();
                 w.Error(50000, message, "");
                 w.Done(isRpc ? (byte)0xFE : (byte)0xFD, TdsWriter.DoneError, 0);
-            }
-            Send(w.ToArray());
-        }
-
-        /// <summary>TM_BEGIN_XACT (5), TM_COMMIT_XACT (7), TM_ROLLBACK_XACT (8).</summary>
-        private void TransactionManager(byte[] msg)
-        {
-            TdsReader r = new TdsReader(msg);
-            r.SkipAllHeaders();
-            ushort request = r.U16();
-            TdsWriter w = new TdsWriter();
-            byte[] descriptor = BitConverter.GetBytes(_txId);
-            try
-            {
-                switch (request)
-                {
-                    case 5:
-                        _bridge.Begin();
-                        descriptor = BitConverter.GetBytes(++_txId);
-                        w.EnvChange(8, descriptor, new byte[0]);
-                        break;
-                    case 7:
-                        _bridge.Commit();
-                        w.EnvChange(9, new byte[0], descriptor);
-                        break;
-                    case 8:
-                        _bridge.Rollback();
-                        w.EnvChange(10, new byte[0], descriptor);
-                        break;
-                    default:
-                        throw new NotSupportedException("transaction request " + request + " is not supported by the stand-in.");
-                }
-                w.Done(0xFD, 0, 0);
-                _log.InfoFormat("[{0}:{1}] TRANSACTION {2}", _database, _port, request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK");
-            }
-            catch (Exception ex)
-            {
-                w = new TdsWriter();
-                w.Error(50000, PgBridge.Message(ex), "");
-                w.Done(0xFD, TdsWriter.DoneError, 0);
             }
             Send(w.ToArray());
         }

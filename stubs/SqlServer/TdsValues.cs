@@ -22,8 +22,7 @@ namespace LordeVan.XStream.Stubs.SqlServer
         Single,     // FLTN(4)      -> Single
         String,     // NVARCHAR(4000), or NVARCHAR(MAX) as PLP when a value is longer
         DateTime,   // DATETIMN(8)  -> DateTime
-        Binary,     // VARBINARY(8000), or VARBINARY(MAX) as PLP when a value is longer
-        Guid        // UNIQUEIDENTIFIER -> Guid
+        Binary      // VARBINARY(8000), or VARBINARY(MAX) as PLP when a value is longer
     }
 
     /// <summary>
@@ -81,7 +80,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
 
         public string Ucs2(int chars) => Encoding.Unicode.GetString(Bytes(chars * 2));
         public string BVarChar() => Ucs2(U8());
-        public string UsVarChar() => Ucs2(U16());
 
         /// <summary>Skips the ALL_HEADERS block that starts SQL_BATCH and RPC requests.</summary>
         public void SkipAllHeaders()
@@ -121,14 +119,13 @@ namespace LordeVan.XStream.Stubs.SqlServer
                 case 0x6D:
                 case 0x6E:
                 case 0x6F:
-                case 0x24:
                 {
                     byte max = U8();
                     pg = type == 0x26 ? (max == 8 ? NpgsqlDbType.Bigint : max == 2 || max == 1 ? NpgsqlDbType.Smallint : NpgsqlDbType.Integer)
                         : type == 0x68 ? NpgsqlDbType.Boolean
                         : type == 0x6D ? (max == 4 ? NpgsqlDbType.Real : NpgsqlDbType.Double)
                         : type == 0x6E ? NpgsqlDbType.Numeric
-                        : type == 0x6F ? NpgsqlDbType.Timestamp : NpgsqlDbType.Uuid;
+                        : NpgsqlDbType.Timestamp;
                     byte len = U8();
                     return len == 0 ? DBNull.Value : FixedValue(type, len);
                 }
@@ -275,7 +272,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
                 case 0x26: return len == 1 ? (short)U8() : len == 2 ? (short)U16() : len == 4 ? (object)I32() : (long)U64();
                 case 0x68: return U8() != 0;
                 case 0x6D: return len == 4 ? (object)BitConverter.ToSingle(Bytes(4), 0) : BitConverter.ToDouble(Bytes(8), 0);
-                case 0x24: return new Guid(Bytes(16));
                 case 0x6E:
                 case 0x3C:
                 case 0x7A:
@@ -430,7 +426,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
                 case ColumnKind.Double: U8(0x6D); U8(8); break;
                 case ColumnKind.Single: U8(0x6D); U8(4); break;
                 case ColumnKind.DateTime: U8(0x6F); U8(8); break;
-                case ColumnKind.Guid: U8(0x24); U8(16); break;
                 case ColumnKind.Decimal: U8(0x6C); U8(17); U8(38); U8(scale); break;
                 case ColumnKind.String: U8(0xE7); U16(isLong ? 0xFFFF : 8000); Raw(Collation); break;
                 case ColumnKind.Binary: U8(0xA5); U16(isLong ? 0xFFFF : 8000); break;
@@ -473,7 +468,6 @@ namespace LordeVan.XStream.Stubs.SqlServer
                 case ColumnKind.Boolean: U8(1); U8((byte)((bool)v ? 1 : 0)); break;
                 case ColumnKind.Double: U8(8); Raw(BitConverter.GetBytes(Convert.ToDouble(v))); break;
                 case ColumnKind.Single: U8(4); Raw(BitConverter.GetBytes(Convert.ToSingle(v))); break;
-                case ColumnKind.Guid: U8(16); Raw(((Guid)v).ToByteArray()); break;
                 case ColumnKind.DateTime:
                 {
                     DateTime dt = (DateTime)v;

@@ -185,7 +185,10 @@ namespace LordeVan.Utilities.General
             }
         }
 
-        private static string CombineRemote(string directory, string name)
+        /// <summary>
+        /// The remote path of name in directory, joined with one "/"; name alone when there is no directory.
+        /// </summary>
+        public static string CombineRemote(string directory, string name)
         {
             return string.IsNullOrEmpty(directory) ? name : directory.TrimEnd('/') + "/" + name;
         }

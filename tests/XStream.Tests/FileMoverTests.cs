@@ -233,7 +233,6 @@ namespace XStream.Tests
             Assert.Equal(replaced ? 0 : 1, db.Query("SELECT 1 FROM tblmailoutbox WHERE toemail = @p0", id + "@example.com").Rows.Count);
         }
 
-        /// <summary>The FileMover API with an s3 and an email exporter, as a plugin would call it.</summary>
         /// <summary>SftpTool downloads the matching files; without a Port setting it goes to port 22, and a refused login is its result.</summary>
         [Fact]
         public void SftpToolDownloadsTheMatchingFilesAndNamesTheServerItCannotReach()
@@ -256,6 +255,7 @@ namespace XStream.Tests
             Assert.Equal("SFTP connect to 127.0.0.1:22 failed; nothing was downloaded.", tool.ExportAll());
         }
 
+        /// <summary>The FileMover API with an s3, an email and an sftp exporter, as a plugin would call it.</summary>
         [Fact]
         public void FileMoverPutsTheFileInTheBucketAndTheMailOutbox()
         {

@@ -46,8 +46,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             using (SftpUtility sftp = new SftpUtility(this.host, this.user, this.password, this.port, this.connectTimeout,
                                                       this.idleTimeout, this.KeepSessionLog, this.VerboseLogging, this.ForceV3))
             {
-                string folder = string.IsNullOrEmpty(this.path) || this.path.EndsWith("/") ? this.path ?? "" : this.path + "/";
-                sftp.UploadFile(data, folder + filename, this.canOverwrite);
+                sftp.UploadFile(data, SftpUtility.CombineRemote(this.path, filename), this.canOverwrite);
             }
         }
 

@@ -49,14 +49,14 @@ namespace LordeVan.XStream.Library
         }
 
         /// <summary>
-        /// Uses EncryptKeyFileName. The true and false arguments are the library's armor and
+        /// Uses EncryptKeyFileName. The two true arguments are the library's armor and
         /// integrity-check flags, in that order.
         /// </summary>
         public void EncryptFile(string dataFileName, string outputFileName)
         {
             FileInfo fi = new FileInfo(strEncryptKeyFileName);
             PGPLib objLib = new PGPLib();
-            objLib.EncryptFile(dataFileName, fi.ToString(), outputFileName, true, false);
+            objLib.EncryptFile(dataFileName, fi.ToString(), outputFileName, true, true);
         }
         #endregion
     }

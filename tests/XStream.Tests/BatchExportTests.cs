@@ -146,6 +146,11 @@ namespace XStream.Tests
                 return file;
             }
             Assert.EndsWith(".pgp", name);
+            using (Stream encrypted = File.OpenRead(file))
+            {
+                // The message carries a modification detection code.
+                Assert.True(((PgpEncryptedDataList)new PgpObjectFactory(PgpUtilities.GetDecoderStream(encrypted)).NextPgpObject())[0].IsIntegrityProtected());
+            }
             new EncryptDecryptUtiity().Decrypt(file, Path.Combine(keys, "sec.asc"), "secret", file + ".clear");
             return file + ".clear";
         }

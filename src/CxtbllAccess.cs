@@ -171,7 +171,14 @@ namespace LordeVan.XStream.Library
             if (strParams.Length > 0)
             {
                 if (strParams.Length > 1)
+                {
                     strCmd = strParams[0] + " " + strParams[1];  // add parameters to CmdText
+
+                    for (int index = 2; index < strParams.Length; index++)
+                    {
+                        strCmd += " , " + strParams[index];
+                    }
+                }
                 else
                     strCmd = strParams[0];
             }

@@ -62,6 +62,8 @@ namespace XStream.Tests
             DataTable table = new CxtbllAccess().FetchGenericDataTableSP(new[] { "spGetImportExportConfig", "'GENERIC'" });
 
             Assert.Equal("<appSettings />", table.Rows[0]["ConfigXML"]);
+            // Every argument after the first reaches the procedure too.
+            Assert.Single(new CxtbllAccess().FetchGenericDataSetSP(new[] { "spCheckSPParamExist", "'spGetVelveTiaData'", "'@Event'" }).Tables[0].Rows);
         }
 
         [Fact]

@@ -856,7 +856,7 @@ namespace LordeVan.XStream.Library
                 string db = new SqlCommand("SELECT dbversion FROM tblprofile", objCxn).ExecuteScalar().ToString();
                 _log.Info(string.Format("Database syradexData found with version {0}.", db));
             }
-            catch (SqlException ex2)
+            catch (Exception ex2)
             {
                 _log.Error("The SYRADEX database is damaged.", ex2);
                 return false;
@@ -985,7 +985,7 @@ namespace LordeVan.XStream.Library
 
                 
             }
-            if (!ValidConnectionString(strConnStr))
+            if (strConnStr == null || !ValidConnectionString(strConnStr))
             {
                 strConnStr = null;
             }

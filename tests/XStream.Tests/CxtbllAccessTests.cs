@@ -79,6 +79,22 @@ namespace XStream.Tests
                 CxtbllAccess.Instance = CxtbllAccess.SQLServerInstances[0];
                 Assert.Single(new CxtbllAccess().FetchSP("spGetServerTime").Tables[0].Rows);
 
+                // No instance when the registry lacks the catalog, or the profile table its row.
+                WriteRegistry(SettingsKey, new Dictionary<string, string> { { "InitCatalog", "" } });
+                ResetInstances();
+                Assert.Empty(CxtbllAccess.SQLServerInstances);
+                WriteRegistry(SettingsKey, new Dictionary<string, string> { { "InitCatalog", "xstream" } });
+                db.Execute("CREATE TABLE tblprofile_kept AS SELECT * FROM tblprofile; DELETE FROM tblprofile");
+                try
+                {
+                    ResetInstances();
+                    Assert.Empty(CxtbllAccess.SQLServerInstances);
+                }
+                finally
+                {
+                    db.Execute("INSERT INTO tblprofile SELECT * FROM tblprofile_kept; DROP TABLE tblprofile_kept");
+                }
+
                 WriteRegistry(SettingsKey, new Dictionary<string, string> { { "Server", "127.0.0.1" }, { "SYRADEXHosted", "1" } });
                 WriteRegistry(InstancesKey, new Dictionary<string, string> { { "INSTA", "MSSQL.1" }, { "INSTB", "MSSQL.2" } });
                 ResetInstances();

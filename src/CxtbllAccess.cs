@@ -889,21 +889,22 @@ namespace LordeVan.XStream.Library
 
             _log.Info(string.Format("Checking {0}.", strRegKey));
 
-            HKLM_SYRADEX = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(strRegKey);
+            HKLM_SYRADEX = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strRegKey);
 
            
             try
             {
+                if (HKLM_SYRADEX == null || (string)HKLM_SYRADEX.GetValue("Provider", "Does Not Exist") == "Does Not Exist")
+                {
+                    HKLM_SYRADEX?.Dispose();
+                    strRegKey = "SOFTWARE\\Wow6432Node\\QuavoTec";
+                    HKLM_SYRADEX = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strRegKey);
+
+                    _log.Info(string.Format("SYRADEX keys not found, checking {0}.", strRegKey));
+                }
+
                 if (HKLM_SYRADEX != null)
                 {
-                        if ((string)HKLM_SYRADEX.GetValue("Provider", "Does Not Exist") == "Does Not Exist")
-                        {
-                            strRegKey = "SOFTWARE\\Wow6432Node\\QuavoTec";
-                            HKLM_SYRADEX = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(strRegKey);
-
-                            _log.Info(string.Format("SYRADEX keys not found, checking {0}.", strRegKey));
-                        }
-                    
                         Provider = ((string)HKLM_SYRADEX.GetValue("Provider") ?? "").Trim();
                         Server = ((string)HKLM_SYRADEX.GetValue("Server") ?? "").Trim();
                         Catalog = ((string)HKLM_SYRADEX.GetValue("InitCatalog") ?? "").Trim();

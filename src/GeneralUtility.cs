@@ -38,13 +38,13 @@ namespace LordeVan.XStream.Library
              
             // Changes the current directory for the whole process, not only this call.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            XmlDocument xml = new XmlDocument();
+            // Malformed XML throws here, before the old file is deleted, so a bad payload leaves
+            // the custom settings as they were.
+            xml.LoadXml(strConfigXml);
+
             if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config")))
                     File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config"));
-
-            XmlDocument xml = new XmlDocument();
-            // Malformed XML throws here, after any old file has been deleted, so a bad payload
-            // leaves no custom settings file behind.
-            xml.LoadXml(strConfigXml);
             xml.Save(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config"));
             // Without this refresh ConfigurationManager keeps serving its cached appSettings.
             ConfigurationManager.RefreshSection("appSettings");            

@@ -40,9 +40,9 @@ namespace XStream.Tests
             Environment.CurrentDirectory = elsewhere;
             try
             {
-                // A bad payload leaves no stale file in force.
+                // A bad payload leaves the file as it was.
                 Assert.ThrowsAny<XmlException>(() => GeneralUtility.LoadCustomAppSettings("<appSettings>"));
-                Assert.False(File.Exists(file));
+                Assert.Contains("Stale", File.ReadAllText(file));
 
                 GeneralUtility.LoadCustomAppSettings("<appSettings><add key=\"Fresh\" value=\"2\" /></appSettings>");
                 Assert.Contains("Fresh", File.ReadAllText(file));

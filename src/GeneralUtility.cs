@@ -102,10 +102,8 @@ namespace LordeVan.XStream.Library
                     long tiemZoneOffset = long.Parse(dtbl.Rows[0]["Offset"].ToString());
                     bool DayLightTimeOffsetState = bool.Parse(dtbl.Rows[0]["DaylightTimeObserved"].ToString());
                 }
-                // Only the Hours and Minutes components are applied, so seconds and whole days in
-                // the offset are dropped. For example, +1.02:03:30 shifts by just 2 h 3 min.
-                dtNow = DateTime.Now.AddHours(CxtbllAccess.TimeOffSets[CxtbllAccess.Instance].Hours);
-                dtNow = dtNow.AddMinutes(CxtbllAccess.TimeOffSets[CxtbllAccess.Instance].Minutes);
+                // The whole offset is applied, days and seconds included.
+                dtNow = DateTime.Now.Add(CxtbllAccess.TimeOffSets[CxtbllAccess.Instance]);
 
 
             }

@@ -46,7 +46,7 @@ namespace LordeVan.XStream.Library
         /// </summary>
         private TimeSpan TimeInterval { get; set; }
 
-        private Dictionary<DateTime, int> ErrorHistory = new Dictionary<DateTime, int>();
+        private List<KeyValuePair<DateTime, int>> ErrorHistory = new List<KeyValuePair<DateTime, int>>();
         private bool hasMissingConfigurationValues = false;
 
         public void SetErrorEmailHandler(IManagedErrorEmailPlugin plugin)
@@ -165,7 +165,7 @@ namespace LordeVan.XStream.Library
             // Drops entries older than TimeInterval. For example, with a 300-second interval, an
             // entry logged at 10:00:00 counts until 10:05:00.
             ErrorHistory = ErrorHistory.Where(a => a.Key.Add(TimeInterval) > dtmToday)
-                .ToDictionary(kv => kv.Key, kv => kv.Value);
+                .ToList();
 
             // History stores a hash of the exception type name, so two types with the same hash
             // share one limit.
@@ -173,8 +173,8 @@ namespace LordeVan.XStream.Library
 
             if (ErrorHistory.Count(a => a.Value == hashCodeToCheck) < MaxNumberOfEmailsInTimeInterval)
             {
-                // Keys are timestamps, so two errors in the same DateTime tick make Add throw.
-                ErrorHistory.Add(DateTime.Now, hashCodeToCheck);
+                // A list, so two errors in the same DateTime tick are both kept.
+                ErrorHistory.Add(new KeyValuePair<DateTime, int>(DateTime.Now, hashCodeToCheck));
                 return true;
             }
 

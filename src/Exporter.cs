@@ -50,8 +50,10 @@ namespace LordeVan.XStream.Library
                         ));
 
                     CxtbllAccess.Instance = sInstance[0].ToString();
-                    log4net.NDC.Push(CxtbllAccess.Instance);
-                    ExportData(sInstance[1].ToString(), em);
+                    using (log4net.NDC.Push(CxtbllAccess.Instance))
+                    {
+                        ExportData(sInstance[1].ToString(), em);
+                    }
                 }
                 else
                 {

@@ -49,6 +49,7 @@ namespace LordeVan.XStream.Library
         /// </summary>
         public void RunSingleBatch(object parameters)
         {
+            IDisposable logContext = null;
             try
             {
 
@@ -59,9 +60,9 @@ namespace LordeVan.XStream.Library
                     string instance = (string)(objParams[1]);
 
                    
-                    // Pushes the previous instance onto the logging context before switching, so
-                    // log lines carry the instance.
-                    log4net.NDC.Push(CxtbllAccess.Instance); //push our instance on.
+                    // Pushes the instance onto the logging context, so log lines carry it; the
+                    // finally pops it and any push after it.
+                    logContext = log4net.NDC.Push(instance); //push our instance on.
                     CxtbllAccess.Instance = instance; 
                     // Each thread gets a log name built from the task's second column and the
                     // thread name. Configure() is then re-run so the appenders pick up this
@@ -87,6 +88,10 @@ namespace LordeVan.XStream.Library
             catch (Exception ex)
             {
                 _log.Error("Unhandled exception in RunSingleBatch.RunSingleBatch()", ex);
+            }
+            finally
+            {
+                logContext?.Dispose();
             }
         }
 

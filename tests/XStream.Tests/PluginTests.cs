@@ -47,10 +47,13 @@ namespace XStream.Tests
         /// <summary>Runs the queue export for the configuration on a named thread, as the start does.</summary>
         private void Export(string configType, PluginErrorEmailController controller)
         {
-            Thread thread = new Thread(() => new Exporter().ExportData(new object[] { db.Instance, configType, controller }));
+            int depth = -1;
+            Thread thread = new Thread(() => { new Exporter().ExportData(new object[] { db.Instance, configType, controller }); depth = log4net.NDC.Depth; });
             thread.Name = db.Instance + "_Export";
             thread.Start();
             thread.Join();
+            // The export leaves no log context behind on its thread.
+            Assert.Equal(0, depth);
         }
 
         private DataRow Entry(int queueId)
@@ -112,6 +115,7 @@ namespace XStream.Tests
         {
             ImportExample();
             string output = TempFile();
+            int depth = log4net.NDC.Depth;
 
             int schedule = outputFileGiven
                 ? RecurringTaskTests.RunTask(db, 12, "EXAMPLEBATCH", "OutputFile", output)
@@ -120,6 +124,7 @@ namespace XStream.Tests
             Tuple<bool, string> outcome = RecurringTaskTests.Outcome(db, schedule);
             Assert.Equal(outputFileGiven, outcome.Item1);
             Assert.Equal(outputFileGiven ? null : "Required setting missing: OutputFile", outcome.Item2);
+            Assert.Equal(depth, log4net.NDC.Depth);
             Assert.Equal(outputFileGiven, File.Exists(output) && File.ReadAllText(output).StartsWith("EXAMPLEBATCH "));
             File.Delete(output);
         }

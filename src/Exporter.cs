@@ -545,7 +545,7 @@ namespace LordeVan.XStream.Library
             }
             catch (Exception ex)
             {
-                _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Error: {ex.Message}");
+                _log.Error($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Error: {ex.Message}", ex);
             }
             _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Exit");
         }

@@ -470,6 +470,7 @@ namespace LordeVan.XStream.Library
                DataRow row = dataTable.Rows[0];
                if (!row.IsNull("AssemblyBinary"))
                {
+                  AppDomain domain = null;
                   try
                   {
                      byte[] binary = (byte[])row["AssemblyBinary"];
@@ -479,14 +480,12 @@ namespace LordeVan.XStream.Library
                      // Validation runs in a throwaway domain so that inspecting the bytes does not
                      // leave that assembly loaded here. The ReferenceLoader assembly must be
                      // resolvable from ApplicationBase.
-                     AppDomain domain = AppDomain.CreateDomain(Guid.NewGuid().ToString(), null, appDomainSetup);
+                     domain = AppDomain.CreateDomain(Guid.NewGuid().ToString(), null, appDomainSetup);
                      var proxy = (ReferenceLoader)domain.CreateInstanceAndUnwrap(
                                           typeof(ReferenceLoader).Assembly.FullName,
                                           typeof(ReferenceLoader).FullName);
                      bool verlfiedValid = proxy.isPluginValid(binary, pluginID);
-                     // If validation throws, Unload is skipped and the domain stays alive; the
-                     // empty finally does no cleanup.
-                     AppDomain.Unload(domain);
+                     // The finally unloads the domain, also when validation throws.
                      if (verlfiedValid)
                      {
                         // The assembly is loaded into the current domain only after validation
@@ -499,6 +498,8 @@ namespace LordeVan.XStream.Library
                   }
                   finally
                   {
+                     if (domain != null)
+                        AppDomain.Unload(domain);
                   }
                }
             }

@@ -44,7 +44,8 @@ namespace LordeVan.XStream.Library.Logging
         {
             // Each call records on its own new thread and returns at once. Start and end for the
             // same id can therefore be applied out of order, and an end that runs first only logs
-            // an error.
+            // an error. The time is taken at the call, not when the thread runs.
+            DateTime startTime = DateTime.Now;
             var t = new System.Threading.Thread(() =>
             {
                 lock (_activityListLockObj)
@@ -55,12 +56,12 @@ namespace LordeVan.XStream.Library.Logging
                         var activity = _activityEntries.FirstOrDefault(x => x.ActivityId.Equals(activityId));
                         if (activity == null)
                         {
-                            activity = new ActivityLoggerEntry(activityId) { LastStartTime = DateTime.Now, TimesStarted = 1 };
+                            activity = new ActivityLoggerEntry(activityId) { LastStartTime = startTime, TimesStarted = 1 };
                             _activityEntries.Add(activity);
                         }
                         else
                         {                            
-                            activity.LastStartTime = DateTime.Now;
+                            activity.LastStartTime = startTime;
                             activity.TimesStarted++;
                         }
                     }
@@ -74,6 +75,7 @@ namespace LordeVan.XStream.Library.Logging
 
         public void RecordActivityEnd(string activityId)
         {
+            DateTime endTime = DateTime.Now;
             var t = new System.Threading.Thread(() =>
             {
                 lock (_activityListLockObj)
@@ -86,7 +88,7 @@ namespace LordeVan.XStream.Library.Logging
                             // Duration is measured from the latest start of this id. When runs of
                             // the same id overlap, the earlier run's duration is measured from the
                             // later start.
-                            int duration = (int)DateTime.Now.Subtract(activity.LastStartTime).TotalMilliseconds;
+                            int duration = (int)endTime.Subtract(activity.LastStartTime).TotalMilliseconds;
                             int memoryUsage = DiagnosticUtility.GetTrueMemoryForProcess(System.Diagnostics.Process.GetCurrentProcess());
 
                             #region UnhealthyStatus
@@ -181,8 +183,9 @@ namespace LordeVan.XStream.Library.Logging
         /// </summary>
         public string OutputActivities()
         {
-            // This emptiness check runs before the lock is taken.
-            if (_activityEntries != null && _activityEntries.Any())
+            // This emptiness check runs before the lock is taken, so it reads Count rather than
+            // enumerating a list that a recording thread may be adding to.
+            if (_activityEntries != null && _activityEntries.Count > 0)
             {
                 lock (_activityListLockObj)
                 {

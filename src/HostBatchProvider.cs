@@ -20,8 +20,7 @@ namespace LordeVan.XStream.Library
         /// <returns>Pending batches</returns>
         public DataTable GetPendingBatches(string instance)
         {
-            // Instance is static shared state, so setting it here also affects every other caller
-            // in the process.
+            // Instance is kept per thread, so this sets it for the calling thread only.
             CxtbllAccess.Instance = instance;
             return GetPendingBatches();
         }

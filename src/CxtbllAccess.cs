@@ -735,20 +735,20 @@ namespace LordeVan.XStream.Library
             return builder.ToString();
         }
 
-        public static Dictionary<string, DateTime> TimeOffsetsLastRun
+        public static ConcurrentDictionary<string, DateTime> TimeOffsetsLastRun
         {
             get { return timeOffsetsLastRun; }
         }
 
-        public static Dictionary<string, TimeSpan> TimeOffSets
+        public static ConcurrentDictionary<string, TimeSpan> TimeOffSets
         {
             get { return timeOffsets; }
         }
 
         private static Dictionary<string, string> dConnectionStrings = new Dictionary<string, string>();
         private static List<string> lstSQLServerInstances = null;
-        private static Dictionary<string, DateTime> timeOffsetsLastRun = new Dictionary<string, DateTime>();
-        private static Dictionary<string, TimeSpan> timeOffsets = new Dictionary<string, TimeSpan>();
+        private static ConcurrentDictionary<string, DateTime> timeOffsetsLastRun = new ConcurrentDictionary<string, DateTime>();
+        private static ConcurrentDictionary<string, TimeSpan> timeOffsets = new ConcurrentDictionary<string, TimeSpan>();
 
         public static List<string> SQLServerInstances
         {

@@ -171,7 +171,14 @@ namespace LordeVan.XStream.Library
             if (strParams.Length > 0)
             {
                 if (strParams.Length > 1)
+                {
                     strCmd = strParams[0] + " " + strParams[1];  // add parameters to CmdText
+
+                    for (int index = 2; index < strParams.Length; index++)
+                    {
+                        strCmd += " , " + strParams[index];
+                    }
+                }
                 else
                     strCmd = strParams[0];
             }
@@ -728,20 +735,20 @@ namespace LordeVan.XStream.Library
             return builder.ToString();
         }
 
-        public static Dictionary<string, DateTime> TimeOffsetsLastRun
+        public static ConcurrentDictionary<string, DateTime> TimeOffsetsLastRun
         {
             get { return timeOffsetsLastRun; }
         }
 
-        public static Dictionary<string, TimeSpan> TimeOffSets
+        public static ConcurrentDictionary<string, TimeSpan> TimeOffSets
         {
             get { return timeOffsets; }
         }
 
         private static Dictionary<string, string> dConnectionStrings = new Dictionary<string, string>();
         private static List<string> lstSQLServerInstances = null;
-        private static Dictionary<string, DateTime> timeOffsetsLastRun = new Dictionary<string, DateTime>();
-        private static Dictionary<string, TimeSpan> timeOffsets = new Dictionary<string, TimeSpan>();
+        private static ConcurrentDictionary<string, DateTime> timeOffsetsLastRun = new ConcurrentDictionary<string, DateTime>();
+        private static ConcurrentDictionary<string, TimeSpan> timeOffsets = new ConcurrentDictionary<string, TimeSpan>();
 
         public static List<string> SQLServerInstances
         {
@@ -849,7 +856,7 @@ namespace LordeVan.XStream.Library
                 string db = new SqlCommand("SELECT dbversion FROM tblprofile", objCxn).ExecuteScalar().ToString();
                 _log.Info(string.Format("Database syradexData found with version {0}.", db));
             }
-            catch (SqlException ex2)
+            catch (Exception ex2)
             {
                 _log.Error("The SYRADEX database is damaged.", ex2);
                 return false;
@@ -882,21 +889,22 @@ namespace LordeVan.XStream.Library
 
             _log.Info(string.Format("Checking {0}.", strRegKey));
 
-            HKLM_SYRADEX = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(strRegKey);
+            HKLM_SYRADEX = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strRegKey);
 
            
             try
             {
+                if (HKLM_SYRADEX == null || (string)HKLM_SYRADEX.GetValue("Provider", "Does Not Exist") == "Does Not Exist")
+                {
+                    HKLM_SYRADEX?.Dispose();
+                    strRegKey = "SOFTWARE\\Wow6432Node\\QuavoTec";
+                    HKLM_SYRADEX = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strRegKey);
+
+                    _log.Info(string.Format("SYRADEX keys not found, checking {0}.", strRegKey));
+                }
+
                 if (HKLM_SYRADEX != null)
                 {
-                        if ((string)HKLM_SYRADEX.GetValue("Provider", "Does Not Exist") == "Does Not Exist")
-                        {
-                            strRegKey = "SOFTWARE\\Wow6432Node\\QuavoTec";
-                            HKLM_SYRADEX = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(strRegKey);
-
-                            _log.Info(string.Format("SYRADEX keys not found, checking {0}.", strRegKey));
-                        }
-                    
                         Provider = ((string)HKLM_SYRADEX.GetValue("Provider") ?? "").Trim();
                         Server = ((string)HKLM_SYRADEX.GetValue("Server") ?? "").Trim();
                         Catalog = ((string)HKLM_SYRADEX.GetValue("InitCatalog") ?? "").Trim();
@@ -978,7 +986,7 @@ namespace LordeVan.XStream.Library
 
                 
             }
-            if (!ValidConnectionString(strConnStr))
+            if (strConnStr == null || !ValidConnectionString(strConnStr))
             {
                 strConnStr = null;
             }

@@ -50,8 +50,10 @@ namespace LordeVan.XStream.Library
                         ));
 
                     CxtbllAccess.Instance = sInstance[0].ToString();
-                    log4net.NDC.Push(CxtbllAccess.Instance);
-                    ExportData(sInstance[1].ToString(), em);
+                    using (log4net.NDC.Push(CxtbllAccess.Instance))
+                    {
+                        ExportData(sInstance[1].ToString(), em);
+                    }
                 }
                 else
                 {
@@ -543,7 +545,7 @@ namespace LordeVan.XStream.Library
             }
             catch (Exception ex)
             {
-                _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Error: {ex.Message}");
+                _log.Error($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Error: {ex.Message}", ex);
             }
             _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Exit");
         }

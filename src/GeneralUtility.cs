@@ -38,13 +38,13 @@ namespace LordeVan.XStream.Library
              
             // Changes the current directory for the whole process, not only this call.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            XmlDocument xml = new XmlDocument();
+            // Malformed XML throws here, before the old file is deleted, so a bad payload leaves
+            // the custom settings as they were.
+            xml.LoadXml(strConfigXml);
+
             if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config")))
                     File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config"));
-
-            XmlDocument xml = new XmlDocument();
-            // Malformed XML throws here, after any old file has been deleted, so a bad payload
-            // leaves no custom settings file behind.
-            xml.LoadXml(strConfigXml);
             xml.Save(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config"));
             // Without this refresh ConfigurationManager keeps serving its cached appSettings.
             ConfigurationManager.RefreshSection("appSettings");            
@@ -102,10 +102,8 @@ namespace LordeVan.XStream.Library
                     long tiemZoneOffset = long.Parse(dtbl.Rows[0]["Offset"].ToString());
                     bool DayLightTimeOffsetState = bool.Parse(dtbl.Rows[0]["DaylightTimeObserved"].ToString());
                 }
-                // Only the Hours and Minutes components are applied, so seconds and whole days in
-                // the offset are dropped. For example, +1.02:03:30 shifts by just 2 h 3 min.
-                dtNow = DateTime.Now.AddHours(CxtbllAccess.TimeOffSets[CxtbllAccess.Instance].Hours);
-                dtNow = dtNow.AddMinutes(CxtbllAccess.TimeOffSets[CxtbllAccess.Instance].Minutes);
+                // The whole offset is applied, days and seconds included.
+                dtNow = DateTime.Now.Add(CxtbllAccess.TimeOffSets[CxtbllAccess.Instance]);
 
 
             }

@@ -62,6 +62,8 @@ namespace XStream.Tests
             DataTable table = new CxtbllAccess().FetchGenericDataTableSP(new[] { "spGetImportExportConfig", "'GENERIC'" });
 
             Assert.Equal("<appSettings />", table.Rows[0]["ConfigXML"]);
+            // Every argument after the first reaches the procedure too.
+            Assert.Single(new CxtbllAccess().FetchGenericDataSetSP(new[] { "spCheckSPParamExist", "'spGetVelveTiaData'", "'@Event'" }).Tables[0].Rows);
         }
 
         [Fact]
@@ -76,6 +78,22 @@ namespace XStream.Tests
                 Assert.Equal(new[] { "127.0.0.1," + port }, CxtbllAccess.SQLServerInstances);
                 CxtbllAccess.Instance = CxtbllAccess.SQLServerInstances[0];
                 Assert.Single(new CxtbllAccess().FetchSP("spGetServerTime").Tables[0].Rows);
+
+                // No instance when the registry lacks the catalog, or the profile table its row.
+                WriteRegistry(SettingsKey, new Dictionary<string, string> { { "InitCatalog", "" } });
+                ResetInstances();
+                Assert.Empty(CxtbllAccess.SQLServerInstances);
+                WriteRegistry(SettingsKey, new Dictionary<string, string> { { "InitCatalog", "xstream" } });
+                db.Execute("CREATE TABLE tblprofile_kept AS SELECT * FROM tblprofile; DELETE FROM tblprofile");
+                try
+                {
+                    ResetInstances();
+                    Assert.Empty(CxtbllAccess.SQLServerInstances);
+                }
+                finally
+                {
+                    db.Execute("INSERT INTO tblprofile SELECT * FROM tblprofile_kept; DROP TABLE tblprofile_kept");
+                }
 
                 WriteRegistry(SettingsKey, new Dictionary<string, string> { { "Server", "127.0.0.1" }, { "SYRADEXHosted", "1" } });
                 WriteRegistry(InstancesKey, new Dictionary<string, string> { { "INSTA", "MSSQL.1" }, { "INSTB", "MSSQL.2" } });

@@ -17,7 +17,7 @@ namespace LordeVan.XStream.Library.Internal
             try
             {
                 CxtbllAccess.Instance = (String)((Object[])parameters)[0];
-                NDC.Push(CxtbllAccess.Instance);
+                using IDisposable context = NDC.Push(CxtbllAccess.Instance);
                 DatabaseExecution p = new DatabaseExecution();
                 p.Process((String)((Object[])parameters)[1]);
             }

@@ -18,7 +18,7 @@ namespace LordeVan.XStream.Library.Internal
             {
                 // A wrong parameter shape throws here and is only logged below.
                 CxtbllAccess.Instance = (String)((Object[])parameters)[0];
-                NDC.Push(CxtbllAccess.Instance);
+                using IDisposable context = NDC.Push(CxtbllAccess.Instance);
                 PostProcess p = new PostProcess();
                 p.Process();
             }

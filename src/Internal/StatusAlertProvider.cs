@@ -17,9 +17,8 @@ namespace LordeVan.XStream.Library.Internal
             try
             {
                 CxtbllAccess.Instance = (String)((Object[])parameters)[0];
-                // The instance name is pushed onto the log4net context so later log lines carry
-                // it. It is never popped here.
-                NDC.Push(CxtbllAccess.Instance);
+                // The instance name is pushed onto the log4net context for this run's log lines.
+                using IDisposable context = NDC.Push(CxtbllAccess.Instance);
                 StatusAlertProcessor p = new StatusAlertProcessor();
                 p.Process();
             }

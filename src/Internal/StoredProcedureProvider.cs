@@ -17,8 +17,7 @@ namespace LordeVan.XStream.Library.Internal
             try
             {
                 CxtbllAccess.Instance = (String)((Object[])parameters)[0];
-                // The pushed log4net context is never popped here.
-                NDC.Push(CxtbllAccess.Instance);
+                using IDisposable context = NDC.Push(CxtbllAccess.Instance);
                 StoredProcedure p = new StoredProcedure();
                 p.Process();
             }

@@ -218,9 +218,11 @@ namespace XStream.Tests
         [Fact]
         public void DatabaseExecutionRunsTheGivenSql()
         {
+            int depth = log4net.NDC.Depth;
             new DatabaseExecutionProvider().Process(new object[] { db.Instance, "UPDATE tblprofile SET dispatchemail = 'exec@xstream.test'" });
 
             Assert.Equal("exec@xstream.test", db.Query("SELECT dispatchemail FROM tblprofile").Rows[0][0]);
+            Assert.Equal(depth, log4net.NDC.Depth);
         }
     }
 }

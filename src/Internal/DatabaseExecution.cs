@@ -66,7 +66,7 @@ namespace LordeVan.XStream.Library.Internal
         #region "Methods"
 
         /// <summary>
-        /// Errors are logged and swallowed, so the caller never sees whether the SQL failed.
+        /// Errors are logged and rethrown to the caller.
         /// </summary>
         public void Process(string sql)
         {
@@ -79,7 +79,7 @@ namespace LordeVan.XStream.Library.Internal
 
                 myLog("Exit");
             }
-            catch (Exception exc) { myLog(string.Format("High level error: {0}", exc.Message), LogEntryType.Error); }
+            catch (Exception exc) { myLog(string.Format("High level error: {0}", exc.Message), LogEntryType.Error); throw; }
         }
 
         #endregion

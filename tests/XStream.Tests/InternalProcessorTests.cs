@@ -223,6 +223,7 @@ namespace XStream.Tests
 
             Assert.Equal("exec@xstream.test", db.Query("SELECT dispatchemail FROM tblprofile").Rows[0][0]);
             Assert.Equal(depth, log4net.NDC.Depth);
+            Assert.ThrowsAny<Exception>(() => new DatabaseExecution().Process("INSERT INTO tblqueue (actiontype) VALUES (NULL)"));
         }
     }
 }

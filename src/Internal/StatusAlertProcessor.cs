@@ -340,6 +340,7 @@ namespace LordeVan.XStream.Library.Internal
                                 strValue = row[strFieldWithoutBrackets].ToString();
                             }
                         }
+                        strValue = strValue ?? "";
                         if (isSQL)
                             strValue = strValue.Replace("'", "''");
                         if (intMaxLength > 0 && strValue.Length > intMaxLength)

@@ -158,7 +158,7 @@ namespace XStream.Tests
                 "INSERT INTO tblorderitems (orderid, description, price) VALUES (300, 'Base', 12.50), (300, 'Waiting', 0); " +
                 "INSERT INTO tblsignature VALUES (1, 300, '<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"20\" height=\"10\"><path d=\"M1 1 L19 9\" stroke=\"black\"/></svg>'); " +
                 "INSERT INTO tblmessageformat (emailconfirmationtype, subject, messageformat, messagedateformat, returnemailname, returnemailaddress) VALUES " +
-                "(2, 'Stop [4Name] departed', 'Left [CompletedTime] by [Driver]|[OrderNotes]|[ChargesDetail][Signature]', 'mm/dd/yyyy hh:nn', 'Dispatch', 'from@xstream.test')");
+                "(2, 'Stop [4Name] departed[9Gone]', 'Left [CompletedTime] by [Driver]|[OrderNotes]|[ChargesDetail][Signature]', 'mm/dd/yyyy hh:nn', 'Dispatch', 'from@xstream.test')");
             db.Execute("INSERT INTO tblqueue (actiontype, data) VALUES (20, '{\"entityType\":\"RouteStop\",\"entityId\":\"300\",\"actionType\":\"Departed\",\"additionalData\":{\"Driver\":\"Ann\"}}')");
 
             new StatusAlertProvider().Process(new object[] { db.Instance });

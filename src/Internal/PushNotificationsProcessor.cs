@@ -165,6 +165,7 @@ namespace LordeVan.XStream.Library.Internal
             catch (Exception ex)
             {
                 Log.Error(ex);
+                throw;
             }
         }
 

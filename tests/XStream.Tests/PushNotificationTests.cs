@@ -110,9 +110,10 @@ namespace XStream.Tests
         [Theory]
         [InlineData(0, 1, false)]
         [InlineData(11, 12, true)]
-        public void AFailedEntryIsRetriedAndGivenUpAfterElevenAttempts(int attempts, int expectedAttempts, bool givenUp)
+        [InlineData(0, 1, false, "Workorder 900 was updated", null)]
+        public void AFailedEntryIsRetriedAndGivenUpAfterElevenAttempts(int attempts, int expectedAttempts, bool givenUp, string data = Message, string url = "not a device")
         {
-            Queue("508", Message, "not a device", attempts);
+            Queue("508", data, url, attempts);
 
             Process();
 

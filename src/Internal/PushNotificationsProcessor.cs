@@ -419,7 +419,7 @@ namespace LordeVan.XStream.Library.Internal
                 else
                 {
                     //failure
-                    int iAttempts = int.Parse(row["NumAttempts"].ToString() ?? "0");
+                    int iAttempts = int.Parse(row.IsNull("NumAttempts") ? "0" : row["NumAttempts"].ToString());
 
                     string strSP = "spUpdateQueueEntry";
 

@@ -78,7 +78,7 @@ namespace LordeVan.XStream.Library.Internal
                     sqlParams.Add(new Parameter("@Success", SqlDbType.Bit, 1));
                     this.syradex.FetchSP(strSQL, sqlParams);
                 } else {
-                    int intNumAttempts = int.Parse(row["NumAttempts"].ToString()??"0");
+                    int intNumAttempts = int.Parse(row.IsNull("NumAttempts") ? "0" : row["NumAttempts"].ToString());
 
                     string strSQL = "spUpdateQueueEntry";
                     List<Parameter> sqlParams = new List<Parameter>();

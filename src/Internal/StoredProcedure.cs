@@ -56,7 +56,7 @@ namespace LordeVan.XStream.Library.Internal
 				{
 					// The retry count goes up by one per failure, so a stored NumAttempts of 2 is
 					// written back as 3.
-					int attempts = int.Parse(row["NumAttempts"].ToString() ?? "0");
+					int attempts = int.Parse(row.IsNull("NumAttempts") ? "0" : row["NumAttempts"].ToString());
 					string configType = null;
 					if (attempts < 1 && !row.IsNull("ConfigType"))
 						configType = row["ConfigType"].ToString();

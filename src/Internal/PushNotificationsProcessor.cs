@@ -137,11 +137,12 @@ namespace LordeVan.XStream.Library.Internal
                 foreach (var recipientID in pushNotificationReceipients.Keys.ToList())
                 {
                     var auth = pushNotificationReceipients[recipientID];
+                    bool sent = false;
                     if (!string.IsNullOrWhiteSpace(auth.DeviceType) && !string.IsNullOrWhiteSpace(auth.PushToken))
                     {
                         try
                         {
-                            sendPushNotification(auth, Data);
+                            sent = sendPushNotification(auth, Data);
                         }
                         catch (Exception ex)
                         {
@@ -149,6 +150,8 @@ namespace LordeVan.XStream.Library.Internal
                             pushNotificationReceipients.Remove(recipientID);
                         }
                     }
+                    if (!sent)
+                        pushNotificationReceipients.Remove(recipientID);
                 }
 
                 if (pushNotificationReceipients.Keys.Count> 0)
@@ -201,7 +204,7 @@ namespace LordeVan.XStream.Library.Internal
             return receipients;
         }
 
-        private void sendPushNotification(WSAuthenticationTypes.DriverAuthentication driverAuth, string data)
+        private bool sendPushNotification(WSAuthenticationTypes.DriverAuthentication driverAuth, string data)
         {
             switch (driverAuth.DeviceType.ToUpper())
             {
@@ -219,7 +222,7 @@ namespace LordeVan.XStream.Library.Internal
                         }
                     }
                     push.QueueNotification(new GcmNotification().ForDeviceRegistrationId(driverAuth.PushToken).WithJson(data));
-                    break;
+                    return true;
 
                 case "IOS":
                     JObject jObject = new JObject();
@@ -277,10 +280,12 @@ namespace LordeVan.XStream.Library.Internal
                                                             .ForDeviceToken(driverAuth.PushToken)
                                                             .WithPayload(payload)
                                                             );
+                            return true;
                         }
                     }
                     break;
             }
+            return false;
         }
 
         private bool ShouldSendPushNotification(DataRow row)

@@ -212,7 +212,7 @@ namespace LordeVan.XStream.Library.Internal
                             this.QueueOutboundEmail(statusAlert.entityId, strToEmailAddress, strMsgSubject, strMsgBody, strCCAddress, strMsgFromAddress, strMsgFromName, barrSignature, strAttachmentName);
 
                             if(statusAlert.entityType != StatusAlert.EntityTypes.InetUser) {
-                                this.InsertAuditTrail(statusAlert.entityId, "tblOrder", "n/a", "", strMsgSubject + " message sent to " + strToEmailAddress, strMsgFromAddress);
+                                this.InsertAuditTrail(statusAlert.entityId, statusAlert.entityType == StatusAlert.EntityTypes.RouteStop ? "tblOrderRouteStops" : "tblOrder", "n/a", "", strMsgSubject + " message sent to " + strToEmailAddress, strMsgFromAddress);
                             }
                         }
                     }

@@ -41,7 +41,7 @@ namespace XStream.Tests
         public void AuditTrailWritesChangedFieldsInsertsAndDeletesAndEmptiesTheQueue()
         {
             QueueAudit(100, "<row PKID=\"100\" Reference=\"A1\" Pieces=\"1\" UpdatedBy=\"jane\" UpdatedWhen=\"1\"/>",
-                "<row PKID=\"100\" Reference=\"B2\" Pieces=\"1\" Weight=\"5\" UpdatedBy=\"bob\" UpdatedWhen=\"2\"/>");
+                "<row PKID=\"100\" Reference=\"O'B2\" Pieces=\"1\" Weight=\"5\" UpdatedBy=\"bob\" UpdatedWhen=\"2\"/>");
             QueueAudit(101, "", "<row PKID=\"101\" CreatedBy=\"amy\"/>");
             QueueAudit(102, "<row PKID=\"102\" PostDate=\"2024-05-01\"/>", "");
 
@@ -49,7 +49,7 @@ namespace XStream.Tests
 
             Assert.Equal(new[]
             {
-                "100 Reference A1 B2 bob", "100 Weight  5 bob",
+                "100 Reference A1 O'B2 bob", "100 Weight  5 bob",
                 "101 INSERTED RECORD  <row PKID=\"101\" CreatedBy=\"amy\"/> amy",
                 "102 DELETED RECORD <row PKID=\"102\" PostDate=\"2024-05-01\"/> 2024-05-01 ",
             }, db.Query("SELECT concat_ws(' ', orderid, fieldname, oldvalue, newvalue, updatedby) FROM tblaudittrail ORDER BY orderid, fieldname")

@@ -78,7 +78,7 @@ namespace LordeVan.XStream.Library.Internal
                     sqlParams.Add(new Parameter("@Success", SqlDbType.Bit, 1));
                     this.syradex.FetchSP(strSQL, sqlParams);
                 } else {
-                    int intNumAttempts = int.Parse(row["NumAttempts"].ToString()??"0");
+                    int intNumAttempts = int.Parse(row.IsNull("NumAttempts") ? "0" : row["NumAttempts"].ToString());
 
                     string strSQL = "spUpdateQueueEntry";
                     List<Parameter> sqlParams = new List<Parameter>();
@@ -212,7 +212,7 @@ namespace LordeVan.XStream.Library.Internal
                             this.QueueOutboundEmail(statusAlert.entityId, strToEmailAddress, strMsgSubject, strMsgBody, strCCAddress, strMsgFromAddress, strMsgFromName, barrSignature, strAttachmentName);
 
                             if(statusAlert.entityType != StatusAlert.EntityTypes.InetUser) {
-                                this.InsertAuditTrail(statusAlert.entityId, "tblOrder", "n/a", "", strMsgSubject + " message sent to " + strToEmailAddress, strMsgFromAddress);
+                                this.InsertAuditTrail(statusAlert.entityId, statusAlert.entityType == StatusAlert.EntityTypes.RouteStop ? "tblOrderRouteStops" : "tblOrder", "n/a", "", strMsgSubject + " message sent to " + strToEmailAddress, strMsgFromAddress);
                             }
                         }
                     }
@@ -340,6 +340,7 @@ namespace LordeVan.XStream.Library.Internal
                                 strValue = row[strFieldWithoutBrackets].ToString();
                             }
                         }
+                        strValue = strValue ?? "";
                         if (isSQL)
                             strValue = strValue.Replace("'", "''");
                         if (intMaxLength > 0 && strValue.Length > intMaxLength)

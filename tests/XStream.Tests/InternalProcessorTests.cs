@@ -41,7 +41,7 @@ namespace XStream.Tests
         public void AuditTrailWritesChangedFieldsInsertsAndDeletesAndEmptiesTheQueue()
         {
             QueueAudit(100, "<row PKID=\"100\" Reference=\"A1\" Pieces=\"1\" UpdatedBy=\"jane\" UpdatedWhen=\"1\"/>",
-                "<row PKID=\"100\" Reference=\"B2\" Pieces=\"1\" Weight=\"5\" UpdatedBy=\"bob\" UpdatedWhen=\"2\"/>");
+                "<row PKID=\"100\" Reference=\"O'B2\" Pieces=\"1\" Weight=\"5\" UpdatedBy=\"bob\" UpdatedWhen=\"2\"/>");
             QueueAudit(101, "", "<row PKID=\"101\" CreatedBy=\"amy\"/>");
             QueueAudit(102, "<row PKID=\"102\" PostDate=\"2024-05-01\"/>", "");
 
@@ -49,7 +49,7 @@ namespace XStream.Tests
 
             Assert.Equal(new[]
             {
-                "100 Reference A1 B2 bob", "100 Weight  5 bob",
+                "100 Reference A1 O'B2 bob", "100 Weight  5 bob",
                 "101 INSERTED RECORD  <row PKID=\"101\" CreatedBy=\"amy\"/> amy",
                 "102 DELETED RECORD <row PKID=\"102\" PostDate=\"2024-05-01\"/> 2024-05-01 ",
             }, db.Query("SELECT concat_ws(' ', orderid, fieldname, oldvalue, newvalue, updatedby) FROM tblaudittrail ORDER BY orderid, fieldname")
@@ -158,7 +158,7 @@ namespace XStream.Tests
                 "INSERT INTO tblorderitems (orderid, description, price) VALUES (300, 'Base', 12.50), (300, 'Waiting', 0); " +
                 "INSERT INTO tblsignature VALUES (1, 300, '<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"20\" height=\"10\"><path d=\"M1 1 L19 9\" stroke=\"black\"/></svg>'); " +
                 "INSERT INTO tblmessageformat (emailconfirmationtype, subject, messageformat, messagedateformat, returnemailname, returnemailaddress) VALUES " +
-                "(2, 'Stop [4Name] departed', 'Left [CompletedTime] by [Driver]|[OrderNotes]|[ChargesDetail][Signature]', 'mm/dd/yyyy hh:nn', 'Dispatch', 'from@xstream.test')");
+                "(2, 'Stop [4Name] departed[9Gone]', 'Left [CompletedTime] by [Driver]|[OrderNotes]|[ChargesDetail][Signature]', 'mm/dd/yyyy hh:nn', 'Dispatch', 'from@xstream.test')");
             db.Execute("INSERT INTO tblqueue (actiontype, data) VALUES (20, '{\"entityType\":\"RouteStop\",\"entityId\":\"300\",\"actionType\":\"Departed\",\"additionalData\":{\"Driver\":\"Ann\"}}')");
 
             new StatusAlertProvider().Process(new object[] { db.Instance });
@@ -218,9 +218,12 @@ namespace XStream.Tests
         [Fact]
         public void DatabaseExecutionRunsTheGivenSql()
         {
+            int depth = log4net.NDC.Depth;
             new DatabaseExecutionProvider().Process(new object[] { db.Instance, "UPDATE tblprofile SET dispatchemail = 'exec@xstream.test'" });
 
             Assert.Equal("exec@xstream.test", db.Query("SELECT dispatchemail FROM tblprofile").Rows[0][0]);
+            Assert.Equal(depth, log4net.NDC.Depth);
+            Assert.ThrowsAny<Exception>(() => new DatabaseExecution().Process("INSERT INTO tblqueue (actiontype) VALUES (NULL)"));
         }
     }
 }

@@ -156,8 +156,8 @@ namespace LordeVan.XStream.Library.Tools
                 postDate = postDate.AddDays(this.DayOffset);
                 foreach (int businessUnitID in this.BusinessUnits)
                 {
-                    // A failure for one unit is logged and the loop carries on with the next unit,
-                    // so such failures never reach the returned message.
+                    // A failure for one unit is logged and added to the returned message, and the
+                    // loop carries on with the next unit.
                     try
                     {
                         // The same parameter list is passed to both procedures for the unit.
@@ -180,14 +180,15 @@ namespace LordeVan.XStream.Library.Tools
                     catch (Exception exper)
                     {
                         PostingTool.Log.Error("ExportAll - Posting DB Call", exper);
+                        faulted = (faulted == null ? "" : faulted + " ") + string.Format("BusinessUnitID {0}: {1}", businessUnitID, exper.Message);
                     }
                 }
             }
             catch (Exception ex)
             {
                 PostingTool.Log.Error("ExportAll - Posting", ex);
-                // Only failures outside the per-unit loop, such as creating the access object or
-                // reading the date, are returned to the caller.
+                // A failure outside the per-unit loop, such as creating the access object or
+                // reading the date, is returned as the message.
                 faulted = ex.Message;
             }
 

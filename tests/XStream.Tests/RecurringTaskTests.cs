@@ -106,6 +106,28 @@ namespace XStream.Tests
             Assert.True(Outcome(db, schedule).Item1);
         }
 
+        /// <summary>A unit whose posting call fails in the database is the task's result; the other units are still posted.</summary>
+        [Fact]
+        public void PostingTaskReportsAUnitThatFails()
+        {
+            db.Execute("ALTER TABLE tblpostingcall ADD CONSTRAINT nounit13 CHECK (businessunitid <> 13) NOT VALID");
+            try
+            {
+                int schedule = RunTask(db, 19, null, "BusinessUnits", "13,14", "PostingTypes", "Routed");
+
+                Assert.Equal(1, db.Query("SELECT 1 FROM tblpostingcall WHERE businessunitid = 14 AND createdby = 'X Stream'").Rows.Count);
+                Tuple<bool, string> outcome = Outcome(db, schedule);
+                Assert.False(outcome.Item1);
+                Assert.StartsWith("BusinessUnitID 13: ", outcome.Item2);
+                Assert.Contains("nounit13", outcome.Item2);
+            }
+            finally
+            {
+                db.Execute("ALTER TABLE tblpostingcall DROP CONSTRAINT nounit13");
+                db.Execute("DELETE FROM tblpostingcall WHERE businessunitid = 14");
+            }
+        }
+
         [Fact]
         public void QueuePostProcessorTaskRemapsMatchingHostsAndCompletesTheRest()
         {

@@ -2,6 +2,7 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Chilkat;
 using LordeVan.Utilities.General;
 
@@ -74,11 +75,12 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
         /// <summary>
         /// Method for importing a group of files. Example: (*.xml)
         /// </summary>
-        /// <param name="searchExpression">Search Expression</param>
+        /// <param name="searchExpression">Search Expression: the attachment names to import, with * and ? wildcards (case ignored); empty takes all.</param>
         /// <returns>List of file names</returns>
         public List<FileMoverImporterStream> ImportFiles(string searchExpression)
         {
             List<FileMoverImporterStream> attachments = new List<FileMoverImporterStream>();
+            Regex pattern = new Regex("^" + Regex.Escape(string.IsNullOrEmpty(searchExpression) ? "*" : searchExpression).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase);
             EmailBundle emails = new EmailBundle();
             try
             {
@@ -112,10 +114,9 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                                 {
                                     for (int j = 0; j < crx.NumAttachments; j++)
                                     {
+                                        if (!pattern.IsMatch(crx.GetAttachmentFilename(j) ?? "")) { continue; }
                                         FileMoverImporterStream stream = new FileMoverImporterStream();
                                             stream.fileName = crx.GetAttachmentFilename(j);
-                                            // Every attachment is returned, whatever its name or
-                                            // type.
                                             stream.data = new MemoryStream(crx.GetAttachmentData(j));
                                             attachments.Add(stream);                                        
                                     }

@@ -89,11 +89,12 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                     if (_useIMAP)
                     {
                         eUtil.ConfigIMAP(_host, _username, _password, _mailbox, _ssl, _port);
-                        // Retrieval errors are logged and not rethrown, so a failed fetch returns
-                        // an empty list instead of failing the task.
+                        // Retrieval errors are logged and rethrown, so a failed fetch is not taken
+                        // for an empty mailbox.
                         try { emails = eUtil.RetriveIMAPEmails(_imapCriteria); }
                         catch(Exception ex) { 
                             _log.Error(String.Format("Failed to retrieve IMAP emails, eror: {0}", eUtil.lastError("IMAP")), ex); 
+                            throw;
                         }
                     }
                     else
@@ -102,6 +103,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                         try { emails = eUtil.RetrievePopEmails(); }
                         catch (Exception ex) { 
                             _log.Error(String.Format("Failed to retrieve POP3 emails, eror: {0}", eUtil.lastError("POP3")), ex); 
+                            throw;
                         }
                     }
                 if (emails != null)

@@ -1309,7 +1309,7 @@ namespace LordeVan.XStream.Library.Tools
             }
             catch (Exception ex)
             {
-                if (Source == FileTransportType.SFTP && fileMoverSettingsTranslator.SftpKeepSessionLog)
+                if (Source == FileTransportType.SFTP && fileMoverSettingsTranslator.SftpKeepSessionLog && SrcSFTP != null)
                 {
                     // Whether the SFTP session log is copied depends on the destination keep-log
                     // flag, even though the failure came from the source session.

@@ -710,7 +710,11 @@ namespace LordeVan.XStream.Library.Tools
             try
             {
                 // A new SFTP session is opened here using the source settings, and it replaces the
-                // one created in UpdateSettings.
+                // one created in UpdateSettings or the previous run, which is closed first if open.
+                if (SrcSFTP != null && SrcSFTP.Initialized)
+                {
+                    SrcSFTP.Dispose();
+                }
                 SrcSFTP = new SftpUtility(
                     SrcHost, SrcUser, SrcPass, SrcPort, SrcConnTimeout, SrcIdleTimeout, SrcKeepSessionLog,
                     SrcVerboseLogging, SrcForceV3);

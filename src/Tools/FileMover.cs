@@ -205,11 +205,11 @@ namespace LordeVan.XStream.Library.Tools
                     }
                     catch (Exception exFactory)
                     {
-                        _log.Error(String.Format(string.Format("Unable to create exporter '{0}' because an error occurred: {1}", obj.Key, exFactory.Message)));
+                        _log.Error(string.Format("Unable to create exporter '{0}' because an error occurred: {1}", obj.Key, exFactory.Message));
                     }
                 }
             }
-            catch (Exception ex) { _log.Error(String.Format("A problem occurred when trying to instantiate exporters:" + ex.Message)); }
+            catch (Exception ex) { _log.Error("A problem occurred when trying to instantiate exporters:" + ex.Message); }
             return exporters;
         }
     }

@@ -182,16 +182,16 @@ namespace LordeVan.XStream.Library.Tools
                 foreach (var kvp in settings.Settings.Where(kv => kv.Key.ToLower().StartsWith(string.Format("{0}_", ExporterName))))
                 {
                     // The key must have the form prefix_name_setting; a third underscore cuts the
-                    // setting name short, and fewer parts cause an exception.
+                    // setting name short, and a key with fewer parts is skipped.
                     string[] keyParts = kvp.Key.Split('_');
+                    if (keyParts.Length < 3) { continue; }
 
                     // Keys that share the same middle part are grouped into one exporter;
                     // "filemover_Archive_type" and "filemover_Archive_filepath" form exporter
                     // "Archive".
                     if (!stratifier.ContainsKey(keyParts[1])) { stratifier.Add(keyParts[1], new Dictionary<string, string>()); }
-                    // A repeated setting name within a group throws and ends the grouping, so no
-                    // exporters are built at all.
-                    stratifier[keyParts[1]].Add(keyParts[2], kvp.Value);
+                    // A repeated setting name within a group keeps the last value.
+                    stratifier[keyParts[1]][keyParts[2]] = kvp.Value;
                 }
 
                 foreach (var obj in stratifier)

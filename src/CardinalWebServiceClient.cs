@@ -140,14 +140,13 @@ namespace LordeVan.XStream.Library
                     Log.Error(exe.Message, exe);
                     strRetVal = exe.Message;
                 }
-                catch (SoapException exe)
+                // A SOAP fault without a detail element is handled below, as any other error.
+                catch (SoapException exe) when (exe.Detail != null)
                 {
                     Log.Error(exe.Message, exe);
                     string strCode = exe.Code.Name;
                     XmlDocument doc = new XmlDocument();
                     doc.XmlResolver = null;
-                    // Assumes the fault carries a detail element; a SOAP fault without one throws
-                    // here, outside this handler, and ends the whole method.
                     doc.LoadXml(exe.Detail.OuterXml);
                     XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
                     nsmgr.AddNamespace("ns2", "http://webservice.emobile.airversent.com/");
@@ -426,7 +425,8 @@ namespace LordeVan.XStream.Library
                     ees.serviceOrders(so);
                 }
             }
-            catch (SoapException sexe)
+            // A SOAP fault without a detail element is handled below, as any other error.
+            catch (SoapException sexe) when (sexe.Detail != null)
             {
                 string strCode = sexe.Code.Name;
                 XmlDocument doc = new XmlDocument();

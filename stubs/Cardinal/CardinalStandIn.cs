@@ -25,6 +25,9 @@ namespace LordeVan.XStream.Stubs.Cardinal
         public int Port { get; }
         public string Folder { get; }
 
+        /// <summary>Whether a fault carries its detail element (EMobileServiceException); true unless set.</summary>
+        public bool FaultDetail { get; set; } = true;
+
         public CardinalStandIn(int port, string folder)
         {
             Port = port;
@@ -93,10 +96,10 @@ namespace LordeVan.XStream.Stubs.Cardinal
                 : new XElement(XName.Get("Fault", SoapNs),
                     new XElement("faultcode", "S:Server"),
                     new XElement("faultstring", fault),
-                    new XElement("detail",
+                    FaultDetail ? new XElement("detail",
                         new XElement(XName.Get("EMobileServiceException", Ns), new XAttribute(XNamespace.Xmlns + "ns2", Ns),
                             new XElement("errorCode", errorCode),
-                            new XElement("message", fault))));
+                            new XElement("message", fault))) : null);
             var envelope = new XElement(XName.Get("Envelope", SoapNs), new XAttribute(XNamespace.Xmlns + "S", SoapNs),
                 new XElement(XName.Get("Body", SoapNs), answer));
             byte[] bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + envelope.ToString(SaveOptions.DisableFormatting));

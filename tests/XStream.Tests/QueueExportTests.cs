@@ -97,15 +97,19 @@ namespace XStream.Tests
 
         /// <summary>
         /// A fault on the first item fails the entry though the second succeeds; the fault's
-        /// EMobileServiceException becomes "errorCode message", an unreachable service its error text.
+        /// EMobileServiceException becomes "errorCode message", a fault without detail its faultstring,
+        /// an unreachable service its error text. Deliver (7) sends the first item's invoice alone.
         /// </summary>
         [Theory]
         [InlineData(true, "EMS-201 orderItemActivity without lineNumber")]
         [InlineData(false, "Error: ConnectFailure (Connection refused)")]
-        public void CardinalFailureIsRecordedAndKept(bool reachable, string result)
+        [InlineData(true, "orderItemActivity without lineNumber", false)]
+        [InlineData(true, "orderItemService of order AB4471 without lineNumber", false, 7)]
+        public void CardinalFailureIsRecordedAndKept(bool reachable, string result, bool detail = true, int actionType = 6)
         {
-            int order = CardinalOrder(-300, "('', NULL, 'X', NULL, NULL, '', NULL)", "('2', NULL, 'X', NULL, NULL, '', NULL)");
-            int id = Entry(6, Config(CardinalSettings(reachable ? cardinal.Url : "http://127.0.0.1:" + FreePort() + "/")), order);
+            cardinal.FaultDetail = detail;
+            int order = CardinalOrder(-300, "('', 'Invoice: 4471, box 1', '0000000000AB4471', NULL, NULL, '', NULL)", "('2', NULL, 'X', NULL, NULL, '', NULL)");
+            int id = Entry(actionType, Config(CardinalSettings(reachable ? cardinal.Url : "http://127.0.0.1:" + FreePort() + "/")), order);
 
             Run(Q(id)["configtype"].ToString());
 
@@ -114,6 +118,7 @@ namespace XStream.Tests
             Assert.Equal(1, (int)row["numattempts"]);
             Assert.Equal(result, row["lastresult"]);
             Assert.False(row.IsNull("originalattempttime"));
+            Assert.Equal(reachable ? 8 - actionType : 0, Directory.GetFiles(cardinal.Folder, "*.xml").Length);
         }
 
         /// <summary>

@@ -232,7 +232,7 @@ namespace LordeVan.XStream.Library
                             int intLastComma = strDescription.IndexOf(',');
                             // Invoice is the text between the 8-character "Invoice:" label and the
                             // first comma; for example "Invoice: 4471, box 2" gives 4471. A
-                            // description without a comma throws and the row is silently dropped.
+                            // description without a comma throws, and the row's error is returned.
                             string strInvoice = strDescription.Substring(8, intLastComma - 8).Trim();
                             if (strInvoice == "MULTI")
                             {
@@ -270,9 +270,8 @@ namespace LordeVan.XStream.Library
                                     if (!dr.IsNull("scanned") && !dr.IsNull("ScanTime"))
                                     {
                                         ois.acceptedQuantity = System.Convert.ToDecimal(1);
-                                        // Scanned must be stored as an int here; another type
-                                        // throws and the invoice is silently dropped.
-                                        if ((int)dr["Scanned"] == 0)
+                                        // Scanned may be any integer or bit column; zero means false.
+                                        if (System.Convert.ToInt32(dr["Scanned"]) == 0)
                                             ois.scanned = false;
                                         else
                                             ois.scanned = true;
@@ -349,11 +348,19 @@ namespace LordeVan.XStream.Library
                                     os.orderItemService = new orderItemService[] { ois };
                                     alOrders.Add(os);
                                 }
-                                catch { }
+                                catch (Exception exe)
+                                {
+                                    Log.Error(exe.Message, exe);
+                                    strRetVal = exe.Message;
+                                }
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception exe)
+                    {
+                        Log.Error(exe.Message, exe);
+                        strRetVal = exe.Message;
+                    }
                 }
                 string strFirstName;
                 string strLastName;
@@ -408,7 +415,7 @@ namespace LordeVan.XStream.Library
                 }
                 reconRecipient.signature = sig;
                 // No call is made when no orders were built; the method then returns an empty
-                // string.
+                // string, or the error of a row it could not read.
                 if (alOrders.Count > 0)
                 {
                     orderService[] services = new orderService[alOrders.Count];

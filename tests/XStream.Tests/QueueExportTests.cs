@@ -122,6 +122,23 @@ namespace XStream.Tests
         }
 
         /// <summary>
+        /// An item whose barcode is too short for its business unit fails the entry; the others are sent.
+        /// </summary>
+        [Fact]
+        public void CardinalDeliverFailsOnAnItemItCannotRead()
+        {
+            int order = CardinalOrder(0, "('1', 'Invoice: 4471, box 1', '0000000000AB4471', NULL, NULL, '', NULL)", "('2', 'Invoice: 4472, box 2', 'AB4472', NULL, NULL, '', NULL)");
+            int id = Entry(7, Config(CardinalSettings(cardinal.Url)), order);
+
+            Run(Q(id)["configtype"].ToString());
+
+            Assert.Equal("AB4471", (string)Received("serviceOrders").Single().Element("arg0").Element("orderNumber"));
+            DataRow row = Q(id);
+            Assert.False((bool)row["completed"]);
+            Assert.Equal(1, (int)row["numattempts"]);
+        }
+
+        /// <summary>
         /// Tiers: 2 attempts 5 min apart, up to 4 30 min apart, up to 6 60 min apart, then 240 min.
         /// </summary>
         [Theory]

@@ -15,7 +15,7 @@ namespace LordeVan.XStream.Library
 {
     public class ReportGenerator
     {
-        private static CxtbllAccess _syradex = null;
+        private CxtbllAccess _syradex = null;
         private static readonly ILog _log = LogManager.GetLogger(typeof(ReportGenerator));
         private static ILog Log
         {
@@ -123,8 +123,10 @@ namespace LordeVan.XStream.Library
 
                     if (!string.IsNullOrWhiteSpace(lastError))
                         throw new Exception(lastError);
+                    if (param.Error != null)
+                        throw param.Error;
+                    return param.PdfBytes;
                 }
-                return _pdfBytes;
             }
             catch (Exception)
             {
@@ -139,7 +141,6 @@ namespace LordeVan.XStream.Library
             }
         }
 
-        private byte[] _pdfBytes;
         private void Bw_DoWork(object sender, DoWorkEventArgs e)
         {
             ARparams obj = e.Argument as ARparams;
@@ -160,12 +161,13 @@ namespace LordeVan.XStream.Library
                     string strLayoutInfo = rsReportFormat.Fields["LayoutInfo"].Value;
                     obj.rsReportData.MoveFirst();
                     Recordset rsReportData = obj.rsReportData;
-                    _pdfBytes = exporter.GenerateReportPdf(ref rsReportData, strLayoutInfo);
+                    obj.PdfBytes = exporter.GenerateReportPdf(ref rsReportData, strLayoutInfo);
                 }
             }
             catch (Exception ex)
             {
                 _log.Error(ex);
+                obj.Error = ex;
                 throw;
             }
             finally
@@ -370,5 +372,7 @@ namespace LordeVan.XStream.Library
         public string strCustomReportFormatID { get; set; }
         public AutoResetEvent Signal { get; set; }
         public string connectionString { get; set; }
+        public byte[] PdfBytes { get; set; }
+        public Exception Error { get; set; }
     }
 }

@@ -31,7 +31,10 @@ namespace XStream.Tests
         [Fact]
         public void PdfReportShowsTheRows()
         {
-            byte[] pdf = new ReportGenerator().RunActiveReportPDF(reportId, ReportSql);
+            ReportGenerator generator = new ReportGenerator();
+            byte[] pdf = generator.RunActiveReportPDF(reportId, ReportSql);
+            // A report format that does not exist fails the call; it does not return the last report.
+            Assert.ThrowsAny<Exception>(() => generator.RunActiveReportPDF("0", ReportSql));
 
             string file = Path.GetTempFileName();
             try

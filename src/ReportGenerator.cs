@@ -67,7 +67,7 @@ namespace LordeVan.XStream.Library
             finally
             {
                 _log.Info("RunActiveReportPDF Exiting Method");
-                if (rsReportData != null && rsReportData.RecordCount > 0)
+                if (rsReportData != null)
                 {
                     try
                     {
@@ -227,7 +227,7 @@ namespace LordeVan.XStream.Library
             finally
             {
                 _log.Info(string.Format("RunActiveReportTiff, Exiting Method"));
-                if (rsReportData != null && rsReportData.RecordCount > 0)
+                if (rsReportData != null)
                 {
                     try
                     {

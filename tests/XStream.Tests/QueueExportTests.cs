@@ -192,7 +192,7 @@ namespace XStream.Tests
         [Fact]
         public void EdiWritesTheProcedureRowsAsCsvAndTheReportIntoTheFolder()
         {
-            int order = CardinalOrder(0, "('1', 'first', 'X', 1, '2024-03-01 09:00', '', NULL)", "('2', 'second', 'X', 0, NULL, '', NULL)");
+            int order = CardinalOrder(0, "('1', 'first', 'X', 1, '2024-03-01 09:00', '', NULL)", "('2', 'second, \"red\"', 'X', 0, NULL, '', NULL)");
             Directory.CreateDirectory(Path.Combine(folder, "edi"));
             object report = db.Query("INSERT INTO tblcustomreportformat (reportname, layoutinfo) VALUES ('Lines', @p0) RETURNING customreportformatid",
                 "<ActiveReportsLayout Version=\"3.1\" DocumentName=\"Order lines\"><Sections /></ActiveReportsLayout>").Rows[0][0];
@@ -207,7 +207,7 @@ namespace XStream.Tests
             string[] lines = File.ReadAllLines(Path.Combine(folder, "edi", "edi_20240301.csv"));
             Assert.Equal(2, lines.Length);
             Assert.StartsWith(order + ",1,first,1,", lines[0]);
-            Assert.Equal(order + ",2,second,0,", lines[1]);
+            Assert.Equal(order + ",2,\"second, \"\"red\"\"\",0,", lines[1]);
             Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(folder, "edi", "edi_20240301.pdf")), 0, 4));
             AssertCompleted(id);
         }

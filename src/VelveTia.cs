@@ -65,7 +65,7 @@ namespace LordeVan.XStream.Library
         /// <summary>
         /// Returns an empty string on success or when there are no rows; returns the exception
         /// message only when the upload fails. Errors while building rows are logged and also
-        /// return an empty string.
+        /// return an empty string. Every field is quoted, with its quotes doubled.
         /// </summary>
         public string EventUpdate(DataTable dtData, string strEvent, DateTime dtEventCompleted)
         {
@@ -82,21 +82,21 @@ namespace LordeVan.XStream.Library
                         // cast and aborts the whole batch.
                         DateTime dt = (DateTime)dr["CompletedTime"];
                         strbData.Append("\"");
-                        strbData.Append(dr["job_id"].ToString().Trim());
+                        strbData.Append(dr["job_id"].ToString().Trim().Replace("\"", "\"\""));
                         strbData.Append("\",\"");
-                        strbData.Append(dr["Event"].ToString().Trim());
+                        strbData.Append(dr["Event"].ToString().Trim().Replace("\"", "\"\""));
                         strbData.Append("\",\"");
-                        strbData.Append(dr["scan_code"].ToString().Trim());
+                        strbData.Append(dr["scan_code"].ToString().Trim().Replace("\"", "\"\""));
                         strbData.Append("\",\"");
-                        strbData.Append(dr["Route_id"].ToString().Trim());
+                        strbData.Append(dr["Route_id"].ToString().Trim().Replace("\"", "\"\""));
                         strbData.Append("\",\"");
                         // Timestamp is MMDDYYYYHHMMSS with no separators; for example 5 Mar 2021
                         // 09:07:03 gives 03052021090703.
                         strbData.Append(dt.Month.ToString().PadLeft(2, '0') + dt.Day.ToString().PadLeft(2, '0') + dt.Year + dt.Hour.ToString().PadLeft(2, '0') + dt.Minute.ToString().PadLeft(2, '0') + dt.Second.ToString().PadLeft(2, '0'));
                         strbData.Append("\",\"");
-                        strbData.Append(dr["Location_id"].ToString().Trim());
+                        strbData.Append(dr["Location_id"].ToString().Trim().Replace("\"", "\"\""));
                         strbData.Append("\",\"");
-                        strbData.Append(dr["POD"].ToString().Trim());
+                        strbData.Append(dr["POD"].ToString().Trim().Replace("\"", "\"\""));
                         strbData.Append("\",\"");
                         // Always-empty field that holds its column position so later fields keep
                         // their offsets.
@@ -106,7 +106,7 @@ namespace LordeVan.XStream.Library
                         // emits an empty quoted field so every line has the same field count.
                         if (dtData.Columns.Contains("Tote_PU"))
                         {
-                            strbData.Append(dr["Tote_PU"].ToString().Trim());
+                            strbData.Append(dr["Tote_PU"].ToString().Trim().Replace("\"", "\"\""));
                         }
                         else
                         {
@@ -115,14 +115,14 @@ namespace LordeVan.XStream.Library
                         strbData.Append("\",\"");
                         if (dtData.Columns.Contains("Tote_Del"))
                         {
-                            strbData.Append(dr["Tote_Del"].ToString().Trim());
+                            strbData.Append(dr["Tote_Del"].ToString().Trim().Replace("\"", "\"\""));
                         }
                         else
                         {
                             strbData.Append("");
                         }
                         strbData.Append("\",\"");
-                        strbData.Append(dr["PkgType"].ToString().Trim());
+                        strbData.Append(dr["PkgType"].ToString().Trim().Replace("\"", "\"\""));
                         strbData.Append("\",\"");
                         // Every line ends with the constant field X.
                         strbData.Append("X");

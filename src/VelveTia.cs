@@ -63,9 +63,9 @@ namespace LordeVan.XStream.Library
 
         
         /// <summary>
-        /// Returns an empty string on success or when there are no rows; returns the exception
-        /// message only when the upload fails. Errors while building rows are logged and also
-        /// return an empty string. Every field is quoted, with its quotes doubled.
+        /// Returns an empty string on success or when there are no rows; otherwise the exception
+        /// message of the upload or of building the rows. Every field is quoted, with its quotes
+        /// doubled.
         /// </summary>
         public string EventUpdate(DataTable dtData, string strEvent, DateTime dtEventCompleted)
         {
@@ -148,6 +148,7 @@ namespace LordeVan.XStream.Library
             catch(Exception exe)
             {
                 Log.Error("XImportError - Error processing EventUpdate.", exe);
+                strRetVal = exe.Message;
             }
             return strRetVal;
         }

@@ -52,11 +52,12 @@ namespace LordeVan.XStream.Library
             paramList.Add(new Parameter("lockTime", SqlDbType.DateTime, GeneralUtility.SyradexNow()));
             accessLayer.FetchSP("spUpdateQueueEntry", paramList);
 
-            //accept all self-signed certificates (needed for hosts whose certificates are not publicly issued)
-            ServicePointManager.ServerCertificateValidationCallback += delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+            //accept all self-signed certificates (needed for hosts whose certificates are not publicly issued) while this post runs
+            RemoteCertificateValidationCallback acceptAll = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
             {
                 return true;
             };
+            ServicePointManager.ServerCertificateValidationCallback += acceptAll;
 
             //send data via http post
             Log.Debug("Posting data to " + url);
@@ -69,6 +70,10 @@ namespace LordeVan.XStream.Library
             {
                 Log.Error("Error posting data to: " + url, ex);
                 throw;
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback -= acceptAll;
             }
 
             //update queue entry

@@ -252,6 +252,8 @@ namespace XStream.Tests
                 Assert.Equal(answer, row["lastresult"]);
                 Assert.Equal(status == 200, (bool)row["completed"]);
                 Assert.Equal(status == 200 ? 0 : 1, (int)row["numattempts"]);
+                // The post's accept-all certificate callback is gone once the post is done.
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
             }
         }
 

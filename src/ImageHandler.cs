@@ -62,9 +62,15 @@ namespace LordeVan.XStream.Library
                     proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     proc.StartInfo.CreateNoWindow = true;
                     proc.Start();
-                    // Waits without a timeout, so a hung conversion blocks this thread; the exit
-                    // code is not inspected, so a failed conversion still returns "Success".
+                    // Waits without a timeout, so a hung conversion blocks this thread; a nonzero
+                    // exit code returns an error message.
                     proc.WaitForExit();
+                    if (proc.ExitCode != 0)
+                    {
+                        string strMsg = "Error in the Conversion Process, exit code " + proc.ExitCode;
+                        _log.Error(strMsg);
+                        return strMsg;
+                    }
                 }
             }
             catch (System.Exception exe)

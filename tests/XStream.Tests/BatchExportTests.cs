@@ -70,7 +70,7 @@ namespace XStream.Tests
         [InlineData("FileSystem", "none", 8)]
         public void GenericDelimitedExportNamesItsCsvAndZipAfterTheDataField(string destination, string randomLength, int letters)
         {
-            string cust = Deliveries("TRK-41", "Ann", Signature, "TRK-42", "Bob", null);
+            string cust = Deliveries("TRK-41", "Ann", Signature, "TRK-42", "Lee, Bob", null);
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), remotePath)).FullName;
 
             RunTask(14, Settings(("FtpAddress", "127.0.0.1:2121"), ("RemotePath", remotePath), ("Login", "xstream"), ("Password", "xstream"),
@@ -89,6 +89,7 @@ namespace XStream.Tests
             Assert.Equal(2, rows.Length);
             Assert.Matches(@"^TRK-41,\d{4}-\d\d-\d\d \d\d:\d\d:\d\d,Ann$", rows[0]);
             Assert.StartsWith("TRK-42,", rows[1]);
+            Assert.EndsWith(",\"Lee, Bob\"", rows[1]);
             AssertSignatures(fetch("SIGS" + csv + ".zip"), cust, "TRK-41");
         }
 

@@ -111,8 +111,8 @@ namespace LordeVan.XStream.Library
         }
 
         /// <summary>
-        /// Exports today's data and signatures. Errors are logged, never thrown, and the return
-        /// value is always null.
+        /// Exports today's data and signatures. Errors are logged, never thrown, and their message
+        /// is returned; null means success.
         /// </summary>
         public string ExportAll()
         {
@@ -300,6 +300,7 @@ namespace LordeVan.XStream.Library
             catch (Exception ex)
             {
                 _log.Error("XImportError - Error processing GenericBatchDelimited.ExportAll.", ex);
+                return ex.Message;
             }
             return null;
         }

@@ -108,6 +108,22 @@ namespace XStream.Tests
         }
 
         /// <summary>
+        /// A data file the FTP server does not take fails the task: its schedule stays, with the error.
+        /// </summary>
+        [Fact]
+        public void GenericDelimitedExportFailureKeepsTheSchedule()
+        {
+            string cust = Deliveries("TRK-61", "Ann", Signature);
+
+            int schedule = RecurringTaskTests.RunTask(db, 14, null, Settings(("FtpAddress", "127.0.0.1:2121"), ("RemotePath", remotePath + "/none"),
+                ("Login", "xstream"), ("Password", "xstream"), ("CustID", cust), ("DataStoredProcedure", "spXS_GenericDeliveryExport"), ("DataFilenameFormat", "'data.csv'")));
+
+            Tuple<bool, string> outcome = RecurringTaskTests.Outcome(db, schedule);
+            Assert.False(outcome.Item1);
+            Assert.NotEmpty(outcome.Item2);
+        }
+
+        /// <summary>
         /// Today's deliveries of a new customer: (tracking number, POD, signature SVG or null) triples.
         /// </summary>
         private string Deliveries(params string[] values)

@@ -270,29 +270,34 @@ namespace LordeVan.XStream.Library
                             Log.Error("Error on zip and ftp of signatures.", ex);
                         }
 
-                        if (!string.IsNullOrEmpty(strExport))
+                        try
                         {
-                            if (strDestinationType == CONST_FTP)
+                            if (!string.IsNullOrEmpty(strExport))
                             {
-                                Log.Debug("Transferring data file to FTP site.");
-                                // Sends the untrimmed text, so trailing line breaks are kept; the
-                                // trimmed copy only decides whether to send.
-                                ftp.UploadString(builder.ToString(), strDataFilename, RemotePath);
-                            }
-                            else
-                            {
-                                Log.Debug("Writing data to Filesystem.");
-                                File.WriteAllText(Path.Combine(strFileSystemPath, strDataFilename), builder.ToString());
-                            }
+                                if (strDestinationType == CONST_FTP)
+                                {
+                                    Log.Debug("Transferring data file to FTP site.");
+                                    // Sends the untrimmed text, so trailing line breaks are kept; the
+                                    // trimmed copy only decides whether to send.
+                                    ftp.UploadString(builder.ToString(), strDataFilename, RemotePath);
+                                }
+                                else
+                                {
+                                    Log.Debug("Writing data to Filesystem.");
+                                    File.WriteAllText(Path.Combine(strFileSystemPath, strDataFilename), builder.ToString());
+                                }
     
+                            }
                         }
-
-                        // Delete files
-                        File.Delete(strZipFilename);
-                        foreach (string strFilename in listSignatures)
+                        finally
                         {
-                            Log.Debug("Deleting temp " + strFilename);
-                            File.Delete(strFilename);
+                            // Delete files, also when the data file could not be sent
+                            File.Delete(strZipFilename);
+                            foreach (string strFilename in listSignatures)
+                            {
+                                Log.Debug("Deleting temp " + strFilename);
+                                File.Delete(strFilename);
+                            }
                         }
                     }
                 }

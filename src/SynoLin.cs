@@ -189,93 +189,98 @@ namespace LordeVan.XStream.Library
 
                     string strExport = builder.ToString().Trim();
                     
-                    if (UsePGP)
+                    try
                     {
-                        if (string.IsNullOrEmpty(strEncryptKeyFileName))
+                        if (UsePGP)
                         {
-                            // Thrown before anything is uploaded, and it reaches the outer catch,
-                            // which rethrows.
-                            throw new Exception("KeyFileName setting not set");
-                        }
-
-                        EncryptDecryptUtiity enc = new EncryptDecryptUtiity();
-                        enc.EncryptKeyFileName = strEncryptKeyFileName;
-                        string strEncryptZipFilename = strZipFilename + ".pgp";
-
-                        try
-                        {
-                            if (listSignatures.Count > 0)
+                            if (string.IsNullOrEmpty(strEncryptKeyFileName))
                             {
-                                using (ZipFile zip = new ZipFile())
-                                {
-                                    // Lets the archive skip an unreadable file instead of failing
-                                    // the whole save.
-                                    zip.ZipError += new EventHandler<ZipErrorEventArgs>(Zip_ZipError);
-                                    zip.AddFiles(listSignatures, "");
-                                    zip.Save(strZipFilename);
-                                }
-
-                                enc.EncryptFile(strZipFilename, strEncryptZipFilename);
-
-                                ftp.UploadFile(strEncryptZipFilename, RemotePath);
+                                // Thrown before anything is uploaded, and it reaches the outer catch,
+                                // which rethrows.
+                                throw new Exception("KeyFileName setting not set");
                             }
 
-                        }
-                        catch (Exception ex)
-                        {
-                            _log.Error("Error in ExportAll method.", ex);
-                            Console.Error.WriteLine("exception: " + ex);
-                        }
+                            EncryptDecryptUtiity enc = new EncryptDecryptUtiity();
+                            enc.EncryptKeyFileName = strEncryptKeyFileName;
+                            string strEncryptZipFilename = strZipFilename + ".pgp";
 
-                        if (!string.IsNullOrEmpty(strExport))
-                        {
-                            string tmp = enc.EncryptString(builder.ToString(), strEncryptKeyFileName);
-                            ftp.UploadString(tmp, strDataFilename + ".pgp", RemotePath);
-                        }
+                            try
+                            {
+                                if (listSignatures.Count > 0)
+                                {
+                                    using (ZipFile zip = new ZipFile())
+                                    {
+                                        // Lets the archive skip an unreadable file instead of failing
+                                        // the whole save.
+                                        zip.ZipError += new EventHandler<ZipErrorEventArgs>(Zip_ZipError);
+                                        zip.AddFiles(listSignatures, "");
+                                        zip.Save(strZipFilename);
+                                    }
+
+                                    enc.EncryptFile(strZipFilename, strEncryptZipFilename);
+
+                                    ftp.UploadFile(strEncryptZipFilename, RemotePath);
+                                }
+
+                            }
+                            catch (Exception ex)
+                            {
+                                _log.Error("Error in ExportAll method.", ex);
+                                Console.Error.WriteLine("exception: " + ex);
+                            }
+
+                            if (!string.IsNullOrEmpty(strExport))
+                            {
+                                string tmp = enc.EncryptString(builder.ToString(), strEncryptKeyFileName);
+                                ftp.UploadString(tmp, strDataFilename + ".pgp", RemotePath);
+                            }
 
                         
-                        // Runs whether or not the encrypted file was created; deleting a missing
-                        // file does not throw.
-                        File.Delete(strEncryptZipFilename);
-                    }
-                    else
-                    {
-                        try
+                            // Runs whether or not the encrypted file was created; deleting a missing
+                            // file does not throw.
+                            File.Delete(strEncryptZipFilename);
+                        }
+                        else
                         {
-                            if (listSignatures.Count > 0)
+                            try
                             {
-                                _log.Info(string.Format("Zipping signatures to {0}.", strZipFilename));
-                                using (ZipFile zip = new ZipFile())
+                                if (listSignatures.Count > 0)
                                 {
-                                    zip.ZipError += new EventHandler<ZipErrorEventArgs>(Zip_ZipError);
-                                    zip.AddFiles(listSignatures, "");
-                                    zip.Save(strZipFilename);
+                                    _log.Info(string.Format("Zipping signatures to {0}.", strZipFilename));
+                                    using (ZipFile zip = new ZipFile())
+                                    {
+                                        zip.ZipError += new EventHandler<ZipErrorEventArgs>(Zip_ZipError);
+                                        zip.AddFiles(listSignatures, "");
+                                        zip.Save(strZipFilename);
+                                    }
+
+                                    _log.Info("Transferring zip file to FTP site.");
+                                    ftp.UploadFile(strZipFilename, RemotePath);
                                 }
 
-                                _log.Info("Transferring zip file to FTP site.");
-                                ftp.UploadFile(strZipFilename, RemotePath);
+                            }
+                            catch (Exception ex)
+                            {
+                                _log.Error("Error in ExportAll method.", ex);
+                                Console.Error.WriteLine("exception: " + ex);
                             }
 
-                        }
-                        catch (Exception ex)
-                        {
-                            _log.Error("Error in ExportAll method.", ex);
-                            Console.Error.WriteLine("exception: " + ex);
-                        }
-
-                        if (!string.IsNullOrEmpty(strExport))
-                        {
-                            _log.Info("Transferring data file to FTP site.");
-                            ftp.UploadString(builder.ToString(), strDataFilename, RemotePath);
-                        }
+                            if (!string.IsNullOrEmpty(strExport))
+                            {
+                                _log.Info("Transferring data file to FTP site.");
+                                ftp.UploadString(builder.ToString(), strDataFilename, RemotePath);
+                            }
  
+                        }
                     }
-
-                    // Delete files
-                    File.Delete(strZipFilename);
-                    foreach (string strFilename in listSignatures)
+                    finally
                     {
-                        File.Delete(strFilename);
+                        // Delete files, also when an upload or the encryption throws
+                        File.Delete(strZipFilename);
+                        foreach (string strFilename in listSignatures)
+                        {
+                            File.Delete(strFilename);
+                        }
                     }
                 }
             }

@@ -122,6 +122,7 @@ namespace LordeVan.XStream.Library
             if (strDestinationType == CONST_FILESYSTEM && string.IsNullOrEmpty(strFileSystemPath))
             {
                 Log.Error("A FileSystemPath needs to be specified when DestionType=FileSystem.");
+                throw new Exception("A FileSystemPath needs to be specified when DestinationType=FileSystem.");
             }
 
             this.StoredProcedure = strSP;

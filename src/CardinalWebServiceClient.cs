@@ -140,14 +140,13 @@ namespace LordeVan.XStream.Library
                     Log.Error(exe.Message, exe);
                     strRetVal = exe.Message;
                 }
-                catch (SoapException exe)
+                // A SOAP fault without a detail element is handled below, as any other error.
+                catch (SoapException exe) when (exe.Detail != null)
                 {
                     Log.Error(exe.Message, exe);
                     string strCode = exe.Code.Name;
                     XmlDocument doc = new XmlDocument();
                     doc.XmlResolver = null;
-                    // Assumes the fault carries a detail element; a SOAP fault without one throws
-                    // here, outside this handler, and ends the whole method.
                     doc.LoadXml(exe.Detail.OuterXml);
                     XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
                     nsmgr.AddNamespace("ns2", "http://webservice.emobile.airversent.com/");
@@ -233,7 +232,7 @@ namespace LordeVan.XStream.Library
                             int intLastComma = strDescription.IndexOf(',');
                             // Invoice is the text between the 8-character "Invoice:" label and the
                             // first comma; for example "Invoice: 4471, box 2" gives 4471. A
-                            // description without a comma throws and the row is silently dropped.
+                            // description without a comma throws, and the row's error is returned.
                             string strInvoice = strDescription.Substring(8, intLastComma - 8).Trim();
                             if (strInvoice == "MULTI")
                             {
@@ -271,9 +270,8 @@ namespace LordeVan.XStream.Library
                                     if (!dr.IsNull("scanned") && !dr.IsNull("ScanTime"))
                                     {
                                         ois.acceptedQuantity = System.Convert.ToDecimal(1);
-                                        // Scanned must be stored as an int here; another type
-                                        // throws and the invoice is silently dropped.
-                                        if ((int)dr["Scanned"] == 0)
+                                        // Scanned may be any integer or bit column; zero means false.
+                                        if (System.Convert.ToInt32(dr["Scanned"]) == 0)
                                             ois.scanned = false;
                                         else
                                             ois.scanned = true;
@@ -350,11 +348,19 @@ namespace LordeVan.XStream.Library
                                     os.orderItemService = new orderItemService[] { ois };
                                     alOrders.Add(os);
                                 }
-                                catch { }
+                                catch (Exception exe)
+                                {
+                                    Log.Error(exe.Message, exe);
+                                    strRetVal = exe.Message;
+                                }
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception exe)
+                    {
+                        Log.Error(exe.Message, exe);
+                        strRetVal = exe.Message;
+                    }
                 }
                 string strFirstName;
                 string strLastName;
@@ -409,7 +415,7 @@ namespace LordeVan.XStream.Library
                 }
                 reconRecipient.signature = sig;
                 // No call is made when no orders were built; the method then returns an empty
-                // string.
+                // string, or the error of a row it could not read.
                 if (alOrders.Count > 0)
                 {
                     orderService[] services = new orderService[alOrders.Count];
@@ -426,7 +432,8 @@ namespace LordeVan.XStream.Library
                     ees.serviceOrders(so);
                 }
             }
-            catch (SoapException sexe)
+            // A SOAP fault without a detail element is handled below, as any other error.
+            catch (SoapException sexe) when (sexe.Detail != null)
             {
                 string strCode = sexe.Code.Name;
                 XmlDocument doc = new XmlDocument();

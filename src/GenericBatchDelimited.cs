@@ -111,8 +111,8 @@ namespace LordeVan.XStream.Library
         }
 
         /// <summary>
-        /// Exports today's data and signatures. Errors are logged, never thrown, and the return
-        /// value is always null.
+        /// Exports today's data and signatures. Errors are logged, never thrown, and their message
+        /// is returned; null means success.
         /// </summary>
         public string ExportAll()
         {
@@ -193,7 +193,7 @@ namespace LordeVan.XStream.Library
                                     // case-sensitively.
                                     if (col.ToString() != strOutputFileNameDataField)
                                         {
-                                            builder.Append(row[col].ToString());
+                                            builder.Append(CsvField(row[col].ToString()));
                                             builder.Append(",");
                                         }
                                         else
@@ -209,7 +209,7 @@ namespace LordeVan.XStream.Library
                                 }
                                 else
                                 {
-                                    builder.Append(row[col].ToString());
+                                    builder.Append(CsvField(row[col].ToString()));
                                     builder.Append(",");
                                 }
 
@@ -270,29 +270,34 @@ namespace LordeVan.XStream.Library
                             Log.Error("Error on zip and ftp of signatures.", ex);
                         }
 
-                        if (!string.IsNullOrEmpty(strExport))
+                        try
                         {
-                            if (strDestinationType == CONST_FTP)
+                            if (!string.IsNullOrEmpty(strExport))
                             {
-                                Log.Debug("Transferring data file to FTP site.");
-                                // Sends the untrimmed text, so trailing line breaks are kept; the
-                                // trimmed copy only decides whether to send.
-                                ftp.UploadString(builder.ToString(), strDataFilename, RemotePath);
-                            }
-                            else
-                            {
-                                Log.Debug("Writing data to Filesystem.");
-                                File.WriteAllText(Path.Combine(strFileSystemPath, strDataFilename), builder.ToString());
-                            }
+                                if (strDestinationType == CONST_FTP)
+                                {
+                                    Log.Debug("Transferring data file to FTP site.");
+                                    // Sends the untrimmed text, so trailing line breaks are kept; the
+                                    // trimmed copy only decides whether to send.
+                                    ftp.UploadString(builder.ToString(), strDataFilename, RemotePath);
+                                }
+                                else
+                                {
+                                    Log.Debug("Writing data to Filesystem.");
+                                    File.WriteAllText(Path.Combine(strFileSystemPath, strDataFilename), builder.ToString());
+                                }
     
+                            }
                         }
-
-                        // Delete files
-                        File.Delete(strZipFilename);
-                        foreach (string strFilename in listSignatures)
+                        finally
                         {
-                            Log.Debug("Deleting temp " + strFilename);
-                            File.Delete(strFilename);
+                            // Delete files, also when the data file could not be sent
+                            File.Delete(strZipFilename);
+                            foreach (string strFilename in listSignatures)
+                            {
+                                Log.Debug("Deleting temp " + strFilename);
+                                File.Delete(strFilename);
+                            }
                         }
                     }
                 }
@@ -300,8 +305,22 @@ namespace LordeVan.XStream.Library
             catch (Exception ex)
             {
                 _log.Error("XImportError - Error processing GenericBatchDelimited.ExportAll.", ex);
+                return ex.Message;
             }
             return null;
+        }
+
+        /// <summary>
+        /// Quotes a value holding a comma, a quote or a line break, doubling its quotes; other
+        /// values are written as they are.
+        /// </summary>
+        private static string CsvField(string strValue)
+        {
+            if (strValue.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0)
+            {
+                return "\"" + strValue.Replace("\"", "\"\"") + "\"";
+            }
+            return strValue;
         }
 
         /// <summary>
@@ -430,6 +449,7 @@ namespace LordeVan.XStream.Library
             if (strDestinationType == CONST_FILESYSTEM && string.IsNullOrEmpty(strFileSystemPath))
             {
                 Log.Error("A FileSystemPath needs to be specified when DestionType=FileSystem.");
+                throw new Exception("A FileSystemPath needs to be specified when DestinationType=FileSystem.");
             }
 
         }

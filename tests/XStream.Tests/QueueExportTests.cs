@@ -97,15 +97,19 @@ namespace XStream.Tests
 
         /// <summary>
         /// A fault on the first item fails the entry though the second succeeds; the fault's
-        /// EMobileServiceException becomes "errorCode message", an unreachable service its error text.
+        /// EMobileServiceException becomes "errorCode message", a fault without detail its faultstring,
+        /// an unreachable service its error text. Deliver (7) sends the first item's invoice alone.
         /// </summary>
         [Theory]
         [InlineData(true, "EMS-201 orderItemActivity without lineNumber")]
         [InlineData(false, "Error: ConnectFailure (Connection refused)")]
-        public void CardinalFailureIsRecordedAndKept(bool reachable, string result)
+        [InlineData(true, "orderItemActivity without lineNumber", false)]
+        [InlineData(true, "orderItemService of order AB4471 without lineNumber", false, 7)]
+        public void CardinalFailureIsRecordedAndKept(bool reachable, string result, bool detail = true, int actionType = 6)
         {
-            int order = CardinalOrder(-300, "('', NULL, 'X', NULL, NULL, '', NULL)", "('2', NULL, 'X', NULL, NULL, '', NULL)");
-            int id = Entry(6, Config(CardinalSettings(reachable ? cardinal.Url : "http://127.0.0.1:" + FreePort() + "/")), order);
+            cardinal.FaultDetail = detail;
+            int order = CardinalOrder(-300, "('', 'Invoice: 4471, box 1', '0000000000AB4471', NULL, NULL, '', NULL)", "('2', NULL, 'X', NULL, NULL, '', NULL)");
+            int id = Entry(actionType, Config(CardinalSettings(reachable ? cardinal.Url : "http://127.0.0.1:" + FreePort() + "/")), order);
 
             Run(Q(id)["configtype"].ToString());
 
@@ -114,6 +118,24 @@ namespace XStream.Tests
             Assert.Equal(1, (int)row["numattempts"]);
             Assert.Equal(result, row["lastresult"]);
             Assert.False(row.IsNull("originalattempttime"));
+            Assert.Equal(reachable ? 8 - actionType : 0, Directory.GetFiles(cardinal.Folder, "*.xml").Length);
+        }
+
+        /// <summary>
+        /// An item whose barcode is too short for its business unit fails the entry; the others are sent.
+        /// </summary>
+        [Fact]
+        public void CardinalDeliverFailsOnAnItemItCannotRead()
+        {
+            int order = CardinalOrder(0, "('1', 'Invoice: 4471, box 1', '0000000000AB4471', NULL, NULL, '', NULL)", "('2', 'Invoice: 4472, box 2', 'AB4472', NULL, NULL, '', NULL)");
+            int id = Entry(7, Config(CardinalSettings(cardinal.Url)), order);
+
+            Run(Q(id)["configtype"].ToString());
+
+            Assert.Equal("AB4471", (string)Received("serviceOrders").Single().Element("arg0").Element("orderNumber"));
+            DataRow row = Q(id);
+            Assert.False((bool)row["completed"]);
+            Assert.Equal(1, (int)row["numattempts"]);
         }
 
         /// <summary>
@@ -170,7 +192,7 @@ namespace XStream.Tests
         [Fact]
         public void EdiWritesTheProcedureRowsAsCsvAndTheReportIntoTheFolder()
         {
-            int order = CardinalOrder(0, "('1', 'first', 'X', 1, '2024-03-01 09:00', '', NULL)", "('2', 'second', 'X', 0, NULL, '', NULL)");
+            int order = CardinalOrder(0, "('1', 'first', 'X', 1, '2024-03-01 09:00', '', NULL)", "('2', 'second, \"red\"', 'X', 0, NULL, '', NULL)");
             Directory.CreateDirectory(Path.Combine(folder, "edi"));
             object report = db.Query("INSERT INTO tblcustomreportformat (reportname, layoutinfo) VALUES ('Lines', @p0) RETURNING customreportformatid",
                 "<ActiveReportsLayout Version=\"3.1\" DocumentName=\"Order lines\"><Sections /></ActiveReportsLayout>").Rows[0][0];
@@ -185,7 +207,7 @@ namespace XStream.Tests
             string[] lines = File.ReadAllLines(Path.Combine(folder, "edi", "edi_20240301.csv"));
             Assert.Equal(2, lines.Length);
             Assert.StartsWith(order + ",1,first,1,", lines[0]);
-            Assert.Equal(order + ",2,second,0,", lines[1]);
+            Assert.Equal(order + ",2,\"second, \"\"red\"\"\",0,", lines[1]);
             Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(folder, "edi", "edi_20240301.pdf")), 0, 4));
             AssertCompleted(id);
         }
@@ -230,6 +252,8 @@ namespace XStream.Tests
                 Assert.Equal(answer, row["lastresult"]);
                 Assert.Equal(status == 200, (bool)row["completed"]);
                 Assert.Equal(status == 200 ? 0 : 1, (int)row["numattempts"]);
+                // The post's accept-all certificate callback is gone once the post is done.
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
             }
         }
 

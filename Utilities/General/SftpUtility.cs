@@ -193,7 +193,10 @@ namespace LordeVan.Utilities.General
             return string.IsNullOrEmpty(directory) ? name : directory.TrimEnd('/') + "/" + name;
         }
 
-        private static Regex WildcardToRegex(string pattern)
+        /// <summary>
+        /// A regex for a file name pattern with * and ? wildcards, case ignored; empty or null matches every name.
+        /// </summary>
+        public static Regex WildcardToRegex(string pattern)
         {
             string expression = Regex.Escape(string.IsNullOrEmpty(pattern) ? "*" : pattern)
                                      .Replace(@"\*", ".*").Replace(@"\?", ".");

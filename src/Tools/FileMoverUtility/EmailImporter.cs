@@ -80,7 +80,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
         public List<FileMoverImporterStream> ImportFiles(string searchExpression)
         {
             List<FileMoverImporterStream> attachments = new List<FileMoverImporterStream>();
-            Regex pattern = new Regex("^" + Regex.Escape(string.IsNullOrEmpty(searchExpression) ? "*" : searchExpression).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase);
+            Regex pattern = SftpUtility.WildcardToRegex(searchExpression);
             EmailBundle emails = new EmailBundle();
             try
             {

@@ -157,7 +157,7 @@ namespace LordeVan.XStream.Library
 
                         foreach (DataColumn dc in dtData.Columns)
                         {
-                            sb.Append(CsvField(dr[dc].ToString()));
+                            sb.Append(GeneralUtility.CsvField(dr[dc].ToString()));
                             sb.Append(",");
                         }
 
@@ -234,19 +234,6 @@ namespace LordeVan.XStream.Library
         public string EventUpdate(DataTable dtData, DateTime dtEventCompleted, string strRemoteFileName)
         {
             return EventUpdate(dtData, dtEventCompleted, strRemoteFileName, "");
-        }
-
-        /// <summary>
-        /// Quotes a value holding a comma, a quote or a line break, doubling its quotes; other
-        /// values are written as they are.
-        /// </summary>
-        private static string CsvField(string strValue)
-        {
-            if (strValue.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0)
-            {
-                return "\"" + strValue.Replace("\"", "\"\"") + "\"";
-            }
-            return strValue;
         }
 
         private string GenerateFileName(DateTime dtEventCompleted)

@@ -68,6 +68,19 @@ namespace LordeVan.XStream.Library
             return LordeVan.Utilities.General.GeneralUtility.ParseStringToBool(value, blnThrowErrors, defaultValue);
         }
 
+        /// <summary>
+        /// Quotes a value holding a comma, a quote or a line break, doubling its quotes; other
+        /// values are written as they are.
+        /// </summary>
+        static public string CsvField(string strValue)
+        {
+            if (strValue.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0)
+            {
+                return "\"" + strValue.Replace("\"", "\"\"") + "\"";
+            }
+            return strValue;
+        }
+
         #endregion
 
         /// <summary>

@@ -193,7 +193,7 @@ namespace LordeVan.XStream.Library
                                     // case-sensitively.
                                     if (col.ToString() != strOutputFileNameDataField)
                                         {
-                                            builder.Append(CsvField(row[col].ToString()));
+                                            builder.Append(GeneralUtility.CsvField(row[col].ToString()));
                                             builder.Append(",");
                                         }
                                         else
@@ -209,7 +209,7 @@ namespace LordeVan.XStream.Library
                                 }
                                 else
                                 {
-                                    builder.Append(CsvField(row[col].ToString()));
+                                    builder.Append(GeneralUtility.CsvField(row[col].ToString()));
                                     builder.Append(",");
                                 }
 
@@ -308,19 +308,6 @@ namespace LordeVan.XStream.Library
                 return ex.Message;
             }
             return null;
-        }
-
-        /// <summary>
-        /// Quotes a value holding a comma, a quote or a line break, doubling its quotes; other
-        /// values are written as they are.
-        /// </summary>
-        private static string CsvField(string strValue)
-        {
-            if (strValue.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0)
-            {
-                return "\"" + strValue.Replace("\"", "\"\"") + "\"";
-            }
-            return strValue;
         }
 
         /// <summary>

@@ -200,7 +200,7 @@ namespace LordeVan.XStream.Library
                                 throw new Exception("KeyFileName setting not set");
                             }
 
-                            EncryptDecryptUtiity enc = new EncryptDecryptUtiity();
+                            EncryptDecryptUtility enc = new EncryptDecryptUtility();
                             enc.EncryptKeyFileName = strEncryptKeyFileName;
                             string strEncryptZipFilename = strZipFilename + ".pgp";
 

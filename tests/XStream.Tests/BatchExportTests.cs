@@ -168,7 +168,7 @@ namespace XStream.Tests
                 // The message carries a modification detection code.
                 Assert.True(((PgpEncryptedDataList)new PgpObjectFactory(PgpUtilities.GetDecoderStream(encrypted)).NextPgpObject())[0].IsIntegrityProtected());
             }
-            new EncryptDecryptUtiity().Decrypt(file, Path.Combine(keys, "sec.asc"), "secret", file + ".clear");
+            new EncryptDecryptUtility().Decrypt(file, Path.Combine(keys, "sec.asc"), "secret", file + ".clear");
             return file + ".clear";
         }
 

@@ -6,7 +6,7 @@ namespace LordeVan.XStream.Library
     /// <summary>
     /// Thin wrapper over DidiSoft PGPLib. Each call creates a new library instance.
     /// </summary>
-    public class EncryptDecryptUtiity
+    public class EncryptDecryptUtility
     {
         #region Fields
 

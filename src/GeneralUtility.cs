@@ -112,7 +112,7 @@ namespace LordeVan.XStream.Library
                     CxtbllAccess.TimeOffsetsLastRun[CxtbllAccess.Instance] = DateTime.Now.Date;
                     // These two values are parsed but never used; a parse failure here still lands
                     // in the catch and skips the offset.
-                    long tiemZoneOffset = long.Parse(dtbl.Rows[0]["Offset"].ToString());
+                    long timeZoneOffset = long.Parse(dtbl.Rows[0]["Offset"].ToString());
                     bool DayLightTimeOffsetState = bool.Parse(dtbl.Rows[0]["DaylightTimeObserved"].ToString());
                 }
                 // The whole offset is applied, days and seconds included.

@@ -105,9 +105,9 @@ namespace LordeVan.XStream.Library
          // static state of CxtbllAccess.
          new CxtbllAccess();
 
-         PluginAssemblyHost plugingAssemblyHost = PluginHostProvider.GetPluginAssemblyFromDatabase(pluginID);
+         PluginAssemblyHost pluginAssemblyHost = PluginHostProvider.GetPluginAssemblyFromDatabase(pluginID);
 
-         if (plugingAssemblyHost != null && plugingAssemblyHost.PluginAssembly != null)
+         if (pluginAssemblyHost != null && pluginAssemblyHost.PluginAssembly != null)
          {
 
             List<Type> types = new List<Type>();
@@ -116,7 +116,7 @@ namespace LordeVan.XStream.Library
             {
                // When GetTypes fails, types is left empty and the method ends having registered
                // nothing.
-               types.AddRange(plugingAssemblyHost.PluginAssembly.GetTypes());
+               types.AddRange(pluginAssemblyHost.PluginAssembly.GetTypes());
             }
             catch (ReflectionTypeLoadException exe)
             {
@@ -125,7 +125,7 @@ namespace LordeVan.XStream.Library
             }
             catch (Exception exeOther)
             {
-               Log.Error("Error evaluating queue plugin assembly " + plugingAssemblyHost.PluginAssembly.FullName, exeOther);
+               Log.Error("Error evaluating queue plugin assembly " + pluginAssemblyHost.PluginAssembly.FullName, exeOther);
             }
 
             // Queue plug-ins are chosen by ExportTypeAttribute, but they are matched on
@@ -144,7 +144,7 @@ namespace LordeVan.XStream.Library
             QueuePluginFactory queueFactory;
             foreach (Type queueExportPlugin in queueExportPlugins)
             {
-               queueFactory = new QueuePluginFactory(queueExportPlugin, CxtbllAccess.Instance, plugingAssemblyHost.UpdatedWhen, typeof(IXExportQueuePlugin));
+               queueFactory = new QueuePluginFactory(queueExportPlugin, CxtbllAccess.Instance, pluginAssemblyHost.UpdatedWhen, typeof(IXExportQueuePlugin));
 
                // Only types whose PluginExportType equals the requested ID are registered; an
                // assembly's other plug-ins are skipped.
@@ -179,7 +179,7 @@ namespace LordeVan.XStream.Library
             QueuePluginFactory plugInFactory;
             foreach (Type exportPlugin in queueExportPlugIns)
             {
-               plugInFactory = new QueuePluginFactory(exportPlugin, CxtbllAccess.Instance, plugingAssemblyHost.UpdatedWhen, typeof(IXStreamQueuePlugin));
+               plugInFactory = new QueuePluginFactory(exportPlugin, CxtbllAccess.Instance, pluginAssemblyHost.UpdatedWhen, typeof(IXStreamQueuePlugin));
 
                if (plugInFactory.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
                {
@@ -205,7 +205,7 @@ namespace LordeVan.XStream.Library
             BatchPluginFactory plugInBatchFactory;
             foreach (Type exportPlugin in batchExportPlugIns)
             {
-               plugInBatchFactory = new BatchPluginFactory(exportPlugin, CxtbllAccess.Instance, plugingAssemblyHost.UpdatedWhen, typeof(IXExportAllPlugin));
+               plugInBatchFactory = new BatchPluginFactory(exportPlugin, CxtbllAccess.Instance, pluginAssemblyHost.UpdatedWhen, typeof(IXExportAllPlugin));
                if (plugInBatchFactory.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
                {
                   // Same replace-or-add rule as for queue factories.
@@ -231,7 +231,7 @@ namespace LordeVan.XStream.Library
 
             foreach (Type exportPlugin in batchXPlugIns)
             {
-               BatchPluginFactory xStreamBatchFactory = new BatchPluginFactory(exportPlugin, CxtbllAccess.Instance, plugingAssemblyHost.UpdatedWhen, typeof(IXStreamBatchPlugin));
+               BatchPluginFactory xStreamBatchFactory = new BatchPluginFactory(exportPlugin, CxtbllAccess.Instance, pluginAssemblyHost.UpdatedWhen, typeof(IXStreamBatchPlugin));
                if (xStreamBatchFactory.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
                {
                   var existing = PluginHostProvider.BatchPluginFactories.Find(p => p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) && (p.Instance == CxtbllAccess.Instance || p.Instance == null));
@@ -454,7 +454,7 @@ namespace LordeVan.XStream.Library
       /// <returns></returns>
       public static PluginAssemblyHost GetPluginAssemblyFromDatabase(string pluginID)
       {
-         PluginAssemblyHost plugingAssemblyHost = null;
+         PluginAssemblyHost pluginAssemblyHost = null;
          CxtbllAccess instance = new CxtbllAccess();
          // These parameter names lack the @ prefix used in MoveAssemblyToDataBase.
          List<Parameter> parameters = new List<Parameter>(){
@@ -484,16 +484,16 @@ namespace LordeVan.XStream.Library
                      var proxy = (ReferenceLoader)domain.CreateInstanceAndUnwrap(
                                           typeof(ReferenceLoader).Assembly.FullName,
                                           typeof(ReferenceLoader).FullName);
-                     bool verlfiedValid = proxy.isPluginValid(binary, pluginID);
+                     bool verifiedValid = proxy.isPluginValid(binary, pluginID);
                      // The finally unloads the domain, also when validation throws.
-                     if (verlfiedValid)
+                     if (verifiedValid)
                      {
                         // The assembly is loaded into the current domain only after validation
                         // passes, and it cannot be unloaded afterwards.
                         Assembly file = Assembly.Load(binary);
                         // This throws if UpdatedWhen is DBNull.
                         DateTime updatedWhen = (DateTime)row["UpdatedWhen"];
-                        plugingAssemblyHost = new PluginAssemblyHost(file, updatedWhen);
+                        pluginAssemblyHost = new PluginAssemblyHost(file, updatedWhen);
                      }
                   }
                   finally
@@ -506,7 +506,7 @@ namespace LordeVan.XStream.Library
          }
 
          // Null when no row exists, the binary is null, or validation fails.
-         return plugingAssemblyHost;
+         return pluginAssemblyHost;
       }
 
       /// <summary>

@@ -251,8 +251,8 @@ namespace LordeVan.XStream.Library
                                     em.RegisterAPlugin(Thread.CurrentThread.Name, managedErrorEmailPlugin);
                                     em.updateConfig(Thread.CurrentThread.Name, managedErrorEmailPlugin.Configuration);
                                 }
-                                var hostEx = new XStreamQueuePluginHost(np);
-                                if (CheckHostAttemptTiers(row, hostEx))
+                                var queueHost = new XStreamQueuePluginHost(np);
+                                if (CheckHostAttemptTiers(row, queueHost))
                                 {
                                     try
                                     {
@@ -281,8 +281,8 @@ namespace LordeVan.XStream.Library
                                     em.RegisterAPlugin(Thread.CurrentThread.Name, managedErrorEmailPlugin);
                                     em.updateConfig(Thread.CurrentThread.Name, managedErrorEmailPlugin.Configuration);
                                 }
-                                var udshost = new ExportQueuePluginHost(np);
-                                if (CheckHostAttemptTiers(row, udshost))
+                                var exportQueueHost = new ExportQueuePluginHost(np);
+                                if (CheckHostAttemptTiers(row, exportQueueHost))
                                 {
                                     string strResults = np.Export(row);
                                     CompleteQueueEntryProcessing(row, strResults);
@@ -410,18 +410,18 @@ namespace LordeVan.XStream.Library
         {
             try
             {
-                CardinalWebServiceClient x = new CardinalWebServiceClient();
-                UpdateBaseSettings(row["ConfigType"].ToString(), x);
-                x.UpdateSettings();
+                CardinalWebServiceClient cardinal = new CardinalWebServiceClient();
+                UpdateBaseSettings(row["ConfigType"].ToString(), cardinal);
+                cardinal.UpdateSettings();
 
-                bool AttemptToProcess = CheckHostAttemptTiers(row, x);
+                bool AttemptToProcess = CheckHostAttemptTiers(row, cardinal);
 
                 MarkOriginalAttempt(row);
 
                 if (AttemptToProcess)
                 {
                     DataTable objTable = objSyradexBll.FetchGenericDataTableSP(new string[] { "spGetCardinalServiceOrderData", row["OrderID"].ToString() });
-                    string strResults = x.ServiceOrdersUpdate(objTable);
+                    string strResults = cardinal.ServiceOrdersUpdate(objTable);
                     objTable.Dispose();
 
                     CompleteQueueEntryProcessing(row, strResults);
@@ -566,18 +566,18 @@ namespace LordeVan.XStream.Library
         {
             try
             {
-                CardinalWebServiceClient x = new CardinalWebServiceClient();
-                UpdateBaseSettings(row["ConfigType"].ToString(), x);
-                x.UpdateSettings();
+                CardinalWebServiceClient cardinal = new CardinalWebServiceClient();
+                UpdateBaseSettings(row["ConfigType"].ToString(), cardinal);
+                cardinal.UpdateSettings();
 
-                bool AttemptToProcess = CheckHostAttemptTiers(row, x);
+                bool AttemptToProcess = CheckHostAttemptTiers(row, cardinal);
 
                 MarkOriginalAttempt(row);
 
                 if (AttemptToProcess)
                 {
                     DataTable objTable = objSyradexBll.FetchGenericDataTableSP(new string[] { "spGetCardinalOrderItemActivityData", row["OrderID"].ToString() });
-                    string strResults = x.OrderItemActivityUpdate(strActivity, objTable);
+                    string strResults = cardinal.OrderItemActivityUpdate(strActivity, objTable);
                     objTable.Dispose();
 
                     CompleteQueueEntryProcessing(row, strResults);

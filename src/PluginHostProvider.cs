@@ -165,7 +165,7 @@ namespace LordeVan.XStream.Library
 
             // Second pass for the IXStreamQueuePlugin interface; a type implementing both queue
             // interfaces is registered twice, and the later factory replaces the earlier one.
-            var queueExportPlugIns = types.FindAll(
+            var xStreamQueuePlugIns = types.FindAll(
              t =>
              {
                 var Interfaces = new List<Type>(t.GetInterfaces());
@@ -176,16 +176,16 @@ namespace LordeVan.XStream.Library
                 return (attributes != null && attributes.Length > 0 && Interfaces.Contains(typeof(IXStreamQueuePlugin)));
              });
 
-            QueuePluginFactory plugInFactory;
-            foreach (Type exportPlugin in queueExportPlugIns)
+            QueuePluginFactory xStreamQueueFactory;
+            foreach (Type exportPlugin in xStreamQueuePlugIns)
             {
-               plugInFactory = new QueuePluginFactory(exportPlugin, CxtbllAccess.Instance, pluginAssemblyHost.UpdatedWhen, typeof(IXStreamQueuePlugin));
+               xStreamQueueFactory = new QueuePluginFactory(exportPlugin, CxtbllAccess.Instance, pluginAssemblyHost.UpdatedWhen, typeof(IXStreamQueuePlugin));
 
-               if (plugInFactory.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
+               if (xStreamQueueFactory.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
                {
                   var existing = PluginHostProvider.QueuePluginFactories.Find(p => p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) && (p.Instance == CxtbllAccess.Instance || p.Instance == null));
                   PluginHostProvider.QueuePluginFactories.Remove(existing);
-                  PluginHostProvider.QueuePluginFactories.Add(plugInFactory);
+                  PluginHostProvider.QueuePluginFactories.Add(xStreamQueueFactory);
 
                }
             }

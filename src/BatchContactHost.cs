@@ -30,7 +30,7 @@ namespace LordeVan.XStream.Library
                 int iout;
                 if (!(int.TryParse(batch.Configuration.Settings["SqlQueryTimeout"], out iout)))
                 {
-                    iout = 600;
+                    iout = CxtbllAccess.DEFAULT_TIMEOUT;
                 }
 
                 CxtbllAccess.OverrideQueryTimeout = iout;  

@@ -147,7 +147,7 @@ namespace LordeVan.XStream.Library
             {
                 int to;
                 if (!int.TryParse(Configuration.Settings["SqlQueryTimeout"], out to))
-                    to = 600;
+                    to = CxtbllAccess.DEFAULT_TIMEOUT;
 
                 CxtbllAccess.OverrideQueryTimeout = to;
             }

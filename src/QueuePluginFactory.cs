@@ -50,7 +50,7 @@ namespace LordeVan.XStream.Library
             Int32 CommandTimeout;
             if (!Int32.TryParse(config["SqlQueryTimeout"], out CommandTimeout))
             {
-               CommandTimeout = 600;
+               CommandTimeout = CxtbllAccess.DEFAULT_TIMEOUT;
             }
             CxtbllAccess.OverrideQueryTimeout = CommandTimeout;
          }
@@ -77,7 +77,7 @@ namespace LordeVan.XStream.Library
             Int32 CommandTimeout;
             if (!Int32.TryParse(config.GetSetting("SqlQueryTimeout"), out CommandTimeout))
             {
-               CommandTimeout = 600;
+               CommandTimeout = CxtbllAccess.DEFAULT_TIMEOUT;
             }
             CxtbllAccess.OverrideQueryTimeout = CommandTimeout;
          }

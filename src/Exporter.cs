@@ -185,7 +185,7 @@ namespace LordeVan.XStream.Library
             string pluginId = string.Empty;
             try
             {
-                ((log4net.Util.ContextPropertiesBase)log4net.ThreadContext.Properties)["LogName"] = Thread.CurrentThread.Name;
+                log4net.ThreadContext.Properties["LogName"] = Thread.CurrentThread.Name;
                 XmlConfigurator.Configure();
                 _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - Enter");
 
@@ -212,7 +212,7 @@ namespace LordeVan.XStream.Library
                                 strXml = objConfigType.Rows[0]["ConfigXML"].ToString();
                             }
                         }
-                        pluginId = (string)(pluginTypeRows.Rows[0]["PluginExportType"]).ToString();
+                        pluginId = pluginTypeRows.Rows[0]["PluginExportType"].ToString();
                         // find new export scheme plugin
                         QueuePluginFactory pf = PluginHostProvider.FindQueuePluginFactory(pluginId);
 
@@ -243,7 +243,7 @@ namespace LordeVan.XStream.Library
                             {
                                 _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - IXStreamQueuePlugin");
 
-                                LordeVan.XStream.Interfaces.IXStreamQueuePlugin np = (LordeVan.XStream.Interfaces.IXStreamQueuePlugin)pf.GetNewQueuePlugin(strXml);
+                                LordeVan.XStream.Interfaces.IXStreamQueuePlugin np = pf.GetNewQueuePlugin(strXml);
 
                                 // register the plugin to get configs sent for emailing
                                 IManagedErrorEmailPlugin managedErrorEmailPlugin = np as IManagedErrorEmailPlugin;
@@ -272,7 +272,7 @@ namespace LordeVan.XStream.Library
                             } else
                             {
                                 _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - IXExportQueuePlugin");
-                                LordeVan.XStream.Interfaces.IXExportQueuePlugin np = (LordeVan.XStream.Interfaces.IXExportQueuePlugin)pf.GetNewPlugin(strXml);
+                                LordeVan.XStream.Interfaces.IXExportQueuePlugin np = pf.GetNewPlugin(strXml);
 
                                 // register the plugin to get configs sent for emailing
                                 IManagedErrorEmailPlugin managedErrorEmailPlugin = np as IManagedErrorEmailPlugin;

@@ -126,8 +126,7 @@ namespace LordeVan.XStream.Library
                                  (actionType == ActionTypes.QueueHttpPostProcessor))
                             {
 
-                                string strLog = string.Format("Exporter.ExportData ActionType={0}", row["ActionType"].ToString());
-                                _log.Debug(strLog);
+                                _log.Debug(string.Format("Exporter.ExportData ActionType={0}", row["ActionType"].ToString()));
                                 switch (actionType)
                                 {
                                     case ActionTypes.CardinalReceive:
@@ -141,19 +140,16 @@ namespace LordeVan.XStream.Library
                                         break;
                                     case ActionTypes.VelveTiaReceive:
                                         _log.Debug("Exporter.ExportData Case=8.");
-                                        string strEventType = "R";
                                         _log.Debug("Exporter.ExportData dtEventCompleted=" + dtAddedToQueueTime.ToString() + ".");
-                                        VelveTiaUpdate(strEventType, dtAddedToQueueTime, row);
+                                        VelveTiaUpdate("R", dtAddedToQueueTime, row);
                                         _log.Debug("Exporter.ExportData VelveTiaUpdateCompleted.");
 
                                         break;
                                     case ActionTypes.VelveTiaPickup:
-                                        string strEventType2 = "P";
-                                        VelveTiaUpdate(strEventType2, dtAddedToQueueTime, row);
+                                        VelveTiaUpdate("P", dtAddedToQueueTime, row);
                                         break;
                                     case ActionTypes.VelveTiaDeliver:
-                                        string strEventType3 = "D";
-                                        VelveTiaUpdate(strEventType3, dtAddedToQueueTime, row);
+                                        VelveTiaUpdate("D", dtAddedToQueueTime, row);
                                         break;
                                     case ActionTypes.GenericDelimitedExport:
                                         EdiUpdate(dtAddedToQueueTime, row);

@@ -150,8 +150,7 @@ namespace LordeVan.XStream.Library
                 sqlParam.Add(new Parameter("@PostDate", SqlDbType.DateTime, date));
                 using (DataTable dataTable = bllAccess.FetchSP("spGetTimeZoneOffsetByPostalCode", sqlParam).Tables[0])
                 {
-                    var t = new TimeZoneInfo { timezoneName = (string)dataTable.Rows[0]["TimeZone"], timezoneoffset = (int)dataTable.Rows[0]["ServerOffset"] };
-                    return t;
+                    return new TimeZoneInfo { timezoneName = (string)dataTable.Rows[0]["TimeZone"], timezoneoffset = (int)dataTable.Rows[0]["ServerOffset"] };
                 }
             }
             catch (Exception ex)

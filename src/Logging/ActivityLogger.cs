@@ -213,9 +213,7 @@ namespace LordeVan.XStream.Library.Logging
         /// </summary>
         public void OutputActivities(string fileName)
         {
-            var binInfo = OutputActivities();
-
-            File.AppendAllText(fileName, binInfo);
+            File.AppendAllText(fileName, OutputActivities());
         }
 
         private void ReportUnhealthyStatus(string activityId, int memoryUsage, int executionTime)

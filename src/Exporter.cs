@@ -183,7 +183,7 @@ namespace LordeVan.XStream.Library
             {
                 log4net.ThreadContext.Properties["LogName"] = Thread.CurrentThread.Name;
                 XmlConfigurator.Configure();
-                _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - Enter");
+                _log.Info($"{Thread.CurrentThread.Name} PluginExportQueue - Enter");
 
 
                 // Try to find the plugin based on the export type
@@ -237,7 +237,7 @@ namespace LordeVan.XStream.Library
                         {
                             if (pf.Interface == typeof(LordeVan.XStream.Interfaces.IXStreamQueuePlugin))
                             {
-                                _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - IXStreamQueuePlugin");
+                                _log.Info($"{Thread.CurrentThread.Name} PluginExportQueue - IXStreamQueuePlugin");
 
                                 LordeVan.XStream.Interfaces.IXStreamQueuePlugin np = pf.GetNewQueuePlugin(strXml);
 
@@ -267,7 +267,7 @@ namespace LordeVan.XStream.Library
                                 
                             } else
                             {
-                                _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - IXExportQueuePlugin");
+                                _log.Info($"{Thread.CurrentThread.Name} PluginExportQueue - IXExportQueuePlugin");
                                 LordeVan.XStream.Interfaces.IXExportQueuePlugin np = pf.GetNewPlugin(strXml);
 
                                 // register the plugin to get configs sent for emailing
@@ -292,11 +292,11 @@ namespace LordeVan.XStream.Library
                     }
                 }
 
-                _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - Exit");
+                _log.Info($"{Thread.CurrentThread.Name} PluginExportQueue - Exit");
             }
             catch (Exception ex)
             {
-                this.Log.Error($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - pluginId: {pluginId}, configType: {row["ConfigType"]}, error: {ex.Message}");
+                this.Log.Error($"{Thread.CurrentThread.Name} PluginExportQueue - pluginId: {pluginId}, configType: {row["ConfigType"]}, error: {ex.Message}");
                 CompleteQueueEntryProcessing(row, "Error processing plugin: " + ex.Message);
             }
         }
@@ -491,10 +491,10 @@ namespace LordeVan.XStream.Library
         {
             try
             {
-                _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Enter");
+                _log.Info($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Enter");
                 if (string.IsNullOrEmpty(strResult))
                 {
-                    _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Before spMarkQueueEntryComplete");
+                    _log.Info($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Before spMarkQueueEntryComplete");
                     objSyradexBll.FetchSP("spMarkQueueEntryComplete",
                         new List<Parameter> { new Parameter("QueueId", SqlDbType.Int, (int)(row["QueueID"])),
                     new Parameter("Success", SqlDbType.Bit, 1) });
@@ -502,7 +502,7 @@ namespace LordeVan.XStream.Library
                 }
                 else if (nonFatalError)
                 {
-                    _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Before spMarkQueueEntryComplete");
+                    _log.Info($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Before spMarkQueueEntryComplete");
                     objSyradexBll.FetchSP("spMarkQueueEntryComplete",
                         new List<Parameter> { new Parameter("QueueId", SqlDbType.Int, (int)(row["QueueID"])),
                     new Parameter("Success", SqlDbType.Bit, 1) });
@@ -541,9 +541,9 @@ namespace LordeVan.XStream.Library
             }
             catch (Exception ex)
             {
-                _log.Error($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Error: {ex.Message}", ex);
+                _log.Error($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Error: {ex.Message}", ex);
             }
-            _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Exit");
+            _log.Info($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Exit");
         }
         private void MarkOriginalAttempt(DataRow row)
         {

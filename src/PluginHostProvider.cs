@@ -656,17 +656,17 @@ namespace LordeVan.XStream.Library
    {
 
       /// <summary>
-      /// Approves the bytes when any interface name reported by the utility equals pluginId,
+      /// Approves the bytes when any plugin ID reported by the utility equals pluginId,
       /// ignoring case. Returns false for an empty list, and throws if that list is null.
       /// </summary>
       public Boolean isPluginValid(byte[] pluginBytes, String pluginId)
       {
          General.PluginAssembly.PluginAssemblyUtility pluginAssemblyUtility = new General.PluginAssembly.PluginAssemblyUtility();
-         string[] interfaces = pluginAssemblyUtility.getInterfacesFromBytes(ref pluginBytes);
+         string[] pluginIds = pluginAssemblyUtility.getPluginIdsFromBytes(ref pluginBytes);
          Boolean bApproved = false;
-         for (int i = 0; i < interfaces.Length; i++)
+         for (int i = 0; i < pluginIds.Length; i++)
          {
-            if (interfaces[i].Equals(pluginId, StringComparison.OrdinalIgnoreCase))
+            if (pluginIds[i].Equals(pluginId, StringComparison.OrdinalIgnoreCase))
             {
                bApproved = true;
                break;

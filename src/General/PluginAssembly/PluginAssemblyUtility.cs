@@ -15,7 +15,7 @@ namespace LordeVan.XStream.Library.General.PluginAssembly
         /// <summary>
         /// Returns the plugin IDs (PluginExportTypeAttribute descriptions) that the assembly's types declare.
         /// </summary>
-        public string[] getInterfacesFromBytes(ref byte[] bytes)
+        public string[] getPluginIdsFromBytes(ref byte[] bytes)
         {
             Type[] types;
             try

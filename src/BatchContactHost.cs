@@ -27,13 +27,13 @@ namespace LordeVan.XStream.Library
             // CxtbllAccess, not just this batch.
             if (batch.Configuration.Settings.ContainsKey("SqlQueryTimeout"))
             {
-                int iout;
-                if (!(int.TryParse(batch.Configuration.Settings["SqlQueryTimeout"], out iout)))
+                int timeoutSeconds;
+                if (!(int.TryParse(batch.Configuration.Settings["SqlQueryTimeout"], out timeoutSeconds)))
                 {
-                    iout = CxtbllAccess.DEFAULT_TIMEOUT;
+                    timeoutSeconds = CxtbllAccess.DEFAULT_TIMEOUT;
                 }
 
-                CxtbllAccess.OverrideQueryTimeout = iout;  
+                CxtbllAccess.OverrideQueryTimeout = timeoutSeconds;  
             }
 			// Runs after the timeout override so any queries made while updating settings already
 			// use it.

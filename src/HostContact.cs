@@ -145,11 +145,11 @@ namespace LordeVan.XStream.Library
             // Set query timeout if configured to do so...
             if (Configuration.Settings.ContainsKey("SqlQueryTimeout"))
             {
-                int to;
-                if (!int.TryParse(Configuration.Settings["SqlQueryTimeout"], out to))
-                    to = CxtbllAccess.DEFAULT_TIMEOUT;
+                int timeoutSeconds;
+                if (!int.TryParse(Configuration.Settings["SqlQueryTimeout"], out timeoutSeconds))
+                    timeoutSeconds = CxtbllAccess.DEFAULT_TIMEOUT;
 
-                CxtbllAccess.OverrideQueryTimeout = to;
+                CxtbllAccess.OverrideQueryTimeout = timeoutSeconds;
             }
         }
         /// <summary>

@@ -39,13 +39,13 @@ namespace LordeVan.XStream.Library
 
             if(configs.ContainsKey("SqlQueryTimeout"))
             {
-                int millisecsTimeout;
-                if (!int.TryParse(configs.GetSetting("SqlQueryTimeout"), out millisecsTimeout))
+                int timeoutSeconds;
+                if (!int.TryParse(configs.GetSetting("SqlQueryTimeout"), out timeoutSeconds))
                 {
-                    millisecsTimeout = CxtbllAccess.DEFAULT_TIMEOUT;
+                    timeoutSeconds = CxtbllAccess.DEFAULT_TIMEOUT;
                 }
 
-                CxtbllAccess.OverrideQueryTimeout = millisecsTimeout;
+                CxtbllAccess.OverrideQueryTimeout = timeoutSeconds;
             }
 
             _log.Debug("End WebServicePluginFactory.GetNewPlugin method");

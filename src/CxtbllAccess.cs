@@ -813,11 +813,11 @@ namespace LordeVan.XStream.Library
             }
             else
             {
-                string strConn2 = GetConnectionString();
+                string strConn = GetConnectionString();
 
-                if (!string.IsNullOrEmpty(strConn2))
+                if (!string.IsNullOrEmpty(strConn))
                 {
-                    odConnectionStrings.Add(Server, strConn2);
+                    odConnectionStrings.Add(Server, strConn);
                     olstSQLServerInstances.Add(Server);
                 }
             }
@@ -856,9 +856,9 @@ namespace LordeVan.XStream.Library
                 string db = new SqlCommand("SELECT dbversion FROM tblprofile", objCxn).ExecuteScalar().ToString();
                 _log.Info(string.Format("Database syradexData found with version {0}.", db));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _log.Error("The SYRADEX database is damaged.", ex2);
+                _log.Error("The SYRADEX database is damaged.", ex);
                 return false;
             }
             finally

@@ -126,8 +126,7 @@ namespace LordeVan.XStream.Library
                                  (actionType == ActionTypes.QueueHttpPostProcessor))
                             {
 
-                                string strLog = string.Format("Exporter.ExportData ActionType={0}", row["ActionType"].ToString());
-                                _log.Debug(strLog);
+                                _log.Debug(string.Format("Exporter.ExportData ActionType={0}", row["ActionType"].ToString()));
                                 switch (actionType)
                                 {
                                     case ActionTypes.CardinalReceive:
@@ -141,19 +140,16 @@ namespace LordeVan.XStream.Library
                                         break;
                                     case ActionTypes.VelveTiaReceive:
                                         _log.Debug("Exporter.ExportData Case=8.");
-                                        string strEventType = "R";
                                         _log.Debug("Exporter.ExportData dtEventCompleted=" + dtAddedToQueueTime.ToString() + ".");
-                                        VelveTiaUpdate(strEventType, dtAddedToQueueTime, row);
+                                        VelveTiaUpdate("R", dtAddedToQueueTime, row);
                                         _log.Debug("Exporter.ExportData VelveTiaUpdateCompleted.");
 
                                         break;
                                     case ActionTypes.VelveTiaPickup:
-                                        string strEventType2 = "P";
-                                        VelveTiaUpdate(strEventType2, dtAddedToQueueTime, row);
+                                        VelveTiaUpdate("P", dtAddedToQueueTime, row);
                                         break;
                                     case ActionTypes.VelveTiaDeliver:
-                                        string strEventType3 = "D";
-                                        VelveTiaUpdate(strEventType3, dtAddedToQueueTime, row);
+                                        VelveTiaUpdate("D", dtAddedToQueueTime, row);
                                         break;
                                     case ActionTypes.GenericDelimitedExport:
                                         EdiUpdate(dtAddedToQueueTime, row);
@@ -185,9 +181,9 @@ namespace LordeVan.XStream.Library
             string pluginId = string.Empty;
             try
             {
-                ((log4net.Util.ContextPropertiesBase)log4net.ThreadContext.Properties)["LogName"] = Thread.CurrentThread.Name;
+                log4net.ThreadContext.Properties["LogName"] = Thread.CurrentThread.Name;
                 XmlConfigurator.Configure();
-                _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - Enter");
+                _log.Info($"{Thread.CurrentThread.Name} PluginExportQueue - Enter");
 
 
                 // Try to find the plugin based on the export type
@@ -212,7 +208,7 @@ namespace LordeVan.XStream.Library
                                 strXml = objConfigType.Rows[0]["ConfigXML"].ToString();
                             }
                         }
-                        pluginId = (string)(pluginTypeRows.Rows[0]["PluginExportType"]).ToString();
+                        pluginId = pluginTypeRows.Rows[0]["PluginExportType"].ToString();
                         // find new export scheme plugin
                         QueuePluginFactory pf = PluginHostProvider.FindQueuePluginFactory(pluginId);
 
@@ -241,9 +237,9 @@ namespace LordeVan.XStream.Library
                         {
                             if (pf.Interface == typeof(LordeVan.XStream.Interfaces.IXStreamQueuePlugin))
                             {
-                                _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - IXStreamQueuePlugin");
+                                _log.Info($"{Thread.CurrentThread.Name} PluginExportQueue - IXStreamQueuePlugin");
 
-                                LordeVan.XStream.Interfaces.IXStreamQueuePlugin np = (LordeVan.XStream.Interfaces.IXStreamQueuePlugin)pf.GetNewQueuePlugin(strXml);
+                                LordeVan.XStream.Interfaces.IXStreamQueuePlugin np = pf.GetNewQueuePlugin(strXml);
 
                                 // register the plugin to get configs sent for emailing
                                 IManagedErrorEmailPlugin managedErrorEmailPlugin = np as IManagedErrorEmailPlugin;
@@ -251,8 +247,8 @@ namespace LordeVan.XStream.Library
                                     em.RegisterAPlugin(Thread.CurrentThread.Name, managedErrorEmailPlugin);
                                     em.updateConfig(Thread.CurrentThread.Name, managedErrorEmailPlugin.Configuration);
                                 }
-                                var hostEx = new XStreamQueuePluginHost(np);
-                                if (CheckHostAttemptTiers(row, hostEx))
+                                var queueHost = new XStreamQueuePluginHost(np);
+                                if (CheckHostAttemptTiers(row, queueHost))
                                 {
                                     try
                                     {
@@ -271,8 +267,8 @@ namespace LordeVan.XStream.Library
                                 
                             } else
                             {
-                                _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - IXExportQueuePlugin");
-                                LordeVan.XStream.Interfaces.IXExportQueuePlugin np = (LordeVan.XStream.Interfaces.IXExportQueuePlugin)pf.GetNewPlugin(strXml);
+                                _log.Info($"{Thread.CurrentThread.Name} PluginExportQueue - IXExportQueuePlugin");
+                                LordeVan.XStream.Interfaces.IXExportQueuePlugin np = pf.GetNewPlugin(strXml);
 
                                 // register the plugin to get configs sent for emailing
                                 IManagedErrorEmailPlugin managedErrorEmailPlugin = np as IManagedErrorEmailPlugin;
@@ -281,8 +277,8 @@ namespace LordeVan.XStream.Library
                                     em.RegisterAPlugin(Thread.CurrentThread.Name, managedErrorEmailPlugin);
                                     em.updateConfig(Thread.CurrentThread.Name, managedErrorEmailPlugin.Configuration);
                                 }
-                                var udshost = new ExportQueuePluginHost(np);
-                                if (CheckHostAttemptTiers(row, udshost))
+                                var exportQueueHost = new ExportQueuePluginHost(np);
+                                if (CheckHostAttemptTiers(row, exportQueueHost))
                                 {
                                     string strResults = np.Export(row);
                                     CompleteQueueEntryProcessing(row, strResults);
@@ -296,11 +292,11 @@ namespace LordeVan.XStream.Library
                     }
                 }
 
-                _log.Info($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - Exit");
+                _log.Info($"{Thread.CurrentThread.Name} PluginExportQueue - Exit");
             }
             catch (Exception ex)
             {
-                this.Log.Error($"{Thread.CurrentThread.Name} {"PluginExportQueue"} - pluginId: {pluginId}, configType: {row["ConfigType"]}, error: {ex.Message}");
+                this.Log.Error($"{Thread.CurrentThread.Name} PluginExportQueue - pluginId: {pluginId}, configType: {row["ConfigType"]}, error: {ex.Message}");
                 CompleteQueueEntryProcessing(row, "Error processing plugin: " + ex.Message);
             }
         }
@@ -410,18 +406,18 @@ namespace LordeVan.XStream.Library
         {
             try
             {
-                CardinalWebServiceClient x = new CardinalWebServiceClient();
-                UpdateBaseSettings(row["ConfigType"].ToString(), x);
-                x.UpdateSettings();
+                CardinalWebServiceClient cardinal = new CardinalWebServiceClient();
+                UpdateBaseSettings(row["ConfigType"].ToString(), cardinal);
+                cardinal.UpdateSettings();
 
-                bool AttemptToProcess = CheckHostAttemptTiers(row, x);
+                bool AttemptToProcess = CheckHostAttemptTiers(row, cardinal);
 
                 MarkOriginalAttempt(row);
 
                 if (AttemptToProcess)
                 {
                     DataTable objTable = objSyradexBll.FetchGenericDataTableSP(new string[] { "spGetCardinalServiceOrderData", row["OrderID"].ToString() });
-                    string strResults = x.ServiceOrdersUpdate(objTable);
+                    string strResults = cardinal.ServiceOrdersUpdate(objTable);
                     objTable.Dispose();
 
                     CompleteQueueEntryProcessing(row, strResults);
@@ -495,10 +491,10 @@ namespace LordeVan.XStream.Library
         {
             try
             {
-                _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Enter");
+                _log.Info($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Enter");
                 if (string.IsNullOrEmpty(strResult))
                 {
-                    _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Before spMarkQueueEntryComplete");
+                    _log.Info($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Before spMarkQueueEntryComplete");
                     objSyradexBll.FetchSP("spMarkQueueEntryComplete",
                         new List<Parameter> { new Parameter("QueueId", SqlDbType.Int, (int)(row["QueueID"])),
                     new Parameter("Success", SqlDbType.Bit, 1) });
@@ -506,7 +502,7 @@ namespace LordeVan.XStream.Library
                 }
                 else if (nonFatalError)
                 {
-                    _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Before spMarkQueueEntryComplete");
+                    _log.Info($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Before spMarkQueueEntryComplete");
                     objSyradexBll.FetchSP("spMarkQueueEntryComplete",
                         new List<Parameter> { new Parameter("QueueId", SqlDbType.Int, (int)(row["QueueID"])),
                     new Parameter("Success", SqlDbType.Bit, 1) });
@@ -545,9 +541,9 @@ namespace LordeVan.XStream.Library
             }
             catch (Exception ex)
             {
-                _log.Error($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Error: {ex.Message}", ex);
+                _log.Error($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Error: {ex.Message}", ex);
             }
-            _log.Info($"{Thread.CurrentThread.Name} {"CompleteQueueEntryProcessing"} - Exit");
+            _log.Info($"{Thread.CurrentThread.Name} CompleteQueueEntryProcessing - Exit");
         }
         private void MarkOriginalAttempt(DataRow row)
         {
@@ -566,18 +562,18 @@ namespace LordeVan.XStream.Library
         {
             try
             {
-                CardinalWebServiceClient x = new CardinalWebServiceClient();
-                UpdateBaseSettings(row["ConfigType"].ToString(), x);
-                x.UpdateSettings();
+                CardinalWebServiceClient cardinal = new CardinalWebServiceClient();
+                UpdateBaseSettings(row["ConfigType"].ToString(), cardinal);
+                cardinal.UpdateSettings();
 
-                bool AttemptToProcess = CheckHostAttemptTiers(row, x);
+                bool AttemptToProcess = CheckHostAttemptTiers(row, cardinal);
 
                 MarkOriginalAttempt(row);
 
                 if (AttemptToProcess)
                 {
                     DataTable objTable = objSyradexBll.FetchGenericDataTableSP(new string[] { "spGetCardinalOrderItemActivityData", row["OrderID"].ToString() });
-                    string strResults = x.OrderItemActivityUpdate(strActivity, objTable);
+                    string strResults = cardinal.OrderItemActivityUpdate(strActivity, objTable);
                     objTable.Dispose();
 
                     CompleteQueueEntryProcessing(row, strResults);

@@ -299,8 +299,8 @@ namespace LordeVan.XStream.Library
         private void Zip_ZipError(object sender, Ionic.Zip.ZipErrorEventArgs e)
         {
             //original default was throw if not overriden here
-            Log.Error(string.Format("Failed to add {0} to zip archive {1}", e.FileName, ((ZipProgressEventArgs)e).ArchiveName), e.Exception);
-            ((ZipProgressEventArgs)e).CurrentEntry.ZipErrorAction = ZipErrorAction.Skip;
+            Log.Error(string.Format("Failed to add {0} to zip archive {1}", e.FileName, e.ArchiveName), e.Exception);
+            e.CurrentEntry.ZipErrorAction = ZipErrorAction.Skip;
             return;
         }
 

@@ -231,8 +231,8 @@ namespace LordeVan.XStream.Library
 
                             if (!string.IsNullOrEmpty(strExport))
                             {
-                                string tmp = enc.EncryptString(builder.ToString(), strEncryptKeyFileName);
-                                ftp.UploadString(tmp, strDataFilename + ".pgp", RemotePath);
+                                string strEncryptedExport = enc.EncryptString(builder.ToString(), strEncryptKeyFileName);
+                                ftp.UploadString(strEncryptedExport, strDataFilename + ".pgp", RemotePath);
                             }
 
                         

@@ -117,7 +117,7 @@ namespace LordeVan.XStream.Library
                     {                        
                         lastError = string.Format("RunAcitveReportPDF - timedout waiting to generate report: {0} -- PLEASE CHECK THIS REPORT FOR INVALID COMMANDS", strCustomReportFormatID);
                         signal.Set();
-                    }), null, 300000, -1);  // 300000 ms = 5 mins
+                    }), null, 300000, Timeout.Infinite);  // 300000 ms = 5 mins
 
                     signal.WaitOne();
 

@@ -238,11 +238,9 @@ namespace LordeVan.XStream.Library
 
         private string GenerateFileName(DateTime dtEventCompleted)
         {
-            string strDateCompleted = "export_" + dtEventCompleted.Year + dtEventCompleted.Month.ToString().PadLeft(2, '0') + dtEventCompleted.Day.ToString().PadLeft(2, '0')
+            return "export_" + dtEventCompleted.Year + dtEventCompleted.Month.ToString().PadLeft(2, '0') + dtEventCompleted.Day.ToString().PadLeft(2, '0')
              + "_" + dtEventCompleted.Hour.ToString().PadLeft(2, '0') + dtEventCompleted.Minute.ToString().PadLeft(2, '0') + dtEventCompleted.Second.ToString().PadLeft(2, '0')
              + dtEventCompleted.Millisecond.ToString().PadLeft(3, '0') + ".csv";
-
-            return strDateCompleted;
         }
 
         public byte[] GeneratePDFReport(string strReportParameter)

@@ -720,9 +720,8 @@ namespace LordeVan.XStream.Library.Internal
                 string sp7 = "spInsertQueuePushNotifications";
                 List<Parameter> parameters = new List<Parameter>();
                 parameters.Add(new Parameter("@OrderRouteStopsPKID", SqlDbType.Decimal, id));
-                // ActionType 23 and the 100 and 50 length limits are passed unchanged to the queue
-                // procedure.
-                parameters.Add(new Parameter("@ActionType", SqlDbType.Int, 23));
+                // The 100 and 50 length limits are passed unchanged to the queue procedure.
+                parameters.Add(new Parameter("@ActionType", SqlDbType.Int, (int)ActionTypes.PushNotifications));
                 parameters.Add(new Parameter("@ContentType", SqlDbType.VarChar, entityType.ToString(), 100));
                 parameters.Add(new Parameter("@Data", SqlDbType.Text, json));
                 parameters.Add(new Parameter("@BeginProcessingTime", SqlDbType.DateTime, DateTime.Now));

@@ -172,7 +172,7 @@ namespace LordeVan.XStream.Library.Internal
                             if(statusAlert.entityType == StatusAlert.EntityTypes.InetUser)
                                 strToEmailAddress = dataRow["Email"].ToString().Trim();
                             else if(statusAlert.entityType == StatusAlert.EntityTypes.Order) {
-                                if(!String.IsNullOrEmpty(statusAlert.emailAddress) || (int)statusAlert.actionType == -1) {
+                                if(!String.IsNullOrEmpty(statusAlert.emailAddress) || statusAlert.actionType == StatusAlert.ActionTypes.Custom) {
                                     strToEmailAddress = statusAlert.emailAddress;
                                 } else {
                                     strToEmailAddress = dataRow["EmailPOD"].ToString().Trim(); //default

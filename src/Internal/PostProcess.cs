@@ -247,7 +247,7 @@ namespace LordeVan.XStream.Library.Internal
                                 // UpdatedBy is taken from the inserted row first and falls back to
                                 // the deleted row, so a DELETE still knows who made the change.
                                 string updatedBy = insertedItems.ContainsKey("UpdatedBy") ? insertedItems["UpdatedBy"].ToString() : deletedItems.ContainsKey("UpdatedBy") ? deletedItems["UpdatedBy"].ToString() : string.Empty;
-                                string oldDriver = deletedItems.ContainsKey("DriverID") ? (string)deletedItems["DriverID"].ToString() : string.Empty;
+                                string oldDriver = deletedItems.ContainsKey("DriverID") ? deletedItems["DriverID"].ToString() : string.Empty;
                                 string newDriver = insertedItems.ContainsKey("DriverID") ? insertedItems["DriverID"].ToString() : string.Empty;
 
                                 OrderDriver driver;

@@ -127,13 +127,13 @@ namespace LordeVan.XStream.Library.Internal
                         }
                     }
                     if(statusAlert.entityType == StatusAlert.EntityTypes.RouteStop) {
-                        if(StatusAlert.ActionTypes.Departed.Equals((StatusAlert.ActionTypes)statusAlert.actionType)
+                        if(StatusAlert.ActionTypes.Departed.Equals(statusAlert.actionType)
                            && String.IsNullOrEmpty(dataRow["CompletedTime"].ToString()))
                             return;
-                        if(StatusAlert.ActionTypes.Arrive_at_Destination.Equals((StatusAlert.ActionTypes)statusAlert.actionType)
+                        if(StatusAlert.ActionTypes.Arrive_at_Destination.Equals(statusAlert.actionType)
                            && String.IsNullOrEmpty(dataRow["ArrivalTime"].ToString()))
                             return;
-                    } else if(StatusAlert.ActionTypes.POD.Equals((StatusAlert.ActionTypes)statusAlert.actionType) &&
+                    } else if(StatusAlert.ActionTypes.POD.Equals(statusAlert.actionType) &&
                               String.IsNullOrEmpty(dataRow["Delivered"].ToString())) {
                         return;
                     }
@@ -345,7 +345,7 @@ namespace LordeVan.XStream.Library.Internal
                             strValue = strValue.Replace("'", "''");
                         if (intMaxLength > 0 && strValue.Length > intMaxLength)
                         {
-                            msgFormat = msgFormat.Replace(strField, (string)strValue.Substring(0, intMaxLength));
+                            msgFormat = msgFormat.Replace(strField, strValue.Substring(0, intMaxLength));
                         }
                         else
                         {

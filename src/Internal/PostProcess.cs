@@ -461,17 +461,17 @@ namespace LordeVan.XStream.Library.Internal
                                 // The queued procedures run in list order, all with the same
                                 // OrderID, TriggerType and PostProcessQueueID parameters. A
                                 // failure in one is logged and does not stop the ones after it.
-                                foreach (string sp5 in sps)
+                                foreach (string spName in sps)
                                 {
                                     try
                                     {
-                                        using (syradex.FetchSP(sp5, parameters))
+                                        using (syradex.FetchSP(spName, parameters))
                                         {
                                         }
                                     }
                                     catch (Exception ex)
                                     {
-                                        myLog(string.Format("Failed to run query, error: {0}", sp5 + ": " + ex.Message));
+                                        myLog(string.Format("Failed to run query, error: {0}", spName + ": " + ex.Message));
                                     }
                                 }
                             }
@@ -717,7 +717,7 @@ namespace LordeVan.XStream.Library.Internal
                     id = id
                 });
 
-                string sp7 = "spInsertQueuePushNotifications";
+                string sp = "spInsertQueuePushNotifications";
                 List<Parameter> parameters = new List<Parameter>();
                 parameters.Add(new Parameter("@OrderRouteStopsPKID", SqlDbType.Decimal, id));
                 // The 100 and 50 length limits are passed unchanged to the queue procedure.
@@ -732,7 +732,7 @@ namespace LordeVan.XStream.Library.Internal
                     // parameter is left out entirely for all other messages.
                     parameters.Add(new Parameter("@URL", SqlDbType.VarChar, JsonConvert.SerializeObject(directRecipient), 1000));
                 }
-                syradex.FetchSP(sp7, parameters);
+                syradex.FetchSP(sp, parameters);
                 _log.Debug(string.Format("GeneratePushNotification, push notification queue entry added for tablePKID: {0}", id));
             }
             catch (Exception ex)

@@ -278,7 +278,7 @@ namespace LordeVan.XStream.Library.Internal
                                             {
                                                 break;
                                             }
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
                                                 PushNotificationsMessage.TYPE.WORKORDER, driver.driverId.ToString(), true, updateTime);
                                         }
                                         else if (TriggerType == "DELETE" && isActiveOrder(TablePKID))
@@ -288,7 +288,7 @@ namespace LordeVan.XStream.Library.Internal
                                             {
                                                 break;
                                             }
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                 PushNotificationsMessage.TYPE.WORKORDER, orderDriver.driverId.ToString(), true, updateTime);
                                         }
                                         break;
@@ -310,18 +310,18 @@ namespace LordeVan.XStream.Library.Internal
                                         {
                                             break;
                                         }
-                                        GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
+                                        GeneratePushNotification(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
                                             PushNotificationsMessage.TYPE.WORKORDER, driver.driverId.ToString(), true, updateTime);
 
                                         break;
                                     case "tblActiveDrivers": //check in and check out
                                         if (TriggerType == "DELETE")
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CHECK_OUT, TablePKID, updatedBy, PushNotificationsMessage.TYPE.DRIVER, TablePKID, true, updateTime);
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CHECK_OUT, TablePKID, updatedBy, PushNotificationsMessage.TYPE.DRIVER, TablePKID, true, updateTime);
                                         }
                                         if (TriggerType == "INSERT")
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CHECK_IN, TablePKID, updatedBy, PushNotificationsMessage.TYPE.DRIVER, TablePKID, true, updateTime);
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CHECK_IN, TablePKID, updatedBy, PushNotificationsMessage.TYPE.DRIVER, TablePKID, true, updateTime);
                                         }
                                         break;
 
@@ -338,23 +338,23 @@ namespace LordeVan.XStream.Library.Internal
                                             }
                                             if (!string.IsNullOrWhiteSpace(oldDriver))
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                     PushNotificationsMessage.TYPE.WORKORDER, oldDriver, false, updateTime);
                                             }
                                             if (!string.IsNullOrWhiteSpace(newDriver))
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                     PushNotificationsMessage.TYPE.WORKORDER, newDriver, false, updateTime);
                                             }
                                         }
                                         else if (TriggerType == "INSERT" && !string.IsNullOrWhiteSpace(newDriver))
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                     PushNotificationsMessage.TYPE.WORKORDER, newDriver, false, updateTime);
                                         }
                                         else if (TriggerType == "DELETE" && !string.IsNullOrWhiteSpace(oldDriver))
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                                 PushNotificationsMessage.TYPE.WORKORDER, oldDriver, false, updateTime);
                                         }
                                         break;
@@ -369,29 +369,29 @@ namespace LordeVan.XStream.Library.Internal
                                             {
                                                 if (!string.IsNullOrEmpty(oldDriver))
                                                 {
-                                                    GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                                    GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                         PushNotificationsMessage.TYPE.WORKORDER, oldDriver, true, updateTime);
                                                 }
                                                 if (!string.IsNullOrEmpty(newDriver))
                                                 {
-                                                    GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                                    GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                             PushNotificationsMessage.TYPE.WORKORDER, newDriver, true, updateTime);
                                                 }
                                             }
                                             else if (tblOrderRouteStopsUpdateRequiresNotification(deletedItems, insertedItems) && !string.IsNullOrEmpty(newDriver))
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
                                                             PushNotificationsMessage.TYPE.WORKORDER, newDriver, true, updateTime);
                                             }
                                             else if (tblOrderRouteStopsSequenceFieldUpdateRequiresNotification(deletedItems, insertedItems) && !string.IsNullOrEmpty(newDriver))
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
                                                         PushNotificationsMessage.TYPE.STOPSEQUENCE, newDriver, true, updateTime);
                                             }
                                         }
                                         else if (TriggerType == "INSERT" && !string.IsNullOrEmpty(newDriver))
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                    PushNotificationsMessage.TYPE.WORKORDER, newDriver, true, updateTime);
                                         }
                                         else if (TriggerType == "DELETE" && !string.IsNullOrEmpty(oldDriver))
@@ -399,7 +399,7 @@ namespace LordeVan.XStream.Library.Internal
                                             // The DELETE case passes false for the update-by
                                             // check, so the old driver is notified even when that
                                             // driver made the deletion.
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                            PushNotificationsMessage.TYPE.WORKORDER, oldDriver, false, updateTime);
                                         }
                                         break;
@@ -418,7 +418,7 @@ namespace LordeVan.XStream.Library.Internal
                                             // the message.
                                             if (!string.IsNullOrWhiteSpace(oldToken.PushToken) && oldToken.PushToken != newToken.PushToken)
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.LOGOUT, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.LOGOUT, TablePKID, updatedBy,
                                                                 PushNotificationsMessage.TYPE.DRIVER, deletedItems["UserID"], false, updateTime, oldToken);
                                             }
                                         }
@@ -427,7 +427,7 @@ namespace LordeVan.XStream.Library.Internal
                                         if (TriggerType == "INSERT" && insertedItems != null && insertedItems.ContainsKey("PhoneNumber"))
                                         {
 
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                 PushNotificationsMessage.TYPE.MESSAGE, insertedItems["PhoneNumber"].ToString(), true, updateTime);
                                         }
                                         break;
@@ -447,7 +447,7 @@ namespace LordeVan.XStream.Library.Internal
                                                 foreach (DataRow row in reader.Rows)
                                                 {
                                                     DriverAuthentication toDeactivate = JsonConvert.DeserializeObject<DriverAuthentication>(row["AuthenticationData"].ToString());
-                                                    GeneratePushNofication(PushNotificationsMessage.ACTION.DEACTIVATED, TablePKID, updatedBy,
+                                                    GeneratePushNotification(PushNotificationsMessage.ACTION.DEACTIVATED, TablePKID, updatedBy,
                                                 PushNotificationsMessage.TYPE.DRIVER, row["UserID"].ToString(), false, updateTime, toDeactivate);
                                                 }
                                             }
@@ -671,7 +671,7 @@ namespace LordeVan.XStream.Library.Internal
             return retVal;
         }
 
-        private void GeneratePushNofication(PushNotificationsMessage.ACTION entityAction, string id, string updatedBy, PushNotificationsMessage.TYPE entityType, string recipientID, bool checkUpdateBy, DateTime updateTime, DriverAuthentication directRecipient = null)
+        private void GeneratePushNotification(PushNotificationsMessage.ACTION entityAction, string id, string updatedBy, PushNotificationsMessage.TYPE entityType, string recipientID, bool checkUpdateBy, DateTime updateTime, DriverAuthentication directRecipient = null)
         {
             try
             {

@@ -247,7 +247,7 @@ namespace LordeVan.XStream.Library.Internal
                                 // UpdatedBy is taken from the inserted row first and falls back to
                                 // the deleted row, so a DELETE still knows who made the change.
                                 string updatedBy = insertedItems.ContainsKey("UpdatedBy") ? insertedItems["UpdatedBy"].ToString() : deletedItems.ContainsKey("UpdatedBy") ? deletedItems["UpdatedBy"].ToString() : string.Empty;
-                                string oldDriver = deletedItems.ContainsKey("DriverID") ? (string)deletedItems["DriverID"].ToString() : string.Empty;
+                                string oldDriver = deletedItems.ContainsKey("DriverID") ? deletedItems["DriverID"].ToString() : string.Empty;
                                 string newDriver = insertedItems.ContainsKey("DriverID") ? insertedItems["DriverID"].ToString() : string.Empty;
 
                                 OrderDriver driver;
@@ -278,7 +278,7 @@ namespace LordeVan.XStream.Library.Internal
                                             {
                                                 break;
                                             }
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
                                                 PushNotificationsMessage.TYPE.WORKORDER, driver.driverId.ToString(), true, updateTime);
                                         }
                                         else if (TriggerType == "DELETE" && isActiveOrder(TablePKID))
@@ -288,7 +288,7 @@ namespace LordeVan.XStream.Library.Internal
                                             {
                                                 break;
                                             }
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                 PushNotificationsMessage.TYPE.WORKORDER, orderDriver.driverId.ToString(), true, updateTime);
                                         }
                                         break;
@@ -310,18 +310,18 @@ namespace LordeVan.XStream.Library.Internal
                                         {
                                             break;
                                         }
-                                        GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
+                                        GeneratePushNotification(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
                                             PushNotificationsMessage.TYPE.WORKORDER, driver.driverId.ToString(), true, updateTime);
 
                                         break;
                                     case "tblActiveDrivers": //check in and check out
                                         if (TriggerType == "DELETE")
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CHECK_OUT, TablePKID, updatedBy, PushNotificationsMessage.TYPE.DRIVER, TablePKID, true, updateTime);
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CHECK_OUT, TablePKID, updatedBy, PushNotificationsMessage.TYPE.DRIVER, TablePKID, true, updateTime);
                                         }
                                         if (TriggerType == "INSERT")
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CHECK_IN, TablePKID, updatedBy, PushNotificationsMessage.TYPE.DRIVER, TablePKID, true, updateTime);
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CHECK_IN, TablePKID, updatedBy, PushNotificationsMessage.TYPE.DRIVER, TablePKID, true, updateTime);
                                         }
                                         break;
 
@@ -338,23 +338,23 @@ namespace LordeVan.XStream.Library.Internal
                                             }
                                             if (!string.IsNullOrWhiteSpace(oldDriver))
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                     PushNotificationsMessage.TYPE.WORKORDER, oldDriver, false, updateTime);
                                             }
                                             if (!string.IsNullOrWhiteSpace(newDriver))
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                     PushNotificationsMessage.TYPE.WORKORDER, newDriver, false, updateTime);
                                             }
                                         }
                                         else if (TriggerType == "INSERT" && !string.IsNullOrWhiteSpace(newDriver))
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                     PushNotificationsMessage.TYPE.WORKORDER, newDriver, false, updateTime);
                                         }
                                         else if (TriggerType == "DELETE" && !string.IsNullOrWhiteSpace(oldDriver))
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                                 PushNotificationsMessage.TYPE.WORKORDER, oldDriver, false, updateTime);
                                         }
                                         break;
@@ -369,29 +369,29 @@ namespace LordeVan.XStream.Library.Internal
                                             {
                                                 if (!string.IsNullOrEmpty(oldDriver))
                                                 {
-                                                    GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                                    GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                         PushNotificationsMessage.TYPE.WORKORDER, oldDriver, true, updateTime);
                                                 }
                                                 if (!string.IsNullOrEmpty(newDriver))
                                                 {
-                                                    GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                                    GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                             PushNotificationsMessage.TYPE.WORKORDER, newDriver, true, updateTime);
                                                 }
                                             }
                                             else if (tblOrderRouteStopsUpdateRequiresNotification(deletedItems, insertedItems) && !string.IsNullOrEmpty(newDriver))
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
                                                             PushNotificationsMessage.TYPE.WORKORDER, newDriver, true, updateTime);
                                             }
                                             else if (tblOrderRouteStopsSequenceFieldUpdateRequiresNotification(deletedItems, insertedItems) && !string.IsNullOrEmpty(newDriver))
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.UPDATED, TablePKID, updatedBy,
                                                         PushNotificationsMessage.TYPE.STOPSEQUENCE, newDriver, true, updateTime);
                                             }
                                         }
                                         else if (TriggerType == "INSERT" && !string.IsNullOrEmpty(newDriver))
                                         {
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                    PushNotificationsMessage.TYPE.WORKORDER, newDriver, true, updateTime);
                                         }
                                         else if (TriggerType == "DELETE" && !string.IsNullOrEmpty(oldDriver))
@@ -399,7 +399,7 @@ namespace LordeVan.XStream.Library.Internal
                                             // The DELETE case passes false for the update-by
                                             // check, so the old driver is notified even when that
                                             // driver made the deletion.
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.DELETED, TablePKID, updatedBy,
                                                            PushNotificationsMessage.TYPE.WORKORDER, oldDriver, false, updateTime);
                                         }
                                         break;
@@ -418,7 +418,7 @@ namespace LordeVan.XStream.Library.Internal
                                             // the message.
                                             if (!string.IsNullOrWhiteSpace(oldToken.PushToken) && oldToken.PushToken != newToken.PushToken)
                                             {
-                                                GeneratePushNofication(PushNotificationsMessage.ACTION.LOGOUT, TablePKID, updatedBy,
+                                                GeneratePushNotification(PushNotificationsMessage.ACTION.LOGOUT, TablePKID, updatedBy,
                                                                 PushNotificationsMessage.TYPE.DRIVER, deletedItems["UserID"], false, updateTime, oldToken);
                                             }
                                         }
@@ -427,7 +427,7 @@ namespace LordeVan.XStream.Library.Internal
                                         if (TriggerType == "INSERT" && insertedItems != null && insertedItems.ContainsKey("PhoneNumber"))
                                         {
 
-                                            GeneratePushNofication(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
+                                            GeneratePushNotification(PushNotificationsMessage.ACTION.CREATED, TablePKID, updatedBy,
                                                 PushNotificationsMessage.TYPE.MESSAGE, insertedItems["PhoneNumber"].ToString(), true, updateTime);
                                         }
                                         break;
@@ -447,7 +447,7 @@ namespace LordeVan.XStream.Library.Internal
                                                 foreach (DataRow row in reader.Rows)
                                                 {
                                                     DriverAuthentication toDeactivate = JsonConvert.DeserializeObject<DriverAuthentication>(row["AuthenticationData"].ToString());
-                                                    GeneratePushNofication(PushNotificationsMessage.ACTION.DEACTIVATED, TablePKID, updatedBy,
+                                                    GeneratePushNotification(PushNotificationsMessage.ACTION.DEACTIVATED, TablePKID, updatedBy,
                                                 PushNotificationsMessage.TYPE.DRIVER, row["UserID"].ToString(), false, updateTime, toDeactivate);
                                                 }
                                             }
@@ -461,17 +461,17 @@ namespace LordeVan.XStream.Library.Internal
                                 // The queued procedures run in list order, all with the same
                                 // OrderID, TriggerType and PostProcessQueueID parameters. A
                                 // failure in one is logged and does not stop the ones after it.
-                                foreach (string sp5 in sps)
+                                foreach (string spName in sps)
                                 {
                                     try
                                     {
-                                        using (syradex.FetchSP(sp5, parameters))
+                                        using (syradex.FetchSP(spName, parameters))
                                         {
                                         }
                                     }
                                     catch (Exception ex)
                                     {
-                                        myLog(string.Format("Failed to run query, error: {0}", sp5 + ": " + ex.Message));
+                                        myLog(string.Format("Failed to run query, error: {0}", spName + ": " + ex.Message));
                                     }
                                 }
                             }
@@ -671,7 +671,7 @@ namespace LordeVan.XStream.Library.Internal
             return retVal;
         }
 
-        private void GeneratePushNofication(PushNotificationsMessage.ACTION entityAction, string id, string updatedBy, PushNotificationsMessage.TYPE entityType, string recipientID, bool checkUpdateBy, DateTime updateTime, DriverAuthentication directRecipient = null)
+        private void GeneratePushNotification(PushNotificationsMessage.ACTION entityAction, string id, string updatedBy, PushNotificationsMessage.TYPE entityType, string recipientID, bool checkUpdateBy, DateTime updateTime, DriverAuthentication directRecipient = null)
         {
             try
             {
@@ -717,12 +717,11 @@ namespace LordeVan.XStream.Library.Internal
                     id = id
                 });
 
-                string sp7 = "spInsertQueuePushNotifications";
+                string sp = "spInsertQueuePushNotifications";
                 List<Parameter> parameters = new List<Parameter>();
                 parameters.Add(new Parameter("@OrderRouteStopsPKID", SqlDbType.Decimal, id));
-                // ActionType 23 and the 100 and 50 length limits are passed unchanged to the queue
-                // procedure.
-                parameters.Add(new Parameter("@ActionType", SqlDbType.Int, 23));
+                // The 100 and 50 length limits are passed unchanged to the queue procedure.
+                parameters.Add(new Parameter("@ActionType", SqlDbType.Int, (int)ActionTypes.PushNotifications));
                 parameters.Add(new Parameter("@ContentType", SqlDbType.VarChar, entityType.ToString(), 100));
                 parameters.Add(new Parameter("@Data", SqlDbType.Text, json));
                 parameters.Add(new Parameter("@BeginProcessingTime", SqlDbType.DateTime, DateTime.Now));
@@ -733,7 +732,7 @@ namespace LordeVan.XStream.Library.Internal
                     // parameter is left out entirely for all other messages.
                     parameters.Add(new Parameter("@URL", SqlDbType.VarChar, JsonConvert.SerializeObject(directRecipient), 1000));
                 }
-                syradex.FetchSP(sp7, parameters);
+                syradex.FetchSP(sp, parameters);
                 _log.Debug(string.Format("GeneratePushNotification, push notification queue entry added for tablePKID: {0}", id));
             }
             catch (Exception ex)

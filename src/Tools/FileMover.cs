@@ -50,13 +50,13 @@ namespace LordeVan.XStream.Library.Tools
         {
             ConfigurationSettings cSettings = new ConfigurationSettings();
             cSettings.LoadSettings(settings);
-            this.exporters = getExporters2(cSettings);
+            this.exporters = getExporters(cSettings);
             this.settings = cSettings.Settings;
         }
 
         public FileMover(IXStreamPluginConfiguration settings)
         {
-            this.exporters = getExporters2(settings);
+            this.exporters = getExporters(settings);
             this.settings = settings.Settings;
         }
 
@@ -66,7 +66,7 @@ namespace LordeVan.XStream.Library.Tools
 
             ConfigurationSettings cSettings = new ConfigurationSettings();
             cSettings.LoadSettings(settings);
-            this.exporters = getExporters2(cSettings);
+            this.exporters = getExporters(cSettings);
             this.settings = cSettings.Settings;
         }
 
@@ -78,7 +78,7 @@ namespace LordeVan.XStream.Library.Tools
         {
             if (!string.IsNullOrEmpty(exportername)) { this.ExporterName = exportername; }
 
-            this.exporters = getExporters2(settings);
+            this.exporters = getExporters(settings);
             this.settings = settings.Settings;
         }
 
@@ -141,7 +141,7 @@ namespace LordeVan.XStream.Library.Tools
             if (!this.settings.SequenceEqual(settings.Settings))
             {
                 this.exporters.Clear();
-                this.exporters = this.getExporters2(settings);
+                this.exporters = this.getExporters(settings);
                 this.settings = settings.Settings;
             }
         }
@@ -171,7 +171,7 @@ namespace LordeVan.XStream.Library.Tools
         /// </summary>
         /// <param name="settings">Specific settings by attribute type</param>
         /// <returns>List of String</returns>
-        private List<iFileMoverExporter> getExporters2(IXStreamPluginConfiguration settings)
+        private List<iFileMoverExporter> getExporters(IXStreamPluginConfiguration settings)
         {
             List<iFileMoverExporter> exporters = new List<iFileMoverExporter>();
 

@@ -177,7 +177,7 @@ namespace LordeVan.XStream.Library.Tools
 
             try
             {
-                Dictionary<string, Dictionary<string, string>> stratifier = new Dictionary<string, Dictionary<string, string>>();
+                Dictionary<string, Dictionary<string, string>> exporterGroups = new Dictionary<string, Dictionary<string, string>>();
                 // convert to dictionary from keyvaluepair
                 foreach (var kvp in settings.Settings.Where(kv => kv.Key.ToLower().StartsWith(string.Format("{0}_", ExporterName))))
                 {
@@ -189,23 +189,23 @@ namespace LordeVan.XStream.Library.Tools
                     // Keys that share the same middle part are grouped into one exporter;
                     // "filemover_Archive_type" and "filemover_Archive_filepath" form exporter
                     // "Archive".
-                    if (!stratifier.ContainsKey(keyParts[1])) { stratifier.Add(keyParts[1], new Dictionary<string, string>()); }
+                    if (!exporterGroups.ContainsKey(keyParts[1])) { exporterGroups.Add(keyParts[1], new Dictionary<string, string>()); }
                     // A repeated setting name within a group keeps the last value.
-                    stratifier[keyParts[1]][keyParts[2]] = kvp.Value;
+                    exporterGroups[keyParts[1]][keyParts[2]] = kvp.Value;
                 }
 
-                foreach (var obj in stratifier)
+                foreach (var group in exporterGroups)
                 {
                     try
                     {
                         // A group without a "type" key throws here and is logged and skipped.
-                        iFileMoverExporter export = ExporterFactoryMethod(obj.Value["type"], obj.Value);
-                        export.name = obj.Key;
+                        iFileMoverExporter export = ExporterFactoryMethod(group.Value["type"], group.Value);
+                        export.name = group.Key;
                         exporters.Add(export);
                     }
                     catch (Exception exFactory)
                     {
-                        _log.Error(string.Format("Unable to create exporter '{0}' because an error occurred: {1}", obj.Key, exFactory.Message));
+                        _log.Error(string.Format("Unable to create exporter '{0}' because an error occurred: {1}", group.Key, exFactory.Message));
                     }
                 }
             }

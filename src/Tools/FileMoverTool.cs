@@ -47,8 +47,8 @@ namespace LordeVan.XStream.Library.Tools
         public const string KEY_DstSftpPath = "SFTPPath";
         public const string KEY_DstSftpPort = "SFTPPort";
         public const string KEY_DstSftpConnectTimeout = "SFTPConnectTimeout";
-        public const string KEY_DstSftpIdleTimout = "SFTPIdleTimeout";
-        public const string KEY_SdtSftpAllowOverwrite = "SFTPAllowOverWrite";
+        public const string KEY_DstSftpIdleTimeout = "SFTPIdleTimeout";
+        public const string KEY_DstSftpAllowOverwrite = "SFTPAllowOverWrite";
         public const string KEY_SFTPKeepSessionLog = "SFTPKeepSessionLog";
         public const string KEY_SFTPVerboseLogging = "SFTPVerboseLogging";
         public const string KEY_SFTPForceV3 = "SFTPForceV3"; // Chilkat ssh bug work-around
@@ -1175,7 +1175,7 @@ namespace LordeVan.XStream.Library.Tools
 
             #region DstSftpAllowOverWRite
 
-            tempValue = GetSetting(KEY_SdtSftpAllowOverwrite);
+            tempValue = GetSetting(KEY_DstSftpAllowOverwrite);
             // Overwrite is set only when the setting is present. Text that does not parse as a
             // boolean maps to false, and a missing setting leaves the translator default in place.
             if (!string.IsNullOrWhiteSpace(tempValue))
@@ -1195,7 +1195,7 @@ namespace LordeVan.XStream.Library.Tools
 
             #region IdleTimeout
 
-            tempValue = GetSetting(KEY_DstSftpIdleTimout);
+            tempValue = GetSetting(KEY_DstSftpIdleTimeout);
             if (!string.IsNullOrEmpty(tempValue))
             {
                 int intValue = -1;

@@ -860,10 +860,10 @@ namespace LordeVan.XStream.Library.Tools
         {
             // The session log is appended only when keeping it is enabled and something was
             // captured.
-            string errorCode = "An Error has Occurred when attempting to process an FTP request.";
+            string errorMessage = "An Error has Occurred when attempting to process an FTP request.";
             if (SrcKeepSessionLog && !string.IsNullOrEmpty(SrcSessionLog))
             {
-                errorCode = errorCode + "SOURCELOG: " + Environment.NewLine + SrcSessionLog;
+                errorMessage = errorMessage + "SOURCELOG: " + Environment.NewLine + SrcSessionLog;
             }
             if (emailError != null)
             {
@@ -871,30 +871,30 @@ namespace LordeVan.XStream.Library.Tools
                 // one, whatever its actual type.
                 emailError(
                     new WebException(
-                        errorCode, ex));
+                        errorMessage, ex));
             }
 
             string configType = "FileMover";
             string direction = "OutboundBound";
             // These parameters are only formatted into one log line; no procedure call is made
             // with them here.
-            var p = new List<Parameter>
+            var parameters = new List<Parameter>
             {
                 new Parameter("@configType", SqlDbType.VarChar, configType, 15),
                 new Parameter(
                     "@Direction", SqlDbType.VarChar, direction, 8),
                 new Parameter("@Label1", SqlDbType.VarChar, "ERROR", 50),
                 new Parameter(
-                    "@Data1", SqlDbType.VarChar, this.EmailBody + " " + errorCode, -1),
+                    "@Data1", SqlDbType.VarChar, this.EmailBody + " " + errorMessage, -1),
                 new Parameter("@Success", SqlDbType.Bit, 0)
             };
 
 
             // Produces, for example, "XExportPluginLog@configType = FileMover, @Direction =
             // OutboundBound, …" with no separator after the procedure name.
-            string procName = "XExportPluginLog" +
-                              string.Join(", ", p.Select(pa => pa.parameterName + " = " + pa.value).ToArray());
-            _Log.Error(procName);
+            string logText = "XExportPluginLog" +
+                             string.Join(", ", parameters.Select(parameter => parameter.parameterName + " = " + parameter.value).ToArray());
+            _Log.Error(logText);
         }
 
 

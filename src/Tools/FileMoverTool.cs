@@ -120,7 +120,7 @@ namespace LordeVan.XStream.Library.Tools
             // later match is left as it is.
             foreach (iFileMoverExporter exporter in _fileMover.exporters)
             {
-                if (exporter.name == "Legacy-FTP")
+                if (exporter.name == FileMoverSettingsTranslator.FTP_EXPORTER_NAME)
                 {
                     FtpExporter ftpExport = exporter as FtpExporter;
                     if (ftpExport != null)
@@ -241,7 +241,7 @@ namespace LordeVan.XStream.Library.Tools
 
             foreach (iFileMoverExporter exporter in _fileMover.exporters)
             {
-                if (exporter.name == "Legacy-filesystem")
+                if (exporter.name == FileMoverSettingsTranslator.FILESYSTEM_EXPORTER_NAME)
                 {
                     LocalExporter fsExport = exporter as LocalExporter;
                     if (fsExport != null)
@@ -280,7 +280,7 @@ namespace LordeVan.XStream.Library.Tools
 
             foreach (iFileMoverExporter exporter in _fileMover.exporters)
             {
-                if (exporter.name == "Legacy-SFTP")
+                if (exporter.name == FileMoverSettingsTranslator.SFTP_EXPORTER_NAME)
                 {
                     SftpExporter sftpExport = exporter as SftpExporter;
                     if (sftpExport != null)
@@ -463,7 +463,7 @@ namespace LordeVan.XStream.Library.Tools
 
             foreach (iFileMoverExporter exporter in _fileMover.exporters)
             {
-                if (exporter.name == "Legacy-HTTP")
+                if (exporter.name == FileMoverSettingsTranslator.HTTP_EXPORTER_NAME)
                 {
                     HttpExporter httpExport = exporter as HttpExporter;
                     if (httpExport != null)

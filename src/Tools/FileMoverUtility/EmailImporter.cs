@@ -26,40 +26,40 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
         public void UpdateSettings(Dictionary<string, string> settings) 
         {
             // Case-insensitive copy of the stored settings.
-            Dictionary<string,string> unencryptedSettings = new Dictionary<string,string>(settings, StringComparer.OrdinalIgnoreCase);
+            Dictionary<string,string> caseInsensitiveSettings = new Dictionary<string,string>(settings, StringComparer.OrdinalIgnoreCase);
             // Validate Required Settings
-            _host = unencryptedSettings.ContainsKey("Host") ? unencryptedSettings["Host"] : "";
+            _host = caseInsensitiveSettings.ContainsKey("Host") ? caseInsensitiveSettings["Host"] : "";
             if (String.IsNullOrWhiteSpace(_host))
                 throw new Exception("Host setting missing");
 
-            _username = unencryptedSettings.ContainsKey("Username") ? unencryptedSettings["Username"] : "";
+            _username = caseInsensitiveSettings.ContainsKey("Username") ? caseInsensitiveSettings["Username"] : "";
             if (String.IsNullOrWhiteSpace(_username))
                 throw new Exception("Login setting missing");
 
-            _password = unencryptedSettings.ContainsKey("Password") ? unencryptedSettings["Password"] : "";
+            _password = caseInsensitiveSettings.ContainsKey("Password") ? caseInsensitiveSettings["Password"] : "";
             if (String.IsNullOrWhiteSpace(_password))
                 throw new Exception("Password setting missing");
 
             // Mailbox defaults to "Inbox" only when the key is absent; a key that is present but
             // blank throws.
-            _mailbox = unencryptedSettings.ContainsKey("Mailbox") ? unencryptedSettings["Mailbox"] : "Inbox";
+            _mailbox = caseInsensitiveSettings.ContainsKey("Mailbox") ? caseInsensitiveSettings["Mailbox"] : "Inbox";
             if (String.IsNullOrWhiteSpace(_mailbox))
                 throw new Exception("Mailbox setting missing");
 
             // Only "true", in any case, turns SSL on; any other value means off.
-            _ssl = unencryptedSettings.ContainsKey("SSL") ? unencryptedSettings["SSL"].ToLower() == "true" : false;
+            _ssl = caseInsensitiveSettings.ContainsKey("SSL") ? caseInsensitiveSettings["SSL"].ToLower() == "true" : false;
 
-            if (unencryptedSettings.ContainsKey("Port"))
-                int.TryParse(unencryptedSettings["Port"], out _port);
+            if (caseInsensitiveSettings.ContainsKey("Port"))
+                int.TryParse(caseInsensitiveSettings["Port"], out _port);
             // A missing port and one that does not parse both leave 0, so both are rejected; no
             // default port is chosen.
             if (_port == 0)
                 throw new Exception("Port setting missing or invalid");
 
             // Subprotocol configuration
-            _useIMAP = unencryptedSettings.ContainsKey("UseIMAP") ? unencryptedSettings["UseIMAP"].ToLower() == "true" : false;
+            _useIMAP = caseInsensitiveSettings.ContainsKey("UseIMAP") ? caseInsensitiveSettings["UseIMAP"].ToLower() == "true" : false;
             // IMAP defaults to unread messages only.
-            _imapCriteria = unencryptedSettings.ContainsKey("IMAPcriteria") ? unencryptedSettings["IMAPcriteria"] : "UNSEEN";
+            _imapCriteria = caseInsensitiveSettings.ContainsKey("IMAPcriteria") ? caseInsensitiveSettings["IMAPcriteria"] : "UNSEEN";
         }
 
         /// <summary>
@@ -110,20 +110,20 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                     {
                         for (int i = 0; i < emails.MessageCount; i++)
                         {
-                            using (Email crx = emails.GetEmail(i))
+                            using (Email email = emails.GetEmail(i))
                             {
-                                if (crx.NumAttachments > 0)
+                                if (email.NumAttachments > 0)
                                 {
-                                    for (int j = 0; j < crx.NumAttachments; j++)
+                                    for (int j = 0; j < email.NumAttachments; j++)
                                     {
-                                        if (!pattern.IsMatch(crx.GetAttachmentFilename(j) ?? "")) { continue; }
+                                        if (!pattern.IsMatch(email.GetAttachmentFilename(j) ?? "")) { continue; }
                                         FileMoverImporterStream stream = new FileMoverImporterStream();
-                                            stream.fileName = crx.GetAttachmentFilename(j);
-                                            stream.data = new MemoryStream(crx.GetAttachmentData(j));
+                                            stream.fileName = email.GetAttachmentFilename(j);
+                                            stream.data = new MemoryStream(email.GetAttachmentData(j));
                                             attachments.Add(stream);                                        
                                     }
                                 }
-                                else { _log.Warn(String.Format("Message from {0} did not have an attachment and was ignored", crx.From)); }
+                                else { _log.Warn(String.Format("Message from {0} did not have an attachment and was ignored", email.From)); }
                             }
                         }
                     }

@@ -21,7 +21,7 @@ namespace LordeVan.XStream.Library.Tools
         /// <summary>
         /// Stored procedure name for posting recurring orders.
         /// </summary>
-        private const string reccuringOrderPostingSP = "spPostRecurringOrders";
+        private const string recurringOrderPostingSP = "spPostRecurringOrders";
         /// <summary>
         /// The username attached to the posting transactions.
         /// </summary>
@@ -174,7 +174,7 @@ namespace LordeVan.XStream.Library.Tools
                         }
                         if ((this.PostingTypes & PostingType.OnDemand) == PostingType.OnDemand)
                         {
-                            Access.FetchSP(PostingTool.reccuringOrderPostingSP, paramList);
+                            Access.FetchSP(PostingTool.recurringOrderPostingSP, paramList);
                         }
                     }
                     catch (Exception exper)

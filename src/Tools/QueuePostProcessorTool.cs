@@ -36,7 +36,7 @@ namespace LordeVan.XStream.Library.Tools
             CxtbllAccess dbCall = new CxtbllAccess();
             // The action type is sent as its numeric value written as text, in a field up to 100
             // characters long.
-            using (DataTable data = dbCall.FetchSP("spGetPendingQueueEntries", new List<Parameter>(){new Parameter("ActionTypes",SqlDbType.VarChar,((int)(ActionTypes.QueuePostProcessor)).ToString("d"),100)}).Tables[0])
+            using (DataTable data = dbCall.FetchSP("spGetPendingQueueEntries", new List<Parameter>(){new Parameter("ActionTypes",SqlDbType.VarChar,ActionTypes.QueuePostProcessor.ToString("d"),100)}).Tables[0])
             {
                 foreach (DataRow row in data.Rows)
                 {
@@ -49,7 +49,7 @@ namespace LordeVan.XStream.Library.Tools
                         parameters.Add(new Parameter("queueId", SqlDbType.Int, row["QueueID"]));
                         parameters.Add(new Parameter("actionType", SqlDbType.Int, ActionTypes.ConfigurationToMapping));
                         // The group name is sent in a 15-character field.
-                        parameters.Add(new Parameter("ConfigType", SqlDbType.VarChar, mappings[url].ToString(),15));
+                        parameters.Add(new Parameter("ConfigType", SqlDbType.VarChar, mappings[url],15));
                         dbCall.FetchSP("spUpdateQueueEntry", parameters);
                     }
                     else

@@ -36,8 +36,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             if (!string.IsNullOrEmpty(this.emailAddress))
             {
                 CxtbllAccess dbCall = new CxtbllAccess();
-                string sp = "";
-                sp = "spInsertMailOutbox";
+                string sp = "spInsertMailOutbox";
                 List<Parameter> parameters = new List<Parameter>();
 
                 parameters.Add(new Parameter("@ReturnEmailAddress", System.Data.SqlDbType.VarChar, this.returnEmail, 250));

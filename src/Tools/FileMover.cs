@@ -50,13 +50,13 @@ namespace LordeVan.XStream.Library.Tools
         {
             ConfigurationSettings cSettings = new ConfigurationSettings();
             cSettings.LoadSettings(settings);
-            this.exporters = getExporters2(cSettings);
+            this.exporters = getExporters(cSettings);
             this.settings = cSettings.Settings;
         }
 
         public FileMover(IXStreamPluginConfiguration settings)
         {
-            this.exporters = getExporters2(settings);
+            this.exporters = getExporters(settings);
             this.settings = settings.Settings;
         }
 
@@ -66,7 +66,7 @@ namespace LordeVan.XStream.Library.Tools
 
             ConfigurationSettings cSettings = new ConfigurationSettings();
             cSettings.LoadSettings(settings);
-            this.exporters = getExporters2(cSettings);
+            this.exporters = getExporters(cSettings);
             this.settings = cSettings.Settings;
         }
 
@@ -78,7 +78,7 @@ namespace LordeVan.XStream.Library.Tools
         {
             if (!string.IsNullOrEmpty(exportername)) { this.ExporterName = exportername; }
 
-            this.exporters = getExporters2(settings);
+            this.exporters = getExporters(settings);
             this.settings = settings.Settings;
         }
 
@@ -141,7 +141,7 @@ namespace LordeVan.XStream.Library.Tools
             if (!this.settings.SequenceEqual(settings.Settings))
             {
                 this.exporters.Clear();
-                this.exporters = this.getExporters2(settings);
+                this.exporters = this.getExporters(settings);
                 this.settings = settings.Settings;
             }
         }
@@ -171,13 +171,13 @@ namespace LordeVan.XStream.Library.Tools
         /// </summary>
         /// <param name="settings">Specific settings by attribute type</param>
         /// <returns>List of String</returns>
-        private List<iFileMoverExporter> getExporters2(IXStreamPluginConfiguration settings)
+        private List<iFileMoverExporter> getExporters(IXStreamPluginConfiguration settings)
         {
             List<iFileMoverExporter> exporters = new List<iFileMoverExporter>();
 
             try
             {
-                Dictionary<string, Dictionary<string, string>> stratifier = new Dictionary<string, Dictionary<string, string>>();
+                Dictionary<string, Dictionary<string, string>> exporterGroups = new Dictionary<string, Dictionary<string, string>>();
                 // convert to dictionary from keyvaluepair
                 foreach (var kvp in settings.Settings.Where(kv => kv.Key.ToLower().StartsWith(string.Format("{0}_", ExporterName))))
                 {
@@ -189,23 +189,23 @@ namespace LordeVan.XStream.Library.Tools
                     // Keys that share the same middle part are grouped into one exporter;
                     // "filemover_Archive_type" and "filemover_Archive_filepath" form exporter
                     // "Archive".
-                    if (!stratifier.ContainsKey(keyParts[1])) { stratifier.Add(keyParts[1], new Dictionary<string, string>()); }
+                    if (!exporterGroups.ContainsKey(keyParts[1])) { exporterGroups.Add(keyParts[1], new Dictionary<string, string>()); }
                     // A repeated setting name within a group keeps the last value.
-                    stratifier[keyParts[1]][keyParts[2]] = kvp.Value;
+                    exporterGroups[keyParts[1]][keyParts[2]] = kvp.Value;
                 }
 
-                foreach (var obj in stratifier)
+                foreach (var group in exporterGroups)
                 {
                     try
                     {
                         // A group without a "type" key throws here and is logged and skipped.
-                        iFileMoverExporter export = ExporterFactoryMethod(obj.Value["type"], obj.Value);
-                        export.name = obj.Key;
+                        iFileMoverExporter export = ExporterFactoryMethod(group.Value["type"], group.Value);
+                        export.name = group.Key;
                         exporters.Add(export);
                     }
                     catch (Exception exFactory)
                     {
-                        _log.Error(string.Format("Unable to create exporter '{0}' because an error occurred: {1}", obj.Key, exFactory.Message));
+                        _log.Error(string.Format("Unable to create exporter '{0}' because an error occurred: {1}", group.Key, exFactory.Message));
                     }
                 }
             }

@@ -47,8 +47,8 @@ namespace LordeVan.XStream.Library.Tools
         public const string KEY_DstSftpPath = "SFTPPath";
         public const string KEY_DstSftpPort = "SFTPPort";
         public const string KEY_DstSftpConnectTimeout = "SFTPConnectTimeout";
-        public const string KEY_DstSftpIdleTimout = "SFTPIdleTimeout";
-        public const string KEY_SdtSftpAllowOverwrite = "SFTPAllowOverWrite";
+        public const string KEY_DstSftpIdleTimeout = "SFTPIdleTimeout";
+        public const string KEY_DstSftpAllowOverwrite = "SFTPAllowOverWrite";
         public const string KEY_SFTPKeepSessionLog = "SFTPKeepSessionLog";
         public const string KEY_SFTPVerboseLogging = "SFTPVerboseLogging";
         public const string KEY_SFTPForceV3 = "SFTPForceV3"; // Chilkat ssh bug work-around
@@ -120,7 +120,7 @@ namespace LordeVan.XStream.Library.Tools
             // later match is left as it is.
             foreach (iFileMoverExporter exporter in _fileMover.exporters)
             {
-                if (exporter.name == "Legacy-FTP")
+                if (exporter.name == FileMoverSettingsTranslator.FTP_EXPORTER_NAME)
                 {
                     FtpExporter ftpExport = exporter as FtpExporter;
                     if (ftpExport != null)
@@ -241,7 +241,7 @@ namespace LordeVan.XStream.Library.Tools
 
             foreach (iFileMoverExporter exporter in _fileMover.exporters)
             {
-                if (exporter.name == "Legacy-filesystem")
+                if (exporter.name == FileMoverSettingsTranslator.FILESYSTEM_EXPORTER_NAME)
                 {
                     LocalExporter fsExport = exporter as LocalExporter;
                     if (fsExport != null)
@@ -280,7 +280,7 @@ namespace LordeVan.XStream.Library.Tools
 
             foreach (iFileMoverExporter exporter in _fileMover.exporters)
             {
-                if (exporter.name == "Legacy-SFTP")
+                if (exporter.name == FileMoverSettingsTranslator.SFTP_EXPORTER_NAME)
                 {
                     SftpExporter sftpExport = exporter as SftpExporter;
                     if (sftpExport != null)
@@ -463,7 +463,7 @@ namespace LordeVan.XStream.Library.Tools
 
             foreach (iFileMoverExporter exporter in _fileMover.exporters)
             {
-                if (exporter.name == "Legacy-HTTP")
+                if (exporter.name == FileMoverSettingsTranslator.HTTP_EXPORTER_NAME)
                 {
                     HttpExporter httpExport = exporter as HttpExporter;
                     if (httpExport != null)
@@ -860,10 +860,10 @@ namespace LordeVan.XStream.Library.Tools
         {
             // The session log is appended only when keeping it is enabled and something was
             // captured.
-            string errorCode = "An Error has Occurred when attempting to process an FTP request.";
+            string errorMessage = "An Error has Occurred when attempting to process an FTP request.";
             if (SrcKeepSessionLog && !string.IsNullOrEmpty(SrcSessionLog))
             {
-                errorCode = errorCode + "SOURCELOG: " + Environment.NewLine + SrcSessionLog;
+                errorMessage = errorMessage + "SOURCELOG: " + Environment.NewLine + SrcSessionLog;
             }
             if (emailError != null)
             {
@@ -871,30 +871,30 @@ namespace LordeVan.XStream.Library.Tools
                 // one, whatever its actual type.
                 emailError(
                     new WebException(
-                        errorCode, ex));
+                        errorMessage, ex));
             }
 
             string configType = "FileMover";
             string direction = "OutboundBound";
             // These parameters are only formatted into one log line; no procedure call is made
             // with them here.
-            var p = new List<Parameter>
+            var parameters = new List<Parameter>
             {
                 new Parameter("@configType", SqlDbType.VarChar, configType, 15),
                 new Parameter(
                     "@Direction", SqlDbType.VarChar, direction, 8),
                 new Parameter("@Label1", SqlDbType.VarChar, "ERROR", 50),
                 new Parameter(
-                    "@Data1", SqlDbType.VarChar, this.EmailBody + " " + errorCode, -1),
+                    "@Data1", SqlDbType.VarChar, this.EmailBody + " " + errorMessage, -1),
                 new Parameter("@Success", SqlDbType.Bit, 0)
             };
 
 
             // Produces, for example, "XExportPluginLog@configType = FileMover, @Direction =
             // OutboundBound, …" with no separator after the procedure name.
-            string procName = "XExportPluginLog" +
-                              string.Join(", ", p.Select(pa => pa.parameterName + " = " + pa.value).ToArray());
-            _Log.Error(procName);
+            string logText = "XExportPluginLog" +
+                             string.Join(", ", parameters.Select(parameter => parameter.parameterName + " = " + parameter.value).ToArray());
+            _Log.Error(logText);
         }
 
 
@@ -1175,7 +1175,7 @@ namespace LordeVan.XStream.Library.Tools
 
             #region DstSftpAllowOverWRite
 
-            tempValue = GetSetting(KEY_SdtSftpAllowOverwrite);
+            tempValue = GetSetting(KEY_DstSftpAllowOverwrite);
             // Overwrite is set only when the setting is present. Text that does not parse as a
             // boolean maps to false, and a missing setting leaves the translator default in place.
             if (!string.IsNullOrWhiteSpace(tempValue))
@@ -1195,7 +1195,7 @@ namespace LordeVan.XStream.Library.Tools
 
             #region IdleTimeout
 
-            tempValue = GetSetting(KEY_DstSftpIdleTimout);
+            tempValue = GetSetting(KEY_DstSftpIdleTimeout);
             if (!string.IsNullOrEmpty(tempValue))
             {
                 int intValue = -1;

@@ -23,8 +23,8 @@ namespace LordeVan.XStream.Library
 			intExportType = intType;
 			batch.Configuration.LoadSettings(strConfigXml);
             // SqlQueryTimeout is applied only when the key is present. A value that does not parse
-            // as an integer falls back to 600. The override is static, so it affects every
-            // CxtbllAccess, not just this batch.
+            // as an integer falls back to 600. The override is thread-static, so it affects every
+            // CxtbllAccess on this thread, not just this batch.
             if (batch.Configuration.Settings.ContainsKey("SqlQueryTimeout"))
             {
                 int timeoutSeconds;

@@ -42,8 +42,8 @@ namespace LordeVan.XStream.Library
          Dictionary<string, string> config = ConfigurationSettings.GetSettingsFromXML(xmlConfiguration);
          plugin.UpdateSettings(config);
 
-         // The timeout is set on a static, so it applies process-wide to every later query, not
-         // just this plug-in's. An unparsable value falls back to 600, while an absent key leaves
+         // The timeout is set on a thread-static, so it applies to every later query on this
+         // thread, not just this plug-in's. An unparsable value falls back to 600, while an absent key leaves
          // the current value alone.
          if (config.ContainsKey("SqlQueryTimeout"))
          {
